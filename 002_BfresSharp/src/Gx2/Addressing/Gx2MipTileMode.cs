@@ -1,0 +1,92 @@
+using System.Numerics;
+
+namespace BfresSharp.Gx2.Addressing;
+
+/// <summary>Picks the tiling mode a mip level is stored in (Caicos's GX2AddrLib_GetMipTileMode):
+/// small mips are demoted to a cheaper mode so they don't waste padding.</summary>
+internal static class Gx2MipTileMode
+{
+    public static uint Choose(
+        uint baseMode, uint bpp, uint level,
+        uint width, uint height, uint slices, uint samples)
+    {
+        // Level 0 keeps the base mode, adjusted only for the sample count.
+        uint mode = ForSamples(baseMode, samples);
+        if (level == 0)
+            return mode;
+
+        switch (bpp)
+        {
+            case 24:
+            case 48:
+            case 96:
+                // Three-component formats are judged by the size of a single component.
+                bpp /= 3;
+                break;
+        }
+
+        uint nextWidth = Gx2Alignments.NextPow2(width);
+        uint nextHeight = Gx2Alignments.NextPow2(height);
+
+        // Bank-swapped modes are mapped to their plain modes before the size checks and are not
+        // restored afterwards.
+        mode = Gx2TileModes.ToNonBankSwapped(mode);
+
+        // Sample-tile footprint, in bytes, of one tile.
+        uint pixelsPerBlock = samples * bpp * (Gx2TileModes.Thickness(mode) * 0x40) + 7 >> 3;
+
+        // Small tiles need a wider mip before macro tiling pays off. At 128 bytes per tile the
+        // width must be twice the macro width.
+        uint widthFactor = pixelsPerBlock < 0x100
+            ? Math.Max(1u, 0x100 / pixelsPerBlock)
+            : 1;
+
+        mode = FitMacroTile(mode, nextWidth, nextHeight, widthFactor);
+
+        // Volumes with fewer than four slices drop from thick to thin tiling.
+        if (Gx2Alignments.NextPow2(slices) < 4)
+        {
+            mode = mode switch
+            {
+                3 => 2,
+                7 => 4,
+                13 => 12,
+                _ => mode,
+            };
+        }
+
+        return ForSamples(mode, samples);
+    }
+
+    private static uint ForSamples(uint mode, uint samples) =>
+        mode switch
+        {
+            2 when samples > 1 => 4,
+            3 => samples is 2 or 4 ? 7 : samples > 1 ? 2 : mode,
+            _ => mode,
+        };
+
+    private static uint FitMacroTile(uint mode, uint width, uint height, uint widthFactor)
+    {
+        var (macroWidth, macroHeight) = mode switch
+        {
+            5 => (16u, 32u),
+            6 => (8u, 64u),
+            _ => (32u, 16u),
+        };
+
+        // A mip smaller than one macro tile in either direction falls back to 1D tiling, keeping
+        // thick tiling as thick.
+        if (width < widthFactor * macroWidth || height < macroHeight)
+        {
+            mode = mode switch
+            {
+                4 or 5 or 6 or 12 => 2,
+                7 or 13 => 3,
+                _ => mode,
+            };
+        }
+
+        return mode;
+    }
+}
