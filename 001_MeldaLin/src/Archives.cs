@@ -3,21 +3,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using AampSharp;
-using AampSharp.Infrastructure;
-using BfresSharp.Bfres;
-using BfresSharp.Helpers;
 using BntxSharp;
 using BntxSharp.NX;
-using HexpatSharp;
 using Microsoft.Data.Sqlite;
-using MsbtSharp;
 using SarcSharp;
 using TexSharp;
 using Tkvsc.Plugins;
 using MeldaLin.Plugins;
-using TxtgSharp;
-using XLinkSharp;
 using Yaz0Sharp;
 using ZsDicSharp;
 
@@ -240,4 +232,110 @@ public sealed class HashCache : IDisposable
     }
 
     public void Dispose() => _connection.Dispose();
+}
+
+/// <summary>
+/// Game files as archives: a file is decompressed, then opened as SARC or, when one of the
+/// program's archive formats matches it, as that format (a BFRES, a Vfx3 particle file). Changed
+/// archives are written back compressed as they were.
+/// </summary>
+public sealed class Archives(Containers containers)
+{
+    /// <summary>Forward slashes, and none at either end.</summary>
+    public static string Normalize(string path) => path.Replace('\\', '/').Trim('/');
+
+    /// <summary>
+    /// Reports the hash of the file at <paramref name="path"/> as <paramref name="rel"/> and, with
+    /// <paramref name="tree"/>, of every entry inside it, through nested archives, as
+    /// <c>rel/entry</c> (just <c>entry</c> when <paramref name="rel"/> is ""). Hashes are of the
+    /// decompressed bytes, so a file compressed again but otherwise the same is the same.
+    /// </summary>
+    public void HashFileTree(string path, string rel, Action<string, string> onHash, bool tree)
+    {
+        var plain = containers.Decompress(File.ReadAllBytes(path));
+        onHash(rel, FileHashes.Hex(plain));
+        if (tree) HashEntries(plain, path, rel, onHash);
+    }
+
+    private void HashEntries(byte[] plain, string name, string prefix, Action<string, string> onHash)
+    {
+        if (Open(plain, name) is not { } archive) return;
+        foreach (var entry in archive.Entries)
+        {
+            var inner = prefix.Length == 0 ? entry.Name : prefix + "/" + entry.Name;
+            var data = containers.Decompress(entry.Data);
+            onHash(inner, FileHashes.Hex(data));
+            HashEntries(data, entry.Name, inner, onHash);
+        }
+    }
+
+    /// <summary>SARC, or the first archive format that matches; null for anything else.</summary>
+    private OpenArchive? Open(byte[] plain, string name)
+    {
+        if (plain.AsSpan().StartsWith("SARC"u8)) return OpenArchive.FromSarc(SarcFile.FromBinary(plain));
+        var format = containers.Formats.FirstOrDefault(f => f.Matches(plain));
+        return format is null ? null : OpenArchive.FromPlugin(format, plain, name);
+    }
+
+    /// <summary>The archive file on disk, opened; an error when it is not an archive.</summary>
+    private (OpenArchive Archive, byte[] Original) OpenFile(string diskPath)
+    {
+        var original = File.ReadAllBytes(diskPath);
+        return (Open(containers.Decompress(original), diskPath)
+            ?? throw new InvalidDataException($"{Path.GetFileName(diskPath)} is not an archive"), original);
+    }
+
+    private void Save(string diskPath, OpenArchive archive, byte[] original) =>
+        File.WriteAllBytes(diskPath, containers.CompressLike(archive.Write(), original, diskPath));
+
+    /// <summary>The plain bytes of the file, or of the entry <paramref name="inner"/> inside it when that is not "".</summary>
+    private byte[] Resolve(string diskPath, string inner)
+    {
+        var plain = containers.Decompress(File.ReadAllBytes(diskPath));
+        if (inner.Length == 0) return plain;
+        var entry = Open(plain, diskPath)?[inner] ?? throw new FileNotFoundException($"{Path.GetFileName(diskPath)} has no {inner}");
+        return containers.Decompress(entry.Data);
+    }
+
+    /// <summary>The names of the entries of the archive (at <paramref name="inner"/> inside the file, when not "").</summary>
+    public IEnumerable<string> ListArchiveFiles(string diskPath, string inner)
+    {
+        var plain = Resolve(diskPath, inner);
+        return Open(plain, diskPath)?.Entries.Select(entry => entry.Name).ToList()
+            ?? throw new InvalidDataException($"{Path.GetFileName(diskPath)} is not an archive");
+    }
+
+    /// <summary>Removes an entry and writes the archive back.</summary>
+    public void DeleteArchiveEntry(string diskPath, string entryName)
+    {
+        var (archive, original) = OpenFile(diskPath);
+        archive.Entries.RemoveAll(entry => entry.Name == entryName);
+        Save(diskPath, archive, original);
+    }
+
+    /// <summary>
+    /// Calls <paramref name="edit"/> with each entry's name and bytes, in order; an entry whose
+    /// call returns bytes takes them. The archive is written back only when one did; returns how
+    /// many did.
+    /// </summary>
+    public int EditEntries(string diskPath, Func<string, byte[], byte[]?> edit)
+    {
+        var (archive, original) = OpenFile(diskPath);
+        var changed = 0;
+        foreach (var entry in archive.Entries)
+        {
+            if (edit(entry.Name, entry.Data) is not { } replacement) continue;
+            entry.Data = replacement;
+            changed++;
+        }
+        if (changed > 0) Save(diskPath, archive, original);
+        return changed;
+    }
+
+    /// <summary>The plain bytes of the file (or of an entry inside it) when they are a BNTX; null otherwise.</summary>
+    public ArchiveFile? ResolveBntx(string diskPath, string inner)
+    {
+        var plain = Resolve(diskPath, inner);
+        return plain.AsSpan().StartsWith("BNTX"u8) ? new ArchiveFile(inner.Length == 0 ? diskPath : inner, plain) : null;
+    }
 }

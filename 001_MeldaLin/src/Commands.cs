@@ -1,23 +1,19 @@
 using System;
 using System.Collections.Generic;
-using AampSharp;
-using AampSharp.Infrastructure;
-using BfresSharp.Bfres;
-using BfresSharp.Helpers;
 using BntxSharp;
 using BntxSharp.NX;
-using HexpatSharp;
-using MsbtSharp;
 using SarcSharp;
 using TexSharp;
 using Tkvsc.Plugins;
 using MeldaLin.Plugins;
-using TxtgSharp;
-using XLinkSharp;
 using Yaz0Sharp;
 using ZsDicSharp;
+using System.Text.Json.Nodes;
 
 namespace MeldaLin;
+
+/// <summary>A command handler: returns a JSON node (a string is base64) or throws.</summary>
+public delegate JsonNode CommandHandler(CommandContext context);
 
 public static class Commands
 {
@@ -35,6 +31,16 @@ public static class Commands
     public static CommandHandler? Find(string name) => Handlers.GetValueOrDefault(name);
 
     public static IEnumerable<string> Names => Handlers.Keys;
+}
+
+/// <summary>The other half of the command table: every command group in the build adds its commands.</summary>
+public static class Cmd
+{
+    public static void Register(Dictionary<string, CommandHandler> commands)
+    {
+        HashCommands.Register(commands);
+        RecipeCommands.Register(commands);
+    }
 }
 
 /// <summary>

@@ -40,7 +40,7 @@ public static class HashCommands
             {
                 try
                 {
-                    archives.HashFileTree(files[i].Path, "", (_, h) => fileHashes[i] = h, missingOnly: false);
+                    archives.HashFileTree(files[i].Path, "", (_, h) => fileHashes[i] = h, tree: false);
                 }
                 catch
                 {
@@ -89,7 +89,7 @@ public static class HashCommands
                                 }
                             }
                         },
-                        missingOnly: true);
+                        tree: true);
                 }
             }
             catch

@@ -40,7 +40,7 @@ public static class BfresFile
         var header = BfresHeaderReader.Read(data);
         // Anything not recorded as WiiU goes to the Switch reader, so an unrecognised platform
         // value is read as Switch.
-        return header.Platform != Platform.WiiU
+        return header.Platform != BfresPlatform.WiiU
             ? SwitchFileReader.Read(data)
             : WiiUFileReader.Read(data);
     }
@@ -49,7 +49,7 @@ public static class BfresFile
     /// Writes a BFRES container using the platform recorded in <see cref="BfresSharp.Model.ResFile.Platform"/>.
     /// </summary>
     public static byte[] Write(BfresSharp.Model.ResFile file) =>
-        file.Platform != Platform.WiiU
+        file.Platform != BfresPlatform.WiiU
             ? SwitchFileWriter.Write(file)
             : WiiUFileWriter.Write(file);
 
@@ -60,7 +60,7 @@ public static class BfresFile
     {
         // Matches the byte-array overload: only WiiU takes the WiiU writer, everything else is
         // written as Switch.
-        if (file.Platform == Platform.WiiU) WiiUFileWriter.Write(file, destination);
+        if (file.Platform == BfresPlatform.WiiU) WiiUFileWriter.Write(file, destination);
         else SwitchFileWriter.Write(file, destination);
     }
 

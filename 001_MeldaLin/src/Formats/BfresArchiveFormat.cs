@@ -2,7 +2,7 @@ using System.Linq;
 using System.Text;
 using BfresSharp;
 using BfresSharp.Model;
-using Lanmedor.Plugins;
+using Tkvsc.Plugins;
 
 namespace MeldaLin.Formats;
 
@@ -130,7 +130,7 @@ public sealed class BfresArchiveFormat(Func<IReadOnlyDictionary<ulong, string>>?
         }
 
         // Models: each material editable as yaml, shapes and skeleton as read-only summaries
-        bool bigEndian = file.Platform == BfresSharp.Container.BfresPlatform.Wii_U;
+        bool bigEndian = file.Platform == BfresSharp.Container.BfresPlatform.WiiU;
         foreach (var modelName in file.Models.Keys.ToList())
         {
             var model = file.Models[modelName];

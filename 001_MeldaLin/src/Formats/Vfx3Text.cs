@@ -497,16 +497,10 @@ public static class Vfx3Text
     {
         // The trailing zero stops a match on a number that continues further digits.
         byte[] wanted = [.. System.Text.Encoding.ASCII.GetBytes(digits), 0];
-        for (int from = 0; from < d.Length;)
-        {
-            int at = d.AsSpan(from).IndexOf(wanted);
-            if (at < 0) return null;
-            at += from;
-            // A number can end a longer one, so a digit on its left rules it out.
-            if (at == 0 || d[at - 1] == 0 || d[at - 1] is < (byte)'0' or > (byte)'9') return at;
-            from = at + 1;
-        }
-        return null;
+        int at = d.AsSpan().IndexOf(wanted);
+        // A match may end a longer number: read from there, the text is just these digits, which is
+        // how a new id cut from the tail of an old one finds its text.
+        return at < 0 ? null : at;
     }
 
     public sealed class TextureNames
@@ -524,7 +518,7 @@ public static class Vfx3Text
             var names = new TextureNames();
             if (textures is not null && textures.IsArray)
                 foreach (var texture in textures.AsArray)
-                    if (texture["guid"] is { } id && id.Type == BymlNodeType.UInt64 && texture["name"]?.AsString() is { } name)
+                    if (texture["guid"] is { } id && id.Type == BymlType.UInt64 && texture["name"]?.AsString() is { } name)
                     {
                         names._names[id.UInt64] = name;
                         names._guids[name] = id.UInt64;

@@ -116,6 +116,62 @@ internal static partial class ParamShortForm
         left.HeaderWord == right.HeaderWord;
 
     /// <summary>
+    /// Folds curves into one group when <see cref="Split"/> gives back exactly the same curves, and
+    /// returns null otherwise: every curve must share the first one's header, have plain keys at
+    /// the same frames, no other key form, and slopes on all curves or none at each key.
+    /// </summary>
+    private static CurveGroupDocument? Group(List<CurveDocument> curves)
+    {
+        var first = curves[0];
+        if (first.Keys == null || curves.Any(curve =>
+                !SameMeta(first, curve) || curve.Keys == null || curve.Keys.Count != first.Keys.Count ||
+                curve.Frames != null || curve.Values != null || curve.IntValues != null ||
+                curve.BoolValues != null || curve.Data != null))
+        {
+            return null;
+        }
+
+        var keys = new List<GroupKeyDocument>(first.Keys.Count);
+        for (var index = 0; index < first.Keys.Count; index++)
+        {
+            var column = curves.Select(curve => curve.Keys![index]).ToList();
+            // Split gives every curve the group's frame and either all slopes or none, so a key
+            // that differs in either cannot be rebuilt.
+            var sloped = column[0].Slope != null;
+            if (column.Any(key => !Plain(key) || key.Frame != column[0].Frame || (key.Slope != null) != sloped))
+            {
+                return null;
+            }
+            keys.Add(new GroupKeyDocument
+            {
+                Frame = column[0].Frame,
+                Value = column.Select(key => key.Value!.Value).ToArray(),
+                Slope = sloped ? column.Select(key => key.Slope!.Value).ToArray() : null
+            });
+        }
+
+        return new CurveGroupDocument
+        {
+            Type = first.Type,
+            KeyType = first.KeyType,
+            FrameType = first.FrameType,
+            PreWrap = first.PreWrap,
+            PostWrap = first.PostWrap,
+            Start = first.Start,
+            End = first.End,
+            Scale = first.Scale,
+            Bias = first.Bias,
+            Delta = first.Delta,
+            Compressed = first.Compressed,
+            OtherFlags = first.OtherFlags,
+            HeaderWord = first.HeaderWord,
+            // Split writes an offset of 0 back as null, the form a missing offset is read in.
+            Offsets = curves.Select(curve => curve.Offset ?? 0).ToArray(),
+            Keys = keys
+        };
+    }
+
+    /// <summary>
     /// Each offset becomes one curve with the shared header. Column n of every key's values and
     /// slopes goes to curve n.
     /// </summary>

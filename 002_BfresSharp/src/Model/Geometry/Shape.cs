@@ -1,5 +1,3 @@
-using BfresSharp.IO;
-
 using System.Collections.Generic;
 using System.Numerics;
 

@@ -1,6 +1,4 @@
 using BfresSharp.Gx2;
-using BfresSharp.Internal;
-using BfresSharp.Internal.Serialization;
 
 namespace BfresSharp.Model.Material;
 

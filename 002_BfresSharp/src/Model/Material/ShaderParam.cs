@@ -1,5 +1,3 @@
-using BfresSharp.IO;
-
 using System;
 using System.Buffers.Binary;
 

@@ -1,4 +1,4 @@
-using BfresSharp.Internal.Serialization;
+using BfresSharp.Model.Animation;
 
 namespace BfresSharp.Model.Skeleton;
 
@@ -18,16 +18,16 @@ public sealed class Skeleton
     public uint RawFlags { get; set; } = 0x200;
 
     /// <summary>The scaling mode of the bone transforms.</summary>
-    public SkeletonFlagsScaling FlagsScaling
+    public SkeletalAnimFlagsScale FlagsScaling
     {
-        get => (SkeletonFlagsScaling)(RawFlags & ScalingMask);
+        get => (SkeletalAnimFlagsScale)(RawFlags & ScalingMask);
         set => RawFlags = (RawFlags & ~ScalingMask) | (uint)value;
     }
 
     /// <summary>The rotation mode of the bone transforms.</summary>
-    public SkeletonFlagsRotation FlagsRotation
+    public SkeletalAnimFlagsRotate FlagsRotation
     {
-        get => (SkeletonFlagsRotation)(RawFlags & RotationMask);
+        get => (SkeletalAnimFlagsRotate)(RawFlags & RotationMask);
         set => RawFlags = (RawFlags & ~RotationMask) | (uint)value;
     }
 

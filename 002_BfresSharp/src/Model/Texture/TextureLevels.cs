@@ -1,5 +1,4 @@
 using BfresSharp.Gx2.Addressing;
-using BfresSharp.Internal.Serialization;
 
 namespace BfresSharp.Model.Texture;
 

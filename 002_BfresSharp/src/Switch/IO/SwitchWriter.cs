@@ -68,7 +68,7 @@ public sealed class SwitchWriter
     /// <summary>
     /// Aligns to <paramref name="alignment" /> — a <b>no-op</b> if already aligned.
     /// </summary>
-    public SwitchWriter Align(int alignment)
+    public SwitchWriter Align(int alignment = 8)
     {
         Out.Align(alignment);
         return this;

@@ -44,7 +44,7 @@ namespace BfresSharp.Switch.Models {
 		/// Writes the bone records; the caller writes each user-data value
 		/// and patches the two slots it returns, keeping this synchronous.
 		/// </summary>
-		public static List<(int Name, int UserData)> WriteHeaders(SwitchWriter writer, ResDict<Bone> bones) {
+		public static List<(int Array, int Dict)> WriteHeaders(SwitchWriter writer, ResDict<Bone> bones) {
 			var slots = new List<(int, int)>();
 			for (var i = 0; i < bones.Count; i++) {
 				var bone = bones.Values[i];

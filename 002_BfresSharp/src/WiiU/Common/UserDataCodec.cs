@@ -30,11 +30,11 @@ public static class UserDataCodec
                 break;
             case UserDataType.String:
                 data.SetStrings([.. Enumerable.Range(0, count)
-                    .Select(index => reader.TerminatedString(values + index * 4))], unicode: false);
+                    .Select(index => reader.TerminatedString(values + index * 4))], wide: false);
                 break;
             case UserDataType.WString:
                 data.SetStrings([.. Enumerable.Range(0, count)
-                    .Select(index => reader.TerminatedString(values + index * 4, Encoding.BigEndianUnicode))], unicode: true);
+                    .Select(index => reader.TerminatedString(values + index * 4, Encoding.BigEndianUnicode))], wide: true);
                 break;
             default:
                 // The bytes are reinterpreted as signed, so 0xFF becomes -1.

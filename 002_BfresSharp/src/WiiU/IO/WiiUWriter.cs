@@ -42,7 +42,7 @@ public sealed class WiiUWriter
     public int Index { get; private set; }
 
     /// <summary>What the name pool returned when it was written at <see cref="Finish"/>.</summary>
-    public (int Count, int Value) Pool { get; private set; }
+    public (int Start, int Size) Pool { get; private set; }
 
     /// <summary>True when this block is at least the given version (see <see cref="Version"/>).</summary>
     public bool AtLeast(uint raw) => Version >= raw;

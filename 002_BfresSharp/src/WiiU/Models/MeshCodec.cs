@@ -39,8 +39,8 @@ public static class MeshCodec
         };
         // Both 32-bit GX2 index formats map to U32; every other format is treated as 16-bit.
         mesh.IndexFormat = mesh.Gx2IndexFormat is Gx2.GX2IndexFormat.UInt32LittleEndian or Gx2.GX2IndexFormat.UInt32
-            ? IndexFormat.U32
-            : IndexFormat.U16;
+            ? IndexFormat.UInt32
+            : IndexFormat.UInt16;
         var bufferPointer = reader.Offset(at + 0x14);
         if (bufferPointer == 0) return mesh;
         var dataPointer = reader.Offset(bufferPointer + 0x14);

@@ -5,7 +5,6 @@ using BfresSharp.Model.Material;
 using BfresSharp.Model.Skeleton;
 using BfresSharp.WiiU.IO;
 using BfresSharp.WiiU.Common;
-using Texture = BfresSharp.Model.Texture.Texture;
 
 namespace BfresSharp.WiiU.Models;
 
@@ -43,7 +42,7 @@ public static class ModelCodec
     /// Header fields are written in file order; the counts follow the pointer slots, so the
     /// pointers must be reserved first.
     /// </summary>
-    public static void Write(WiiUWriter writer, ResModel model, ResDict<Texture> textures)
+    public static void Write(WiiUWriter writer, ResModel model, ResDict<Model.Texture.Texture> textures)
     {
         ByteBuilder b = writer.Out;
         b.Bytes("FMDL"u8);

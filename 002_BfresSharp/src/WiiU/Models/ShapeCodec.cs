@@ -84,7 +84,7 @@ public static class ShapeCodec
         }
 
         writer.Item(buffer, -1, (vertices, at) => VertexBufferCodec.Write(writer, vertices, at));
-        writer.List(shape.Meshes, (mesh, at) => MeshCodec.Write(writer, mesh, at), isArray: false);
+        writer.List(shape.Meshes, (mesh, at) => MeshCodec.Write(writer, mesh, at), pointWhenEmpty: false);
         object? indices = writer.Array(() => WriteShorts(b, shape.SkinBoneIndices));
         writer.Dict(shape.KeyShapes, (key, _) => WriteKeyShape(b, key));
         WriteBounds(writer, shape);
@@ -149,7 +149,7 @@ public static class ShapeCodec
         ByteBuilder b = writer.Out;
         if (shape.SubMeshBoundingNodes.Count > 0)
         {
-            writer.Records(shape.SubMeshBoundingNodes, (node, _) => WriteNode(b, node), aligned: false);
+            writer.Records(shape.SubMeshBoundingNodes, (node, _) => WriteNode(b, node), pointWhenEmpty: false);
         }
         // An empty list is passed as null so that a zero offset is written instead of an empty
         // block.

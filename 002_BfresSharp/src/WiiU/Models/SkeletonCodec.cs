@@ -62,7 +62,7 @@ public static class SkeletonCodec
         writer.Dict(skeleton.Bones, (bone, at) => BoneCodec.Write(writer, bone, at));
         // Bones are written both as a dictionary and as a flat list, pointing at the same bone
         // records.
-        writer.List(skeleton.Bones.Values, (bone, at) => BoneCodec.Write(writer, bone, at), isArray: false);
+        writer.List(skeleton.Bones.Values, (bone, at) => BoneCodec.Write(writer, bone, at), pointWhenEmpty: false);
         object? indices = writer.Array(() =>
         {
             foreach (ushort value in skeleton.MatrixToBoneList)

@@ -101,9 +101,9 @@ public static class TextureCodec
         writer.Block(texture.Data, new(align, DataRank, texture.DataPosition));
         writer.Block(texture.MipData, new(align, DataRank, texture.MipDataPosition));
         UserDataCodec.WriteDict(writer, texture.UserData); // 0xB8
-        // The user-data entries are placed before the trailing count, so their data follows this
-        // record in the output.
-        writer.PlaceAll(texture.UserData);
+        // The count closes the 0xC0-byte record before the user-data entries are placed, so their
+        // data follows this record in the output.
         out_.U16((ushort)texture.UserData.Count).Zeros(2);
+        writer.PlaceAll(texture.UserData);
     }
 }
