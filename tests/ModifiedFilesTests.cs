@@ -1,3 +1,4 @@
+using System.Text;
 using System.Text.Json.Nodes;
 using BfresSharp;
 using BfresSharp.Model;
@@ -32,12 +33,16 @@ public class ModifiedFilesTests
         var same = Fixture.Put(mod, "Text/Same.txt", Fixture.Text("same"));
         var pack = Fixture.Put(mod, "Pack/Test.pack.zs", Pack("A", "B"));
         var bfres = Fixture.Put(mod, "Model/Test.bfres.zs", Fixture.Zstd(Bfres("two")));
+        Fixture.Put(romfs, "Effect/Fire.vsetb.zs", Fixture.Zstd(Vfx3Fixture.File()));
+        var particles = Fixture.Put(mod, "Effect/Fire.vsetb.zs", Fixture.Zstd(Vfx3Fixture.File()));
+        new Archives(new Containers("", Program.ArchiveFormats)).EditEntries(particles, (name, data) =>
+            name == "Esets/Fire/Smoke.emitter" ? Fixture.Text(Encoding.UTF8.GetString(data).Replace("0.25, 0.25, 0.25", "0.5, 0.5, 0.5")) : null);
         var db = Path.Combine(Fixture.Folder(), "hashes.db");
         var request = new JsonObject
         {
             ["db"] = db,
             ["files"] = new JsonArray(Item(loose, "Text/Loose.txt"), Item(same, "Text/Same.txt")),
-            ["archives"] = new JsonArray(Item(pack, "Pack/Test.pack.zs"), Item(bfres, "Model/Test.bfres.zs")),
+            ["archives"] = new JsonArray(Item(pack, "Pack/Test.pack.zs"), Item(bfres, "Model/Test.bfres.zs"), Item(particles, "Effect/Fire.vsetb.zs")),
         }.ToJsonString();
         var env = new Env { Romfs = romfs };
 
@@ -51,9 +56,12 @@ public class ModifiedFilesTests
             Assert.Equal(
                 ["ExternalFiles", "ExternalFiles/note.txt"],
                 result["archives"]![bfres]!.AsArray().Select(n => n!.GetValue<string>()).Order(StringComparer.Ordinal));
+            Assert.Equal(
+                ["Esets", "Esets/Fire", "Esets/Fire/Smoke.emitter"],
+                result["archives"]![particles]!.AsArray().Select(n => n!.GetValue<string>()).Order(StringComparer.Ordinal));
         }
         // The second run's answers came from the stamps the first stored.
-        Assert.Equal(["Model/Test.bfres.zs", "Pack/Test.pack.zs", "Text/Loose.txt", "Text/Same.txt"], Sources(db));
+        Assert.Equal(["Effect/Fire.vsetb.zs", "Model/Test.bfres.zs", "Pack/Test.pack.zs", "Text/Loose.txt", "Text/Same.txt"], Sources(db));
 
         var empty = Fixture.Run("modified-files", new Env(), request);
         Assert.Empty(empty["files"]!.AsArray());

@@ -15,7 +15,8 @@ public static class PyYamlScalar
     public static string Float(double value)
     {
         var text = YamlScalar.Float(value);
-        // A whole number needs no ".0" here: the text's readers take any number.
-        return text.EndsWith(".0", StringComparison.Ordinal) ? text[..^2] : text;
+        // A whole number needs no ".0" here: the text's readers take any number. Negative zero
+        // keeps it, since "-0" would read back as the whole number 0 and lose the sign.
+        return text.EndsWith(".0", StringComparison.Ordinal) && text != "-0.0" ? text[..^2] : text;
     }
 }
