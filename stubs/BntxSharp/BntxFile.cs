@@ -21,30 +21,30 @@ public sealed class BntxFile
     public static BntxFile Read(byte[] bytes)
     {
         int U16(long at) => BinaryPrimitives.ReadUInt16LittleEndian(bytes.AsSpan((int)at));
-        int U32(long at) => BinaryPrimitives.ReadInt32LittleEndian(bytes.AsSpan((int)at));
-        long U64(long at) => BinaryPrimitives.ReadInt64LittleEndian(bytes.AsSpan((int)at));
+        int I32(long at) => BinaryPrimitives.ReadInt32LittleEndian(bytes.AsSpan((int)at));
+        long I64(long at) => BinaryPrimitives.ReadInt64LittleEndian(bytes.AsSpan((int)at));
         // The NX header follows the 0x20-byte file header; its texture table holds a pointer to
         // each BRTI. The pointers in an unrelocated file are offsets from its start.
-        var textures = new Texture[U32(0x24)];
+        var textures = new Texture[I32(0x24)];
         for (var i = 0; i < textures.Length; i++)
         {
-            var info = U64(U64(0x28) + 8 * i);
+            var info = I64(I64(0x28) + 8 * i);
             // The name points at a string of the _STR table: a 16-bit length, then the characters.
-            var name = U64(info + 0x60);
+            var name = I64(info + 0x60);
             // Mip pointers point into the BRTD section; mip 0 starts the texture's data, which
             // holds every array layer.
-            var mips = Enumerable.Range(0, U16(info + 0x16)).Select(m => U64(U64(info + 0x70) + 8 * m)).ToArray();
+            var mips = Enumerable.Range(0, U16(info + 0x16)).Select(m => I64(I64(info + 0x70) + 8 * m)).ToArray();
             var start = (int)mips[0];
             textures[i] = new Texture(
                 Encoding.UTF8.GetString(bytes, (int)name + 2, U16(name)),
-                (SurfaceFormat)U32(info + 0x1C),
-                U32(info + 0x24),
-                U32(info + 0x28),
+                (SurfaceFormat)I32(info + 0x1C),
+                I32(info + 0x24),
+                I32(info + 0x28),
                 mips.Length,
-                U32(info + 0x30),
-                U32(info + 0x34) & 7,
+                I32(info + 0x30),
+                I32(info + 0x34) & 7,
                 [.. mips.Select(m => m - start)],
-                bytes.AsSpan(start, U32(info + 0x50)).ToArray()) { DataOffset = start };
+                bytes.AsSpan(start, I32(info + 0x50)).ToArray()) { DataOffset = start };
         }
         return new BntxFile(bytes, textures);
     }

@@ -80,7 +80,10 @@ public sealed record Surface(TexFormat Format, int Width, int Height, int BlockH
     /// </summary>
     public void WriteRgba(ReadOnlySpan<byte> rgba, Span<byte> tiled, int mip)
     {
-        var encoder = new BcEncoder(Codec) { OutputOptions = { GenerateMipMaps = false, Quality = CompressionQuality.Balanced } };
+        // BC7's balanced search takes many times longer on detailed textures than its fast one,
+        // for next to no gain, so BC7 goes fast; the other formats encode quickly either way.
+        var quality = Codec == CompressionFormat.Bc7 ? CompressionQuality.Fast : CompressionQuality.Balanced;
+        var encoder = new BcEncoder(Codec) { OutputOptions = { GenerateMipMaps = false, Quality = quality } };
         var linear = encoder.EncodeToRawBytes(rgba, MipWidth(mip), MipHeight(mip), PixelFormat.Rgba32, 0, out _, out _);
         var size = BlockBytes;
         var offsets = BlockOffsets(mip);
