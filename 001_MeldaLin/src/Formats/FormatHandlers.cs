@@ -53,7 +53,7 @@ public sealed class FormatHandlers
     public string ReadContent(byte[] data, string nameOrPath)
     {
         var plain = containers.Decompress(data);
-        return kinds.KindOf(nameOrPath, data) == FileKinds.Byml
+        return kinds.KindOf(nameOrPath, plain) == FileKinds.Byml
             ? HashNames.Load(env).Annotate(BymlFile.FromBinary(plain).Root.ToYaml())
             : Encoding.UTF8.GetString(plain);
     }
