@@ -37,7 +37,7 @@ public static class MeshCodec
             SubMeshes = reader.ReadList(at + 0x10, view.U16(at + 0x0C), SubMeshSize,
                 offset => new SubMesh(view.U32(offset), view.U32(offset + 0x04))),
         };
-        // Both 32-bit GX2 index formats map to U32; every other format is treated as 16-bit.
+        // Both 32-bit GX2 index formats map to UInt32; every other format is treated as 16-bit.
         mesh.IndexFormat = mesh.Gx2IndexFormat is Gx2.GX2IndexFormat.UInt32LittleEndian or Gx2.GX2IndexFormat.UInt32
             ? IndexFormat.UInt32
             : IndexFormat.UInt16;
