@@ -155,6 +155,19 @@ public class BfresSharpTests
         // In a 32-bit micro tile, elements 4 to 7 are the first four texels of row 1.
         Assert.Equal(rows[128..144], texture.Data.Value.ToArray()[16..32]);
         Assert.Equal(rows, TextureLevels.Deswizzle(texture, 0));
+
+        // A thick 3D surface: four slices share each tile, so a wrong slice offset lets later
+        // slices overwrite earlier ones.
+        foreach (var mode in new[] { GX2TileMode.Mode1dTiledThick, GX2TileMode.Mode2dTiledThick })
+        {
+            var volume = new Texture { Dim = GX2SurfaceDim.Dim3D, Width = 64, Height = 64, Depth = 8, MipCount = 1, Format = GX2SurfaceFormat.TCS_R8_G8_B8_A8_UNorm, TileMode = mode };
+            volume.Data = new byte[TextureLevels.Info(volume, 0).Size];
+            var slices = Enumerable.Range(0, 8).Select(s => Enumerable.Range(0, 64 * 64 * 4).Select(i => (byte)(i * 7 + i / 256 + s * 31)).ToArray()).ToArray();
+            for (var s = 0; s < 8; s++)
+                TextureLevels.Swizzle(volume, 0, s, slices[s]);
+            for (var s = 0; s < 8; s++)
+                Assert.Equal(slices[s], TextureLevels.Deswizzle(volume, 0, s));
+        }
     }
 
     [Fact]

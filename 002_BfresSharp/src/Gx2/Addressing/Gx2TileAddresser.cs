@@ -62,7 +62,7 @@ internal sealed class Gx2TileAddresser
         _sliceXor = (addressingSwizzle + (2 * pipeSwizzle) + (macroSlice * Gx2TileModes.Rotation(mode))) & 7;
         var sliceSize = ((ulong)level.Height * level.Pitch * thickness * bits + 7ul) / 8;
         // Thin modes have thickness 1, so this is sliceSize times slice.
-        _sliceOffset = sliceSize * slice / thickness;
+        _sliceOffset = sliceSize * (slice / thickness);
     }
 
     /// <summary>The 64 element offsets of this slice's plane, relative to a tile's origin, in pixel order.</summary>
