@@ -4,7 +4,7 @@ namespace BntxSharp.NX;
 
 /// <summary>
 /// The image formats of the Switch graphics API, as a BRTI stores them: the channel layout in the
-/// high byte and the number type (1 UNORM, 5 float, 6 SRGB, 10 unsigned float) in the low byte.
+/// high byte and the number type (1 UNORM, 6 SRGB) in the low byte.
 /// </summary>
 public enum SurfaceFormat
 {
@@ -15,11 +15,7 @@ public enum SurfaceFormat
     BC3_UNORM = 0x1C01, BC3_SRGB = 0x1C06,
     BC4_UNORM = 0x1D01, BC4_SRGB = 0x1D06,
     BC5_UNORM = 0x1E01, BC5_SRGB = 0x1E06,
-    // Named so that a texture in one of these common formats, which nothing here encodes, is
-    // reported by name.
-    BC6H_SF16 = 0x1F05, BC6H_UF16 = 0x1F0A,
     BC7_UNORM = 0x2001, BC7_SRGB = 0x2006,
-    ASTC_4x4_UNORM = 0x2D01, ASTC_4x4_SRGB = 0x2D06,
 }
 
 /// <summary>A texture of a BNTX file, with a copy of its tiled data.</summary>

@@ -83,11 +83,10 @@ public sealed partial class Byml
 
         public YamlReader(string yaml)
         {
-            // An editor may have added a byte order mark or \r\n line ends.
-            string[] lines = yaml.TrimStart('\uFEFF').Split('\n');
+            string[] lines = yaml.Split('\n');
             for (int n = 0; n < lines.Length; n++)
             {
-                string line = lines[n].TrimEnd('\r', ' ', '\t');
+                string line = lines[n].TrimEnd(' ', '\t');
                 string text = line.TrimStart(' ');
                 if (text.Length > 0 && text[0] != '#') _lines.Add((line.Length - text.Length, text, n + 1));
             }
@@ -328,19 +327,14 @@ public sealed partial class Byml
                     text.Append(c);
                     continue;
                 }
+                // The escapes YamlScalar.Write makes: \" and \\, and \uXXXX for a control character.
                 char escape = Peek;
-                int hex = escape switch { 'x' => 2, 'u' => 4, 'U' => 8, _ => 0 };
-                _p += 1 + hex;
-                if (hex > 0 && _p <= _s.Length
-                    && uint.TryParse(_s.AsSpan(_p - hex, hex), NumberStyles.AllowHexSpecifier, Invariant, out uint code))
-                    text.Append(code > 0xFFFF ? char.ConvertFromUtf32((int)code) : $"{(char)code}");
-                else text.Append(escape switch
-                {
-                    '0' => '\0', 'a' => '\a', 'b' => '\b', 't' => '\t', 'n' => '\n', 'v' => '\v',
-                    'f' => '\f', 'r' => '\r', 'e' => '\x1B', 'N' => '\x85', '_' => '\xA0',
-                    'L' => '\u2028', 'P' => '\u2029', ' ' or '\t' or '"' or '/' or '\\' => escape,
-                    _ => throw Error($"has a bad escape \\{escape}"),
-                });
+                _p += escape == 'u' ? 5 : 1;
+                if (escape == 'u' && _p <= _s.Length
+                    && ushort.TryParse(_s.AsSpan(_p - 4, 4), NumberStyles.AllowHexSpecifier, Invariant, out ushort code))
+                    text.Append((char)code);
+                else if (escape is '"' or '\\') text.Append(escape);
+                else throw Error($"has a bad escape \\{escape}");
             }
             throw Error("has a quoted scalar without its closing quote");
         }

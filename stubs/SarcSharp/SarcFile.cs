@@ -14,7 +14,7 @@ public sealed class SarcEntry(string name, byte[] data, int alignment)
     public byte[] Data { get; set; } = data;
 
     /// <summary>The alignment of the entry's data inside the archive.</summary>
-    public int Alignment { get; set; } = alignment;
+    public int Alignment { get; } = alignment;
 }
 
 /// <summary>A SARC archive: a header, the SFAT table of name hashes and data ranges, the SFNT names and the data.</summary>

@@ -36,12 +36,12 @@ public static class Yaz0
     }
 
     /// <summary>Compresses with a greedy search of the last 4 KiB, the most a reference reaches.</summary>
-    public static byte[] Compress(ReadOnlySpan<byte> data, uint alignment = 0)
+    public static byte[] Compress(ReadOnlySpan<byte> data)
     {
         var output = new List<byte>(data.Length / 2 + 16) { (byte)'Y', (byte)'a', (byte)'z', (byte)'0' };
+        // The size, then eight zero bytes: no alignment, and the reserved word.
         var header = new byte[12];
         BinaryPrimitives.WriteUInt32BigEndian(header, (uint)data.Length);
-        BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(4), alignment);
         output.AddRange(header);
         // The last position of each three-byte prefix, and the one before it, so a search walks a chain.
         var last = new Dictionary<int, int>();

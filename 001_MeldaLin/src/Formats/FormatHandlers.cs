@@ -42,19 +42,19 @@ public sealed class FileKinds
 /// </summary>
 public sealed class FormatHandlers
 {
-    private readonly Env env;
-    private readonly Containers containers;
-    private readonly FileKinds kinds;
+    private readonly Env _env;
+    private readonly Containers _containers;
+    private readonly FileKinds _kinds;
 
     public FormatHandlers(Env env, Containers containers, FileKinds kinds, IReadOnlyList<IArchiveFormat> plugin) =>
-        (this.env, this.containers, this.kinds) = (env, containers, kinds);
+        (_env, _containers, _kinds) = (env, containers, kinds);
 
     /// <summary>A BYML as YAML, its user-data hashes named from the hash-name table; text as it is.</summary>
     public string ReadContent(byte[] data, string nameOrPath)
     {
-        var plain = containers.Decompress(data);
-        return kinds.KindOf(nameOrPath, plain) == FileKinds.Byml
-            ? HashNames.Load(env).Annotate(BymlFile.FromBinary(plain).Root.ToYaml())
+        var plain = _containers.Decompress(data);
+        return _kinds.KindOf(nameOrPath, plain) == FileKinds.Byml
+            ? HashNames.Load(_env).Annotate(BymlFile.FromBinary(plain).Root.ToYaml())
             : Encoding.UTF8.GetString(plain);
     }
 
@@ -64,11 +64,11 @@ public sealed class FormatHandlers
         if (kind == FileKinds.Byml)
         {
             // The original gives the version and byte order the document is written in.
-            var file = BymlFile.FromBinary(containers.Decompress(original));
+            var file = BymlFile.FromBinary(_containers.Decompress(original));
             file.Root = Byml.FromYaml(text);
             plain = file.Write();
         }
         else plain = Encoding.UTF8.GetBytes(text);
-        return containers.CompressLike(plain, original, nameOrPath);
+        return _containers.CompressLike(plain, original, nameOrPath);
     }
 }
