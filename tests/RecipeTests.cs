@@ -63,6 +63,7 @@ public class RecipeTests
             Data/Test.byml.zs: [replace LOCKED -> OPEN, "replace 0x55000000  # DoorKey -> 0x66000000"]
             Data/New.txt: [copy Data/Loose.txt, "replace (l)oose -> ${1}ost"]
             Data/Old.txt: delete
+            Data/Loose.txt: replace loose -> tight
             Pack/Text.pack.zs:
               "Text/*.txt": replace hello -> bye
               "Old/**": delete
@@ -131,11 +132,16 @@ public class RecipeTests
 
         // The included piece's edits come first, where the include stands.
         Assert.Equal(
-            ["Effect/Fire.vsetb.zs:1", "Tex/Test.bntx.zs:2", "Data/Test.byml.zs:1", "Data/New.txt:2", "Data/Old.txt:0", "Pack/Text.pack.zs:2", "Model/Test.bfres:1"],
+            ["Effect/Fire.vsetb.zs:1", "Tex/Test.bntx.zs:2", "Data/Test.byml.zs:1", "Data/New.txt:2", "Data/Old.txt:0", "Data/Loose.txt:1", "Pack/Text.pack.zs:2", "Model/Test.bfres:1"],
             result["files"]!.AsArray().Select(f => $"{f!["file"]}:{f["changed"]}"));
         Assert.Equal("Pack/Text.pack.zs: nothing inside it matched Nope/*", result["warnings"]!.AsArray().Single()!.GetValue<string>());
         var tint = result["edits"]!.AsArray().Single(e => e!["file"]!.GetValue<string>() == "Tex/Test.bntx.zs")!;
         Assert.Equal((2, 2), (tint["matched"]!.GetValue<int>(), tint["changed"]!.GetValue<int>()));
+
+        // Applied again, the copy still starts from the game's file, not from the edited one the
+        // first run left in the output.
+        Fixture.Run("apply-recipe", env, "", recipe, "Brightness=2");
+        Assert.Equal("copy of lost", File.ReadAllText(Path.Combine(output, "Data/New.txt")));
     }
 
     [Fact]

@@ -56,33 +56,42 @@ public sealed class HashCache : IDisposable
                 Pooling = false,
                 DefaultTimeout = 15,
             }.ToString());
-        connection.Open();
-        // Stored and compared in normalized form, so the same romfs reached through a different
-        // spelling keeps its store.
-        var root = Archives.Normalize(Path.GetFullPath(romfs));
-        Execute(
-            connection,
-            "CREATE TABLE IF NOT EXISTS meta (key TEXT PRIMARY KEY, value TEXT NOT NULL);\n" +
-            "CREATE TABLE IF NOT EXISTS sources " +
-            "(rel TEXT PRIMARY KEY COLLATE NOCASE, size INTEGER NOT NULL, " +
-            "mtime INTEGER NOT NULL, tree INTEGER NOT NULL);\n" +
-            "CREATE TABLE IF NOT EXISTS hashes " +
-            "(path TEXT PRIMARY KEY COLLATE NOCASE, hash TEXT NOT NULL);");
-        using var getRoot = connection.CreateCommand();
-        getRoot.CommandText = "SELECT value FROM meta WHERE key = 'root'";
-        // A store built under another root (another machine's romfs, a
-        // relative invocation) must not answer for, or be extended under,
-        // this one.
-        if (!string.Equals(getRoot.ExecuteScalar() as string, root, StringComparison.OrdinalIgnoreCase))
+        // A failure after the open (a corrupt or long-locked file) closes the connection again.
+        try
         {
-            // Meta is cleared with the rest, then holds only the new root.
-            Execute(connection, "DELETE FROM sources; DELETE FROM hashes; DELETE FROM meta;");
-            using var setRoot = connection.CreateCommand();
-            setRoot.CommandText = "INSERT INTO meta (key, value) VALUES ('root', $r)";
-            setRoot.Parameters.AddWithValue("$r", root);
-            setRoot.ExecuteNonQuery();
+            connection.Open();
+            // Stored and compared in normalized form, so the same romfs reached through a different
+            // spelling keeps its store.
+            var root = Archives.Normalize(Path.GetFullPath(romfs));
+            Execute(
+                connection,
+                "CREATE TABLE IF NOT EXISTS meta (key TEXT PRIMARY KEY, value TEXT NOT NULL);\n" +
+                "CREATE TABLE IF NOT EXISTS sources " +
+                "(rel TEXT PRIMARY KEY COLLATE NOCASE, size INTEGER NOT NULL, " +
+                "mtime INTEGER NOT NULL, tree INTEGER NOT NULL);\n" +
+                "CREATE TABLE IF NOT EXISTS hashes " +
+                "(path TEXT PRIMARY KEY COLLATE NOCASE, hash TEXT NOT NULL);");
+            using var getRoot = connection.CreateCommand();
+            getRoot.CommandText = "SELECT value FROM meta WHERE key = 'root'";
+            // A store built under another root (another machine's romfs, a
+            // relative invocation) must not answer for, or be extended under,
+            // this one.
+            if (!string.Equals(getRoot.ExecuteScalar() as string, root, StringComparison.OrdinalIgnoreCase))
+            {
+                // Meta is cleared with the rest, then holds only the new root.
+                Execute(connection, "DELETE FROM sources; DELETE FROM hashes; DELETE FROM meta;");
+                using var setRoot = connection.CreateCommand();
+                setRoot.CommandText = "INSERT INTO meta (key, value) VALUES ('root', $r)";
+                setRoot.Parameters.AddWithValue("$r", root);
+                setRoot.ExecuteNonQuery();
+            }
+            return new HashCache(connection, romfs, archives);
         }
-        return new HashCache(connection, romfs, archives);
+        catch
+        {
+            connection.Dispose();
+            throw;
+        }
     }
 
     private static void Execute(SqliteConnection connection, string sql)

@@ -108,8 +108,9 @@ public static partial class RecipeCommands
         loading.Remove(path);
         // A variable wins over anything a piece might have said: the recipe sets it.
         foreach (var (k, v) in scalars) variables[k] = v;
-        // A recipe made only of variables is rejected, and so is one whose pieces add no edits.
-        if (edits.Count == 0)
+        // A recipe made only of variables is rejected, and so is one whose pieces add no edits;
+        // a piece (one loaded while its recipe still is) may hold only shared variables.
+        if (edits.Count == 0 && loading.Count == 0)
             throw new InvalidDataException($"{Path.GetFileName(path)}: the recipe has no files to change");
         return new Recipe(variables, edits);
     }
@@ -296,16 +297,17 @@ public static partial class RecipeCommands
                 continue;
             }
 
-            // A copy starts the file from another one: from the output if an earlier edit
-            // already wrote it there, otherwise from the game.
+            // A copy starts the file from another one: from the output if an earlier edit of
+            // this run already wrote it there, otherwise from the game.
             if (ops[0] is CopyOp source)
             {
                 var from = source.From.Replace('\\', '/').TrimStart('/');
                 var sourcePath = Inside(outputRoot, from);
                 var fromGame = Inside(c.Romfs, from);
-                // A file an earlier edit already wrote to the output is copied from there, so
-                // changes stack; otherwise the game's file is used.
-                var input = File.Exists(sourcePath) ? sourcePath : fromGame;
+                // A file an earlier edit of this run wrote to the output is copied from there, so
+                // changes stack; otherwise the game's file is used, even where an earlier run left
+                // its edited copy in the lasting output folder.
+                var input = hashLookup.Contains(sourcePath) ? sourcePath : fromGame;
                 if (!File.Exists(input))
                     throw new FileNotFoundException($"{from} (copied to {relative}) is not in the RomFS ({c.Romfs})");
                 Directory.CreateDirectory(Path.GetDirectoryName(output)!);
