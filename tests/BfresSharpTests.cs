@@ -1,5 +1,6 @@
 using System.Numerics;
 using BfresSharp;
+using BfresSharp.Binary;
 using BfresSharp.Container;
 using BfresSharp.Errors;
 using BfresSharp.Gx2;
@@ -105,7 +106,10 @@ public class BfresSharpTests
         skin.RenderState = new RenderState { BlendControl = new BlendControl { ColorSourceBlend = GX2BlendFunction.One, SeparateAlphaBlend = true } };
         // The Wii U reader sizes the volatile flags at one bit per shader parameter.
         skin.VolatileFlags = [0];
+        // With no bind indices the reader must find none, not one read from the data after.
+        file.ShaderParamAnims["glow"].BindIndices = [];
         var read = RoundTrip(file);
+        Assert.Empty(read.ShaderParamAnims["glow"].BindIndices);
         // The user-data count closes the 0xC0-byte FTEX record; the entries follow it.
         var bytes = BfresFile.Write(read);
         var ftex = bytes.AsSpan().IndexOf("FTEX"u8);
@@ -135,12 +139,29 @@ public class BfresSharpTests
     public void ModelParamsYamlAppliesAnEdit()
     {
         var model = Sample(BfresPlatform.Switch).Models["body"];
+        var material = model.Materials["skin"];
+        // A parameter with an empty name is written out with that name, so the file applies.
+        material.ShaderParamData = [.. material.ShaderParamData, .. BitConverter.GetBytes(3f)];
+        material.ShaderParams.Add("", new ShaderParam { Type = ShaderParamType.Float, DataOffset = 8 });
         var yaml = ModelParamsYaml.ToYaml(model);
         Assert.Contains("{name: color, type: Float2, values: [0.5, 2]}", yaml);
-        ModelParamsYaml.Apply(model, yaml.Replace("values: [0.5, 2]", "values: [0.5, 7]"));
-        var material = model.Materials["skin"];
+        ModelParamsYaml.Apply(model, yaml.Replace("values: [0.5, 2]", "values: [0.5, 7]").Replace("value: 3", "value: 4"));
         Assert.Equal(new float[] { 0.5f, 7 }, ShaderParamValues.ReadFloats(material, material.ShaderParams["color"], false));
+        Assert.Equal(new float[] { 4 }, ShaderParamValues.ReadFloats(material, material.ShaderParams[""], false));
         Assert.Throws<BfresFormatException>(() => ModelParamsYaml.Check("materials: [ { params: "));
+    }
+
+    [Fact]
+    public void StepBoolKeysPackThirtyTwoToAWord()
+    {
+        var curve = new AnimCurve { CurveType = AnimCurveType.StepBool, BoolKeys = [.. Enumerable.Range(0, 33).Select(i => i % 3 == 0)] };
+        var output = new ByteBuilder(ByteOrder.Little);
+        CurveData.WriteKeys(output, curve);
+        // The reader takes one word for each 32 keys, so 33 keys are two words.
+        Assert.Equal(8, output.Length);
+        var read = new AnimCurve { CurveType = AnimCurveType.StepBool };
+        CurveData.ReadKeys(new ByteView(output.ToArray(), ByteOrder.Little), read, 0, 33);
+        Assert.Equal(curve.BoolKeys, read.BoolKeys);
     }
 
     [Fact]

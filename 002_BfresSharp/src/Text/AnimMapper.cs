@@ -583,8 +583,11 @@ internal static class AnimMapper
             if (curve.CurveType == AnimCurveType.StepInt)
             {
                 if (data.Length != count * width) return false;
-                for (var key = 0; key < count; key++) SetInt(keys[key],
-                    (int)Math.Round(Dequantize(curve, Quantized(data, key, width))), textures);
+                // Four-byte keys are plain Int32, as EncodeCompressed writes them; narrower ones are
+                // steps through the scale and offset.
+                for (var key = 0; key < count; key++) SetInt(keys[key], width == 4
+                    ? BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(key * 4))
+                    : (int)Math.Round(Dequantize(curve, Quantized(data, key, width))), textures);
                 return true;
             }
             if (curve.KeyType != 0)

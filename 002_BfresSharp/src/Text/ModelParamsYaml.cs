@@ -93,7 +93,8 @@ public static class ModelParamsYaml
 
     private static ModelParamDocument ToDocument(Material material, ShaderParam param, NameTable names, bool bigEndian)
     {
-        var document = new ModelParamDocument { Name = names.Show(param.Name, param.NameHash), Type = param.Type.ToString() };
+        // An empty name is written out as "", the key Apply files it under, rather than left out.
+        var document = new ModelParamDocument { Name = names.Show(param.Name, param.NameHash) ?? "", Type = param.Type.ToString() };
         if (ShaderParamValues.IsFloat(param.Type))
         {
             var values = ShaderParamValues.ReadFloats(material, param, bigEndian);

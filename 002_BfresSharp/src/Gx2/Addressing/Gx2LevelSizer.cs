@@ -40,7 +40,7 @@ internal static class Gx2LevelSizer
 
         // Slices are counted in whole thick tiles; for example 8 slices with thickness 4 give 2
         // tile layers.
-        long size = (long)height * width * (slices * r.Samples / thickness)
+        long size = (long)height * width * (slices / thickness)
                   * r.Bpp * r.Samples;
         // Rounds the bit count up to whole bytes, e.g. 12 bits become 2 bytes.
         uint byteSize = (uint)((size + 7) / 8);
@@ -129,13 +129,13 @@ internal static class Gx2LevelSizer
         in Gx2SizeRequest r, uint mode, uint thickness, uint padDims,
         uint pitch, uint height, uint slices)
     {
-        var alignments = Gx2Alignments.MacroTiled(r.Mode, r.Bpp, r.Samples);
+        var alignments = Gx2Alignments.MacroTiled(mode, r.Bpp, r.Samples);
         // A bank-swapped pitch can be wider than the normal pitch alignment, and padding uses
         // whichever is larger.
         uint pitchScale = Math.Max(alignments.Pitch,
-            Gx2Alignments.BankSwappedWidth(r.Mode, r.Bpp, r.Samples, r.Width));
+            Gx2Alignments.BankSwappedWidth(mode, r.Bpp, r.Samples, r.Width));
 
-        (pitch, height, slices) = Gx2Alignments.Pad(r.Mode, padDims, r.Cube,
+        (pitch, height, slices) = Gx2Alignments.Pad(mode, padDims, r.Cube,
             pitchScale, alignments.Height, thickness, pitch, height, slices);
 
         long bits = (long)height * pitch * slices * r.Bpp * r.Samples;

@@ -137,8 +137,8 @@ public static class CurveData
         };
     private static void WriteBoolWords(ByteBuilder output, AnimCurve curve)
     {
-        // An empty BoolKeys array still writes one zero word.
-        var words = new uint[Math.Max(1, curve.BoolKeys.Length)];
+        // One word holds 32 keys, and an empty BoolKeys array still writes one zero word.
+        var words = new uint[Math.Max(1, (curve.BoolKeys.Length + 31) / 32)];
         for (var i = 0; i < curve.BoolKeys.Length; i++)
             if (curve.BoolKeys[i])
                 words[i / 32] |= 1u << (i % 32);

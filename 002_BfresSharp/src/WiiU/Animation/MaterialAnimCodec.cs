@@ -159,8 +159,10 @@ public static class MaterialAnimCodec
         Action<WiiUWriter, MaterialAnimItem> writeItem, out object? bindIndices)
     {
         var b = writer.Out;
-        // Array is used here, so the bind block is written even when there are no indices.
-        bindIndices = writer.Array(() =>
+        // No indices write the empty reference, so the reader keeps its default rather than
+        // reading one index per item from whatever follows.
+        bindIndices = anim.BindIndices.Length == 0 ? null : anim.BindIndices;
+        writer.Custom(bindIndices, () =>
         {
             foreach (var index in anim.BindIndices)
                 b.U16(index);

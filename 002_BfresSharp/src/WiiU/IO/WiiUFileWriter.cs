@@ -49,8 +49,6 @@ public static class WiiUFileWriter
         // accepts only files where these are empty.
         o.Zeros(8); // shape animations, scene animations
         writer.Dict(file.ExternalFiles, (external, _) => ExternalFileCodec.Write(writer, external));
-        // The shape animation count is written from the file, though its offset was written as
-        // zero above.
         WriteCounts(o, file);
         o.U32(0); // reserved
 
@@ -92,7 +90,7 @@ public static class WiiUFileWriter
          .U16((ushort)file.TexPatternAnims.Count)
          .U16((ushort)file.VisibilityAnims.Count)
          .U16((ushort)file.MatVisibilityAnims.Count)
-         .U16((ushort)file.ShapeAnims.Count)
+         .U16(0) // shape anims, as their offset above
          .U16(0) // scene anims
          .U16((ushort)file.ExternalFiles.Count);
     }
