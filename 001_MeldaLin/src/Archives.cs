@@ -3,15 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using BntxSharp;
-using BntxSharp.NX;
 using Microsoft.Data.Sqlite;
 using SarcSharp;
-using TexSharp;
 using Tkvsc.Plugins;
-using MeldaLin.Plugins;
-using Yaz0Sharp;
-using ZsDicSharp;
 
 namespace MeldaLin;
 

@@ -1,13 +1,7 @@
 using System;
 using System.Collections.Generic;
-using BntxSharp;
-using BntxSharp.NX;
 using SarcSharp;
-using TexSharp;
 using Tkvsc.Plugins;
-using MeldaLin.Plugins;
-using Yaz0Sharp;
-using ZsDicSharp;
 using System.Text.Json.Nodes;
 
 namespace MeldaLin;

@@ -4,11 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Encodings.Web;
 using Tkvsc.Plugins;
-using MeldaLin.Plugins;
-using BymlSharp;
-using Yaz0Sharp;
-using ZsDicSharp;
-using ZstdSharp;
 
 namespace MeldaLin;
 

@@ -1,4 +1,3 @@
-using System.CodeDom.Compiler;
 using System.Globalization;
 using System.Text;
 using System.Text.Json.Nodes;

@@ -1,8 +1,6 @@
-using System.Buffers.Binary;
 using System.Text;
 using Tkvsc.Plugins;
 using BymlSharp;
-using MeldaLin;
 
 namespace MeldaLin.Formats;
 
