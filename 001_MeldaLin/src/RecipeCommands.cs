@@ -61,8 +61,7 @@ public static partial class RecipeCommands
         catch (YamlDotNet.Core.YamlException ex)
         {
             // The player has to see which file, which line, and what was wrong, in that order.
-            var mark = ex.Start;
-            throw new InvalidDataException($"{Path.GetFileName(path)}, line {mark.Line}: {ex.InnerException?.Message ?? ex.Message}");
+            throw new InvalidDataException($"{Path.GetFileName(path)}, line {ex.Start.Line}: {ex.InnerException?.Message ?? ex.Message}");
         }
         if (root is not Dictionary<object, object?> map)
             throw new InvalidDataException($"{Path.GetFileName(path)}: a recipe is a map of variables and files");
@@ -257,7 +256,7 @@ public static partial class RecipeCommands
             Validate(edit, ops);
             plans.Add((edit, ops));
         }
-        var hashLookup = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var written = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var changedFiles = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         // Per edit, what it matched and changed; `warnings` are the things it did not do, so a
         // pattern that matches nothing is a fact the player can see rather than a thing that sounds done.
@@ -287,7 +286,7 @@ public static partial class RecipeCommands
                 if (File.Exists(output)) File.Delete(output);
                 // Forgetting the output path means a later edit of the same file copies it fresh
                 // from the game rather than assuming the deleted copy is still there.
-                hashLookup.Remove(output);
+                written.Remove(output);
                 if (!deleted) warnings.Add($"{relative}: there is no such file to delete");
                 // Reading the count without adding makes sure a deleted file still gets a line in
                 // the file summary, with a count of zero.
@@ -306,15 +305,14 @@ public static partial class RecipeCommands
                 // A file an earlier edit of this run wrote to the output is copied from there, so
                 // changes stack; otherwise the game's file is used, even where an earlier run left
                 // its edited copy in the lasting output folder.
-                var input = hashLookup.Contains(sourcePath) ? sourcePath : fromGame;
+                var input = written.Contains(sourcePath) ? sourcePath : fromGame;
                 if (!File.Exists(input))
                     throw new FileNotFoundException($"{from} (copied to {relative}) is not in the RomFS ({c.Romfs})");
                 Directory.CreateDirectory(Path.GetDirectoryName(output)!);
                 File.Copy(input, output, true);
-                hashLookup.Add(output);
-                changedFiles[relative] = changedFiles.GetValueOrDefault(relative);
+                written.Add(output);
                 // A copy counts as one change to the file, whatever the steps after it add.
-                changedFiles[relative] = changedFiles[relative] + (1);
+                changedFiles[relative] = changedFiles.GetValueOrDefault(relative) + 1;
                 summary.Add(Summary(relative, null, 1, 1));
                 fileDetail.Add(new JsonObject { ["name"] = "(whole file)", ["lines"] = new JsonArray(new JsonObject { ["from"] = "", ["to"] = $"a copy of {from}" }) });
                 // With the copy done, the remaining steps edit the new file like any other, so it
@@ -323,8 +321,8 @@ public static partial class RecipeCommands
                 if (ops.Count == 0) continue;
             }
 
-            var source2 = Inside(c.Romfs, relative);
-            if (!File.Exists(source2) && !File.Exists(output))
+            var gameFile = Inside(c.Romfs, relative);
+            if (!File.Exists(gameFile) && !File.Exists(output))
             {
                 // In a real run a missing file stops everything, so no half-made mod comes out of
                 // it.
@@ -336,10 +334,10 @@ public static partial class RecipeCommands
             }
             // Only the first edit of a file copies it from the game; later edits, and a file an
             // earlier copy step started, keep working on what is already in the output.
-            if (hashLookup.Add(output))
+            if (written.Add(output))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(output)!);
-                File.Copy(source2, output, true);
+                File.Copy(gameFile, output, true);
             }
 
             var matched = 0;
@@ -403,10 +401,10 @@ public static partial class RecipeCommands
 
         // What actually changed, file by file: one entry per copied or edited file, so a grader
         // (or a player) can see a recipe's per-file effects, including a BNTX texture.
-        var file_summary = new JsonArray(changedFiles
+        var fileSummary = new JsonArray(changedFiles
             .Select(file => (JsonNode)new JsonObject { ["file"] = file.Key, ["changed"] = file.Value }).ToArray());
 
-        var result = new JsonObject { ["output"] = outputRoot, ["files"] = file_summary, ["edits"] = summary, ["warnings"] = warnings };
+        var result = new JsonObject { ["output"] = outputRoot, ["files"] = fileSummary, ["edits"] = summary, ["warnings"] = warnings };
         if (preview)
         {
             result["preview"] = true;
@@ -653,10 +651,10 @@ public static partial class RecipeCommands
                 var lines = new List<string>();
                 var inside = false;
                 var channel = "";
-                foreach (var generated in text.Split('\n'))
+                foreach (var original in text.Split('\n'))
                 {
                     // Split on \n only, so a \r stays on its line and endings are kept as written.
-                    var line = generated;
+                    var line = original;
                     if (EmitterChannel().IsMatch(line))
                     {
                         inside = true;
