@@ -12,14 +12,14 @@ public sealed class CommandContext
 
     /// <param name="args">The arguments after the command name.</param>
     /// <param name="stdin">Read only when a command asks for it, so a command that takes no request never waits on it.</param>
-    /// <param name="plugin">The program's archive formats.</param>
-    public CommandContext(IReadOnlyList<string> args, Env env, TextReader stdin, IReadOnlyList<IArchiveFormat> plugin)
+    /// <param name="plugins">The program's archive formats.</param>
+    public CommandContext(IReadOnlyList<string> args, Env env, TextReader stdin, IReadOnlyList<IArchiveFormat> plugins)
     {
         Args = args;
         Env = env;
-        Plugin = plugin;
+        Plugins = plugins;
         _stdin = new Lazy<string>(stdin.ReadToEnd);
-        Containers = new Containers(env.Romfs, plugin);
+        Containers = new Containers(env.Romfs, plugins);
     }
 
     public IReadOnlyList<string> Args { get; }
@@ -37,7 +37,7 @@ public sealed class CommandContext
 
     public Containers Containers { get; }
 
-    public IReadOnlyList<IArchiveFormat> Plugin { get; }
+    public IReadOnlyList<IArchiveFormat> Plugins { get; }
 }
 
 /// <summary>

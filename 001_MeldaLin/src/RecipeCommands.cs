@@ -245,8 +245,8 @@ public static partial class RecipeCommands
     /// </summary>
     private static JsonNode Execute(CommandContext c, Recipe recipe, Dictionary<string, string> variables, string outputRoot, bool preview)
     {
-        var kinds = new FileKinds(c.Env, c.Containers, c.Plugin);
-        var handlers = new FormatHandlers(c.Env, c.Containers, kinds, c.Plugin);
+        var kinds = new FileKinds(c.Env, c.Containers, c.Plugins);
+        var handlers = new FormatHandlers(c.Env, c.Containers, kinds, c.Plugins);
         var archives = new Archives(c.Containers);
         Op ParseStep(string step) => Step(step, variables);
         var plans = new List<(Edit Edit, List<Op> Ops)>();

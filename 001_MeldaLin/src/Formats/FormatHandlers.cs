@@ -15,7 +15,7 @@ public sealed class FileKinds
     private static readonly UTF8Encoding StrictUtf8 = new(false, true);
     private readonly Containers _containers;
 
-    public FileKinds(Env env, Containers containers, IReadOnlyList<IArchiveFormat> plugin) => _containers = containers;
+    public FileKinds(Env env, Containers containers, IReadOnlyList<IArchiveFormat> plugins) => _containers = containers;
 
     /// <summary>The kind, or null for anything that cannot be edited as text.</summary>
     public string? KindOf(string nameOrPath, byte[] data)
@@ -46,7 +46,7 @@ public sealed class FormatHandlers
     private readonly Containers _containers;
     private readonly FileKinds _kinds;
 
-    public FormatHandlers(Env env, Containers containers, FileKinds kinds, IReadOnlyList<IArchiveFormat> plugin) =>
+    public FormatHandlers(Env env, Containers containers, FileKinds kinds, IReadOnlyList<IArchiveFormat> plugins) =>
         (_env, _containers, _kinds) = (env, containers, kinds);
 
     /// <summary>A BYML as YAML, its user-data hashes named from the hash-name table; text as it is.</summary>
