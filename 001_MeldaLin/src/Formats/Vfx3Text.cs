@@ -154,7 +154,7 @@ public static class Vfx3Text
     }
 
     /// <summary>An emitter set's ordered pairs as the text names them: an emitter twice gets <c>#2</c>.</summary>
-    public static IReadOnlyList<(string Emitter, IReadOnlyList<string> Renderers)> Esets(byte[] d)
+    public static IReadOnlyList<(string SetName, IReadOnlyList<string> Emitters)> Esets(byte[] d)
     {
         // Naming has to match Channels and Samplers, so that the text's keys find the same
         // emitters again.
@@ -173,7 +173,7 @@ public static class Vfx3Text
     }
 
     /// <summary>Where the emitter set records start, how many there are, and how far apart.</summary>
-    static (long At, uint Table, uint Width) EsetRecords(byte[] d)
+    static (long At, uint Count, uint Width) EsetRecords(byte[] d)
     {
         if (!IsVfx3(d)) throw new InvalidDataException("Not a Vfx3 particle file.");
         // The header's word at 0xAC points at the table whose first entry is the VFX3 block.
@@ -651,10 +651,10 @@ public static class Vfx3Text
         if (!edit.IsArray || edit.Count != count)
             throw new InvalidDataException($"{what} has {count} keys, and adding or removing keys isn't supported.");
         int n = c.Kind == KeyedFloat ? 1 : 3;
-        var least = new double[n];
-        var most = new double[n];
-        Array.Fill(least, double.NegativeInfinity);
-        Array.Fill(most, double.PositiveInfinity);
+        var largest = new double[n];
+        var smallest = new double[n];
+        Array.Fill(largest, double.NegativeInfinity);
+        Array.Fill(smallest, double.PositiveInfinity);
         bool changed = false;
         for (int k = 0; k < edit.Count; k++)
         {
@@ -671,8 +671,8 @@ public static class Vfx3Text
                 // The comparison uses the bits as they were before this write.
                 changed |= BitConverter.SingleToUInt32Bits((float)values[j]) != U32(d, at + j * 4);
                 PutF32(d, at + j * 4, values[j]);
-                least[j] = Math.Max(least[j], (float)values[j]);
-                most[j] = Math.Min(most[j], (float)values[j]);
+                largest[j] = Math.Max(largest[j], (float)values[j]);
+                smallest[j] = Math.Min(smallest[j], (float)values[j]);
             }
             if (c.Kind != ListFloat3)
             {
@@ -689,8 +689,8 @@ public static class Vfx3Text
         {
             // The block holds 2n floats: n of one column value, then n of the other. That is 2
             // floats for single-value keys and 6 for three-value keys.
-            PutF32(d, c.Record + RangeAt + j * 4, least[j]);
-            PutF32(d, c.Record + RangeAt + (n + j) * 4, most[j]);
+            PutF32(d, c.Record + RangeAt + j * 4, largest[j]);
+            PutF32(d, c.Record + RangeAt + (n + j) * 4, smallest[j]);
         }
     }
 }
