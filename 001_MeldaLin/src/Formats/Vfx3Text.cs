@@ -165,9 +165,9 @@ public static class Vfx3Text
         {
             long record = tables + (long)i * width;
             string name = CString(d, (long)U64(d, record));
-            int so = seen.GetValueOrDefault(name);
-            seen[name] = so + 1;
-            esets.Add((so == 0 ? name : $"{name}#{so + 1}", EmitterNames(d, record)));
+            int seenBefore = seen.GetValueOrDefault(name);
+            seen[name] = seenBefore + 1;
+            esets.Add((seenBefore == 0 ? name : $"{name}#{seenBefore + 1}", EmitterNames(d, record)));
         }
         return esets;
     }
@@ -202,9 +202,9 @@ public static class Vfx3Text
         {
             long node = (long)U64(d, table + e * 8);
             string name = CString(d, (long)U64(d, node));
-            int so = seen.GetValueOrDefault(name);
-            seen[name] = so + 1;
-            names.Add(so == 0 ? name : $"{name}#{so + 1}");
+            int seenBefore = seen.GetValueOrDefault(name);
+            seen[name] = seenBefore + 1;
+            names.Add(seenBefore == 0 ? name : $"{name}#{seenBefore + 1}");
         }
         return names;
     }
@@ -220,46 +220,46 @@ public static class Vfx3Text
         long record = tables + esetIndex * width - 8;
         var channels = new List<Channel>();
         var seen = new Dictionary<string, int>();
-        long ref1 = (long)U64(d, record + EsetEmitterCountAt);
-        uint ref1Count = U32(d, record + EsetEmitterCountAt + 8);
-        for (uint e = 0; e < ref1Count; e++)
+        long emitters = (long)U64(d, record + EsetEmitterCountAt);
+        uint emitterCount = U32(d, record + EsetEmitterCountAt + 8);
+        for (uint e = 0; e < emitterCount; e++)
         {
-            long node = (long)U64(d, ref1 + e * 8);
-            string pe = CString(d, (long)U64(d, node));
-            var names = new Dictionary<ulong, long>();   // hash to its record
+            long node = (long)U64(d, emitters + e * 8);
+            string storedName = CString(d, (long)U64(d, node));
+            var records = new Dictionary<ulong, long>();   // hash to its record
             // The node holds four child lists, each a pointer followed 8 bytes later by a count.
             // Channel records are looked up by the hash in their first 8 bytes.
             for (int set = 0; set < 4; set++)
             {
                 long block = (long)U64(d, node + 8 + set * 16);
-                uint in2 = U32(d, node + 16 + set * 16);
-                for (uint i = 0; i < in2; i++)
+                uint childCount = U32(d, node + 16 + set * 16);
+                for (uint i = 0; i < childCount; i++)
                 {
                     long child = (long)U64(d, block + i * 8);
                     // If two children share a hash, the later one wins.
-                    names[U64(d, child)] = child;
+                    records[U64(d, child)] = child;
                 }
             }
-            int so = seen.GetValueOrDefault(pe);
-            seen[pe] = so + 1;
-            string emitter = so == 0 ? pe : $"{pe}#{so + 1}";
+            int seenBefore = seen.GetValueOrDefault(storedName);
+            seen[storedName] = seenBefore + 1;
+            string emitter = seenBefore == 0 ? storedName : $"{storedName}#{seenBefore + 1}";
             // the node's fifth list holds the emitter's renderer functors.
-            long ref2 = (long)U64(d, node + 8 + 4 * 16);
-            uint functors = U32(d, node + 16 + 4 * 16);
-            for (uint m = 0; m < functors; m++)
+            long renderers = (long)U64(d, node + 8 + 4 * 16);
+            uint rendererCount = U32(d, node + 16 + 4 * 16);
+            for (uint m = 0; m < rendererCount; m++)
             {
-                long functor = (long)U64(d, ref2 + m * 8);
+                long functor = (long)U64(d, renderers + m * 8);
                 string renderer = CString(d, (long)U64(d, functor + 32));
-                foreach (var cname in ChannelNames)
+                foreach (var channelName in ChannelNames)
                 {
                     // The hash uses the emitter's name as stored, without the #n suffix. A
                     // repeated emitter still finds its own records, because the lookup only
                     // searches this node's children.
-                    var key = Vfx3Hash.Of($"{pe}/{renderer}/{cname}");
+                    var key = Vfx3Hash.Of($"{storedName}/{renderer}/{channelName}");
                     // A name with no hash, or a hash with no record, leaves that channel out of
                     // the text.
-                    if (key is { } hash && names.TryGetValue(hash, out long second))
-                        channels.Add(new Channel(emitter, renderer, cname, second, (int)U32(d, second + 12) & KindMask));
+                    if (key is { } hash && records.TryGetValue(hash, out long channelRecord))
+                        channels.Add(new Channel(emitter, renderer, channelName, channelRecord, (int)U32(d, channelRecord + 12) & KindMask));
                 }
             }
         }
@@ -441,10 +441,10 @@ public static class Vfx3Text
         for (uint e = 0; e < emitterCount; e++)
         {
             long node = (long)U64(d, emitters + e * 8);
-            string pe = CString(d, (long)U64(d, node));
-            int so = seen.GetValueOrDefault(pe);
-            seen[pe] = so + 1;
-            string emitter = so == 0 ? pe : $"{pe}#{so + 1}";
+            string storedName = CString(d, (long)U64(d, node));
+            int seenBefore = seen.GetValueOrDefault(storedName);
+            seen[storedName] = seenBefore + 1;
+            string emitter = seenBefore == 0 ? storedName : $"{storedName}#{seenBefore + 1}";
             long renderers = (long)U64(d, node + 8 + 4 * 16);
             uint rendererCount = U32(d, node + 16 + 4 * 16);
             for (uint m = 0; m < rendererCount; m++)
