@@ -177,7 +177,7 @@ public static class Vfx3Text
     {
         if (!IsVfx3(d)) throw new InvalidDataException("Not a Vfx3 particle file.");
         // The header's word at 0xAC points at the table whose first entry is the VFX3 block.
-        long tables = (long)U32(d, 0xAC);
+        long tables = U32(d, 0xAC);
         long vfx3 = (long)U64(d, tables);
         if (vfx3 + 32 > d.Length || !d.AsSpan((int)vfx3, 4).SequenceEqual("VFX3"u8))
             throw new InvalidDataException("The particle file has no VFX3 block.");
@@ -579,7 +579,7 @@ public static class Vfx3Text
     }
     static bool IsThreeOfOne(int kind) => kind >= Float3Whole && kind < Float3Whole + 3 * Float3Patterns;
     /// <summary>The first kind of a three-number form; the kinds after it are its patterns.</summary>
-    static int FormOf(int kind) => Float3Whole + (kind - Float3Whole) / 7 * 7;
+    static int FormOf(int kind) => Float3Whole + (kind - Float3Whole) / Float3Patterns * Float3Patterns;
     /// <summary>One number out of its channel. Whole is a signed 16 bit, and a table one's bits index CommonNumbers.</summary>
     static float? OneValue(byte[] d, long record, int kind)
     {
