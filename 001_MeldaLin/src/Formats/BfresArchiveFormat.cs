@@ -16,9 +16,9 @@ namespace MeldaLin.Formats;
 /// </summary>
 public sealed class BfresArchiveFormat(Func<IReadOnlyDictionary<ulong, string>>? shaderNames = null) : IArchiveFormat
 {
-    private readonly Func<IReadOnlyDictionary<ulong, string>>? fs = shaderNames;
+    private readonly Func<IReadOnlyDictionary<ulong, string>>? _shaderNames = shaderNames;
 
-    private IReadOnlyDictionary<ulong, string>? Names => fs?.Invoke();
+    private IReadOnlyDictionary<ulong, string>? Names => _shaderNames?.Invoke();
 
     private const string ExternalFolder = "ExternalFiles";
 
@@ -149,7 +149,7 @@ public sealed class BfresArchiveFormat(Func<IReadOnlyDictionary<ulong, string>>?
                 // An out-of-range material index is shown as "?" rather than throwing while
                 // listing entries.
                 string mat = shape.MaterialIndex < model.Materials.Count
-                    ? model.Materials.Keys.ElementAt((int)shape.MaterialIndex) : "?";
+                    ? model.Materials.Keys.ElementAt(shape.MaterialIndex) : "?";
                 yield return Summary($"{root}/Shapes", shapeName, "fshp", "Shape",
                     $"Material: {mat}\nMeshes: {shape.Meshes.Count}\nSkinBoneCount: {shape.VertexSkinCount}");
             }
@@ -211,11 +211,11 @@ public sealed class BfresArchiveFormat(Func<IReadOnlyDictionary<ulong, string>>?
         {
             yield return Summary("MatVisibilityAnims", name, "fvis", "Material visibility animation", $"FrameCount: {anim.FrameCount}\nCurves: {anim.Curves.Count}");
         }
-        foreach (var (name, anim) in file.ShapeAnims)
+        foreach (var (name, _) in file.ShapeAnims)
         {
             yield return Summary("ShapeAnims", name, "fsha", "Shape animation", "");
         }
-        foreach (var (name, tex) in file.Textures)
+        foreach (var (name, _) in file.Textures)
         {
             yield return Summary("Textures", name, "ftex", "Texture", "");
         }
