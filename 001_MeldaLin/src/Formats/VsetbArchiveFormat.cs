@@ -54,7 +54,7 @@ public sealed class VsetbArchiveFormat : IArchiveFormat
             ?? throw new InvalidDataException("The file has no Vfx3 particle data.");
         // ToDictionary throws on a duplicate name, so two files with the same name are rejected
         // before any edit is recorded.
-        Dictionary<string, byte[]> upserts = files.ToDictionary(
+        Dictionary<string, byte[]> incoming = files.ToDictionary(
             f => f.Name, f => f.Data, StringComparer.Ordinal);
         List<(int Set, string Emitter, string Text)> edits = [];
         Vfx3Text.TextureNames textures = Vfx3Text.TextureNames.From(file.Root["Textures"]);
@@ -65,7 +65,7 @@ public sealed class VsetbArchiveFormat : IArchiveFormat
         // Entries can only be edited: removing or adding one is rejected.
         foreach (Entry entry in before.Values)
         {
-            if (!upserts.TryGetValue(entry.Name, out byte[]? after))
+            if (!incoming.TryGetValue(entry.Name, out byte[]? after))
             {
                 throw new InvalidOperationException(entry.Name
                     + " cannot be removed: effect sets and emitters in a particle file cannot be deleted here.");
@@ -77,7 +77,7 @@ public sealed class VsetbArchiveFormat : IArchiveFormat
             }
         }
         // Checked only after the loop, so a removed entry is reported before an added one.
-        if (upserts.Keys.FirstOrDefault(name => !before.ContainsKey(name)) is { } added)
+        if (incoming.Keys.FirstOrDefault(name => !before.ContainsKey(name)) is { } added)
         {
             throw new InvalidOperationException(added
                 + " cannot be added: effect sets and emitters in a particle file cannot be created here.");
@@ -94,14 +94,14 @@ public sealed class VsetbArchiveFormat : IArchiveFormat
             updated = Vfx3Text.ApplyText(updated, text, set, textures);
         }
         if (textures.Added.Count > 0
-            && file.Root["Textures"] is { IsArray: true } types)
+            && file.Root["Textures"] is { IsArray: true } textureList)
         {
             foreach ((ulong texture, string name) in textures.Added)
             {
                 // The insert position is the count of leading entries whose name sorts ordinally
                 // before the new name, which keeps an ordinally sorted list sorted. An entry with
                 // no name compares as lowest.
-                types.AsArray.Insert(types.AsArray.TakeWhile(t =>
+                textureList.AsArray.Insert(textureList.AsArray.TakeWhile(t =>
                     string.CompareOrdinal(t["name"]?.AsString(), name) < 0).Count(),
                     Byml.Map(new Dictionary<string, Byml>
                     {
