@@ -11,9 +11,9 @@ namespace MeldaLin.Formats;
 /// </summary>
 public sealed partial class HashNames
 {
-    private readonly System.Collections.Generic.Dictionary<uint, string> _names;
+    private readonly Dictionary<uint, string> _names;
 
-    private HashNames(System.Collections.Generic.Dictionary<uint, string> names)
+    private HashNames(Dictionary<uint, string> names)
     {
         _names = names;
     }
@@ -27,7 +27,7 @@ public sealed partial class HashNames
     private static readonly object Gate = new();
 
     /// <summary>Empty table.</summary>
-    public static readonly HashNames Empty = new(new System.Collections.Generic.Dictionary<uint, string>());
+    public static readonly HashNames Empty = new(new Dictionary<uint, string>());
 
     /// <summary>
     /// Load (and cache per path) the superhash name table. An empty path or a
@@ -60,7 +60,7 @@ public sealed partial class HashNames
     /// </summary>
     public static HashNames Parse(IEnumerable<string> lines)
     {
-        var names = new System.Collections.Generic.Dictionary<uint, string>();
+        var names = new Dictionary<uint, string>();
         foreach (var raw in lines)
         {
             if (raw.Length == 0 || raw[0] == '#')
