@@ -36,7 +36,7 @@ internal readonly record struct Gx2Alignments(uint Base, uint Pitch, uint Height
 			bpp = 1; 
 
 		var (macroWidth, macroHeight) = Gx2TileModes.MacroTileSize(mode);
-		var macroWidthTarget = Math.Max(macroWidth, macroWidth * (uint)(256 / bpp / (8 * thickness) / samples));
+		var macroWidthTarget = Math.Max(macroWidth, macroWidth * (256 / bpp / (8 * thickness) / samples));
 
 		uint macroTileBytes = samples * ((bpp * macroHeight * macroWidth + 7) >> 3);
 		uint tileBound = thickness == 1

@@ -1,6 +1,3 @@
-using System.Numerics;
-using BfresSharp.Errors;
-
 namespace BfresSharp.Gx2.Addressing;
 
 /// <summary>Sizes one mip level per layout family: Caicos GX2AddrLib linear/1D-tiled/2D-tiled.</summary>

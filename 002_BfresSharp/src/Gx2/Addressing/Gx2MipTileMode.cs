@@ -1,5 +1,3 @@
-using System.Numerics;
-
 namespace BfresSharp.Gx2.Addressing;
 
 /// <summary>Picks the tiling mode a mip level is stored in (Caicos's GX2AddrLib_GetMipTileMode):

@@ -1,4 +1,3 @@
-using System.Numerics;
 using BfresSharp.Errors;
 
 namespace BfresSharp.Gx2.Addressing;
@@ -47,7 +46,7 @@ public static class Gx2SurfaceLayout
         (sliceWidth, resHeight, bitsPerElement) = Expand(elementMode, expandX, expandY, bits, sliceWidth, resHeight);
 
         // Only a cube's level 0 pads two dimensions; Prepare decides the padding for later levels.
-        uint padDims = cube && (uint)level == 0 ? 2u : 0u;
+        uint padDims = cube && level == 0 ? 2u : 0u;
         uint tileMode1 = Gx2MipTileMode.Choose(mode, bitsPerElement, (uint)level, sliceWidth, resHeight, sliceCount, samples);
         var request = new Gx2SizeRequest(tileMode1, mode, bitsPerElement, samples,
             sliceWidth, resHeight, sliceCount, (uint)level, padDims, cube, threeByte);

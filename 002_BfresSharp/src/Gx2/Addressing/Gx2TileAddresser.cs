@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using BfresSharp.Errors;
 
 namespace BfresSharp.Gx2.Addressing;
 
