@@ -6,7 +6,7 @@ internal readonly record struct Gx2Alignments(uint Base, uint Pitch, uint Height
 	/// <summary>Linear alignment rules for a mode/bpp pair.</summary>
 	public static Gx2Alignments Linear(uint mode, uint bpp)
 	{
-		if (mode == 0)
+		if (mode == Gx2TileModes.LinearGeneral)
 		{
 			return new(1, bpp == 1 ? 8u : 1u, 1, 0, 0);
 		}

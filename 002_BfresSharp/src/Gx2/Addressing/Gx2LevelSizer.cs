@@ -58,9 +58,9 @@ internal static class Gx2LevelSizer
 
         // A thick micro-tiled mip with fewer than four slices is stored thin, since there are too
         // few slices to fill a thick tile.
-        if (r.MipLevel != 0 && mode == 3 && slices < 4)
+        if (r.MipLevel != 0 && mode == Gx2TileModes.Micro1dThick && slices < 4)
         {
-            mode = 2;
+            mode = Gx2TileModes.Micro1dThin;
             thickness = 1;
         }
 
@@ -88,9 +88,9 @@ internal static class Gx2LevelSizer
 
         // Thick macro tiling likewise drops to thin macro tiling for mips with fewer than four
         // slices.
-        if (r.MipLevel != 0 && mode == 7 && slices < 4)
+        if (r.MipLevel != 0 && mode == Gx2TileModes.Macro2dThick && slices < 4)
         {
-            mode = 4;
+            mode = Gx2TileModes.Macro2dThin1;
             thickness = 1;
         }
 
@@ -114,7 +114,7 @@ internal static class Gx2LevelSizer
 
     private static Gx2LevelInfo SmallThick(in Gx2SizeRequest r, Gx2Alignments baseAlign)
     {
-        var micro = r with { Mode = 2 };
+        var micro = r with { Mode = Gx2TileModes.Micro1dThin };
         var level = MicroTiled(micro);
         // The level keeps its micro-tiled size but reports the base mode's alignments.
         level.PitchAlign = baseAlign.Pitch;

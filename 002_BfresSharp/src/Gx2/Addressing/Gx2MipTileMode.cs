@@ -46,9 +46,9 @@ internal static class Gx2MipTileMode
         {
             mode = mode switch
             {
-                3 => 2,
-                7 => 4,
-                13 => 12,
+                Gx2TileModes.Micro1dThick => Gx2TileModes.Micro1dThin,
+                Gx2TileModes.Macro2dThick => Gx2TileModes.Macro2dThin1,
+                Gx2TileModes.Macro3dThick => Gx2TileModes.Macro3dThin1,
                 _ => mode,
             };
         }
@@ -59,8 +59,8 @@ internal static class Gx2MipTileMode
     private static uint ForSamples(uint mode, uint samples) =>
         mode switch
         {
-            2 when samples > 1 => 4,
-            3 => samples is 2 or 4 ? 7 : samples > 1 ? 2 : mode,
+            Gx2TileModes.Micro1dThin when samples > 1 => Gx2TileModes.Macro2dThin1,
+            Gx2TileModes.Micro1dThick => samples is 2 or 4 ? Gx2TileModes.Macro2dThick : samples > 1 ? Gx2TileModes.Micro1dThin : mode,
             _ => mode,
         };
 
@@ -68,8 +68,8 @@ internal static class Gx2MipTileMode
     {
         var (macroWidth, macroHeight) = mode switch
         {
-            5 => (16u, 32u),
-            6 => (8u, 64u),
+            Gx2TileModes.Macro2dThin2 => (16u, 32u),
+            Gx2TileModes.Macro2dThin4 => (8u, 64u),
             _ => (32u, 16u),
         };
 
@@ -79,8 +79,8 @@ internal static class Gx2MipTileMode
         {
             mode = mode switch
             {
-                4 or 5 or 6 or 12 => 2,
-                7 or 13 => 3,
+                Gx2TileModes.Macro2dThin1 or Gx2TileModes.Macro2dThin2 or Gx2TileModes.Macro2dThin4 or Gx2TileModes.Macro3dThin1 => Gx2TileModes.Micro1dThin,
+                Gx2TileModes.Macro2dThick or Gx2TileModes.Macro3dThick => Gx2TileModes.Micro1dThick,
                 _ => mode,
             };
         }

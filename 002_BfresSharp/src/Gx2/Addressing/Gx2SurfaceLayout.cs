@@ -42,7 +42,7 @@ public static class Gx2SurfaceLayout
             (sliceWidth, resHeight) = BlockCompressedSize(rawWidth, resHeight, (uint)level);
 
         // The three-byte case applies only to linear-aligned mode 1 with an x-expanded element.
-        bool threeByte = elementMode == 4 && expandX == 3 && mode == 1;
+        bool threeByte = elementMode == 4 && expandX == 3 && mode == Gx2TileModes.LinearAligned;
         (sliceWidth, resHeight, bitsPerElement) = Expand(elementMode, expandX, expandY, bits, sliceWidth, resHeight);
 
         // Only a cube's level 0 pads two dimensions; Prepare decides the padding for later levels.
