@@ -67,11 +67,11 @@ public static class Gx2Swizzler
     {
         // Whole slices before this one, in elements. For example, pitch 64, height 32 and slice 2
         // give 4096 elements.
-        var slices = (ulong)level.Pitch * level.Height * slice;
+        var sliceStart = (ulong)level.Pitch * level.Height * slice;
         for (var row = 0u; row < level.ElementsHigh; row++)
             for (var column = 0u; column < level.ElementsWide; column++)
             {
-                var address = ((ulong)row * level.Pitch + column + slices) * bytes;
+                var address = ((ulong)row * level.Pitch + column + sliceStart) * bytes;
                 Copy(surface, address, linear, (row * level.ElementsWide + column) * bytes, bytes, toSurface);
             }
     }
@@ -112,12 +112,12 @@ public static class Gx2Swizzler
         // short surface yields zeros or leaves gaps instead of throwing.
         if (address + bytes > (ulong)surface.Length)
             return;
-        ref var alpha = ref Unsafe.Add(ref MemoryMarshal.GetReference(surface), (nint)address);
-        ref var beta = ref Unsafe.Add(ref MemoryMarshal.GetReference(linear), (nint)linearOffset);
+        ref var surfaceElement = ref Unsafe.Add(ref MemoryMarshal.GetReference(surface), (nint)address);
+        ref var linearElement = ref Unsafe.Add(ref MemoryMarshal.GetReference(linear), (nint)linearOffset);
         if (toSurface)
-            CopyElement(ref beta, ref alpha, bytes);
+            CopyElement(ref linearElement, ref surfaceElement, bytes);
         else
-            CopyElement(ref alpha, ref beta, bytes);
+            CopyElement(ref surfaceElement, ref linearElement, bytes);
     }
 
     /// <summary>

@@ -54,11 +54,11 @@ internal sealed class Gx2TileAddresser
         // Zero disables bank swapping, which Origin checks.
         _swapWidth = Gx2TileModes.IsBankSwapped(mode) ? Gx2Alignments.BankSwappedWidth(mode, bits, 1, level.Pitch) : 0;
         var macroSlice = Gx2TileModes.IsThickMacroTiled(mode) ? slice >> 2 : slice;
-        var addressingSwizzle = (swizzle >> 8) & 1;
-        var pipeSwizzle = (swizzle >> 9) & 3;
+        var pipeSwizzle = (swizzle >> 8) & 1;
+        var bankSwizzle = (swizzle >> 9) & 3;
         // The swizzle's bit 8 and bits 9 to 10 seed the pipe and bank, rotated per macro slice.
         // The result is kept to 3 bits: one pipe bit and two bank bits.
-        _sliceXor = (addressingSwizzle + (2 * pipeSwizzle) + (macroSlice * Gx2TileModes.Rotation(mode))) & 7;
+        _sliceXor = (pipeSwizzle + (2 * bankSwizzle) + (macroSlice * Gx2TileModes.Rotation(mode))) & 7;
         var sliceSize = ((ulong)level.Height * level.Pitch * thickness * bits + 7ul) / 8;
         // Thin modes have thickness 1, so this is sliceSize times slice.
         _sliceOffset = sliceSize * (slice / thickness);
