@@ -22,8 +22,8 @@ internal readonly record struct Gx2Alignments(uint Base, uint Pitch, uint Height
 		// Three-channel formats are tiled as their single-channel width, e.g. 96 bpp aligns like
 		// 32 bpp.
 		if (bpp is 24 or 48 or 96) bpp /= 3;
-		uint bytesTarget = Math.Max(8, 256 / bpp / samples / Gx2TileModes.Thickness(mode));
-		return new(256, bytesTarget, 8, 0, 0);
+		uint pitchAlign = Math.Max(8, 256 / bpp / samples / Gx2TileModes.Thickness(mode));
+		return new(256, pitchAlign, 8, 0, 0);
 	}
 
 	/// <summary>Macro-tiled alignment rules.</summary>
@@ -43,10 +43,10 @@ internal readonly record struct Gx2Alignments(uint Base, uint Pitch, uint Height
 			? Math.Max(macroTileBytes, samples * macroHeight * bpp * macroWidthTarget + 7 >> 3)
 			: Math.Max(256, 4 * macroHeight * bpp * macroWidthTarget + 7 >> 3);
 
-		uint bankBytes = thickness * samples * (bpp << 6) + 7 >> 3;
+		uint tileBytes = thickness * samples * (bpp << 6) + 7 >> 3;
 		// Tiles up to 2048 bytes are not split; larger ones divide the base alignment by whole
 		// 2048-byte pieces.
-		uint splitFactor = bankBytes < 2048 ? 1 : bankBytes / 2048;
+		uint splitFactor = tileBytes < 2048 ? 1 : tileBytes / 2048;
 		uint baseAlign = tileBound / splitFactor;
 
 		return new(
@@ -70,13 +70,13 @@ internal readonly record struct Gx2Alignments(uint Base, uint Pitch, uint Height
 			samples = 4;
 
 		uint tileBytesPerSlice = samples * bytesPerSample / numSampleSplits;
-		uint maxSwapWidth = Math.Max(1, 128 / bpp) * 32;
+		uint preferredSwapWidth = Math.Max(1, 128 / bpp) * 32;
 
 		uint bytesPerRow = samples * Gx2TileModes.AspectRatio(mode) * bpp * 2 / numSampleSplits;
-		uint maxWidthForNonThin = 16384 / bytesPerRow;
-		uint minWidthForThin = 256 / tileBytesPerSlice;
+		uint maxSwapWidth = 16384 / bytesPerRow;
+		uint minSwapWidth = 256 / tileBytesPerSlice;
 
-		uint swapWidth = Math.Min(maxWidthForNonThin, Math.Max(minWidthForThin, maxSwapWidth));
+		uint swapWidth = Math.Min(maxSwapWidth, Math.Max(minSwapWidth, preferredSwapWidth));
 		while (swapWidth >= 2 * pitch) swapWidth >>= 1;
 
 		return swapWidth;

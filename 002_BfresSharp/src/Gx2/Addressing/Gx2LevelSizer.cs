@@ -1,6 +1,6 @@
 namespace BfresSharp.Gx2.Addressing;
 
-/// <summary>Sizes one mip level per layout family: Caicos GX2AddrLib linear/1D-tiled/2D-tiled.</summary>
+/// <summary>The inputs for sizing one mip level per layout family: Caicos GX2AddrLib linear/1D-tiled/2D-tiled.</summary>
 internal readonly record struct Gx2SizeRequest(
     uint Mode, uint BaseMode, uint Bpp, uint Samples,
     uint Width, uint Height, uint Slices, uint MipLevel,
@@ -37,10 +37,10 @@ internal static class Gx2LevelSizer
 
         // Slices are counted in whole thick tiles; for example 8 slices with thickness 4 give 2
         // tile layers.
-        long size = (long)height * width * (slices / thickness)
+        long bits = (long)height * width * (slices / thickness)
                   * r.Bpp * r.Samples;
         // Rounds the bit count up to whole bytes, e.g. 12 bits become 2 bytes.
-        uint byteSize = (uint)((size + 7) / 8);
+        uint byteSize = (uint)((bits + 7) / 8);
 
         return new Gx2LevelInfo(
             width, height, slices,
@@ -101,24 +101,24 @@ internal static class Gx2LevelSizer
             && Gx2TileModes.IsThickMacroTiled(r.BaseMode)
             && !Gx2TileModes.IsThickMacroTiled(r.Mode))
         {
-            var baseAlign = Gx2Alignments.MacroTiled(r.BaseMode, r.Bpp, r.Samples);
+            var baseAlignments = Gx2Alignments.MacroTiled(r.BaseMode, r.Bpp, r.Samples);
             // The pitch threshold is counted in elements of 32 bits, so 8 bpp gives 4, and 64 or
             // 128 bpp give 1.
-            uint minPitch = Math.Max(1u, 32 / r.Bpp);
-            if (width < baseAlign.Pitch * minPitch || height < baseAlign.Height)
-                return SmallThick(r, baseAlign);
+            uint pitchFactor = Math.Max(1u, 32 / r.Bpp);
+            if (width < baseAlignments.Pitch * pitchFactor || height < baseAlignments.Height)
+                return SmallThick(r, baseAlignments);
         }
 
         return Padded(r, mode, thickness, padDims, width, height, slices);
     }
 
-    private static Gx2LevelInfo SmallThick(in Gx2SizeRequest r, Gx2Alignments baseAlign)
+    private static Gx2LevelInfo SmallThick(in Gx2SizeRequest r, Gx2Alignments baseAlignments)
     {
         var micro = r with { Mode = Gx2TileModes.Micro1dThin };
         var level = MicroTiled(micro);
         // The level keeps its micro-tiled size but reports the base mode's alignments.
-        level.PitchAlign = baseAlign.Pitch;
-        level.HeightAlign = baseAlign.Height;
+        level.PitchAlign = baseAlignments.Pitch;
+        level.HeightAlign = baseAlignments.Height;
         return level;
     }
 
@@ -129,11 +129,11 @@ internal static class Gx2LevelSizer
         var alignments = Gx2Alignments.MacroTiled(mode, r.Bpp, r.Samples);
         // A bank-swapped pitch can be wider than the normal pitch alignment, and padding uses
         // whichever is larger.
-        uint pitchScale = Math.Max(alignments.Pitch,
+        uint pitchAlign = Math.Max(alignments.Pitch,
             Gx2Alignments.BankSwappedWidth(mode, r.Bpp, r.Samples, r.Width));
 
         (pitch, height, slices) = Gx2Alignments.Pad(mode, padDims, r.Cube,
-            pitchScale, alignments.Height, thickness, pitch, height, slices);
+            pitchAlign, alignments.Height, thickness, pitch, height, slices);
 
         long bits = (long)height * pitch * slices * r.Bpp * r.Samples;
         uint size = (uint)((bits + 7) / 8);
@@ -141,7 +141,7 @@ internal static class Gx2LevelSizer
         return new Gx2LevelInfo(
             pitch, height, slices,
             size, alignments.Base,
-            pitchScale, alignments.Height,
+            pitchAlign, alignments.Height,
             thickness, mode, 0, 1, 0, 0);
     }
 
