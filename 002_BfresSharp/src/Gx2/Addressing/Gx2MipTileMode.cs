@@ -31,12 +31,12 @@ internal static class Gx2MipTileMode
         mode = Gx2TileModes.ToNonBankSwapped(mode);
 
         // Sample-tile footprint, in bytes, of one tile.
-        uint pixelsPerBlock = samples * bpp * (Gx2TileModes.Thickness(mode) * 0x40) + 7 >> 3;
+        uint tileBytes = samples * bpp * (Gx2TileModes.Thickness(mode) * 0x40) + 7 >> 3;
 
         // Small tiles need a wider mip before macro tiling pays off. At 128 bytes per tile the
         // width must be twice the macro width.
-        uint widthFactor = pixelsPerBlock < 0x100
-            ? Math.Max(1u, 0x100 / pixelsPerBlock)
+        uint widthFactor = tileBytes < 0x100
+            ? Math.Max(1u, 0x100 / tileBytes)
             : 1;
 
         mode = FitMacroTile(mode, nextWidth, nextHeight, widthFactor);

@@ -47,15 +47,15 @@ public static class Gx2SurfaceLayout
 
         // Only a cube's level 0 pads two dimensions; Prepare decides the padding for later levels.
         uint padDims = cube && level == 0 ? 2u : 0u;
-        uint tileMode1 = Gx2MipTileMode.Choose(mode, bitsPerElement, (uint)level, sliceWidth, resHeight, sliceCount, samples);
-        var request = new Gx2SizeRequest(tileMode1, mode, bitsPerElement, samples,
+        uint levelMode = Gx2MipTileMode.Choose(mode, bitsPerElement, (uint)level, sliceWidth, resHeight, sliceCount, samples);
+        var request = new Gx2SizeRequest(levelMode, mode, bitsPerElement, samples,
             sliceWidth, resHeight, sliceCount, (uint)level, padDims, cube, threeByte);
-        Gx2LevelInfo size = Gx2LevelSizer.Size(request);
-        size.BitsPerElement = bitsPerElement;
-        size.Samples = samples;
-        size.ElementsWide = elementsWide;
-        size.ElementsHigh = elementsHigh;
-        return size;
+        Gx2LevelInfo info = Gx2LevelSizer.Size(request);
+        info.BitsPerElement = bitsPerElement;
+        info.Samples = samples;
+        info.ElementsWide = elementsWide;
+        info.ElementsHigh = elementsHigh;
+        return info;
     }
 
     /// <summary>
@@ -67,16 +67,16 @@ public static class Gx2SurfaceLayout
         : (Gx2Alignments.NextPow2(width), Gx2Alignments.NextPow2(height));
 
     private static (uint Width, uint Height, uint Bits) Expand(
-        uint mode, uint expandX, uint expandY, uint bits, uint width, uint height)
+        uint elementMode, uint expandX, uint expandY, uint bits, uint width, uint height)
     {
         if (expandX > 1 || expandY > 1)
         {
-            if (mode == 4)
+            if (elementMode == 4)
             {
                 width *= expandX;
                 height *= expandY;
             }
-            else if (mode is >= 9 and <= 13)
+            else if (elementMode is >= 9 and <= 13)
             {
                 // Compressed sizes are already block-aligned here, so dividing truncates nothing.
                 width /= expandX;
@@ -92,7 +92,7 @@ public static class Gx2SurfaceLayout
             height = Math.Max(1u, height);
         }
 
-        uint result = mode switch
+        uint result = elementMode switch
         {
             4 => bits / expandX / expandY,
             5 or 6 => expandY * expandX * bits,
@@ -122,14 +122,14 @@ public static class Gx2SurfaceLayout
 
     private static Gx2LevelInfo Special(uint hardware, uint width, uint height, uint slices, uint samples)
     {
-        uint blocks = Gx2FormatInfo.IsBlockCompressed(hardware) ? 4u : 1u;
+        uint blockSize = Gx2FormatInfo.IsBlockCompressed(hardware) ? 4u : 1u;
         uint bits = Gx2FormatInfo.BitsPerPixel(hardware);
-        uint widthBlocks = Gx2Alignments.AlignPow2(width, blocks) / blocks;
-        uint heightBlocks = Gx2Alignments.AlignPow2(height, blocks) / blocks;
+        uint widthBlocks = Gx2Alignments.AlignPow2(width, blockSize) / blockSize;
+        uint heightBlocks = Gx2Alignments.AlignPow2(height, blockSize) / blockSize;
         // Linear-special levels get no padding; the size is the whole blocks times bits, rounded
         // down to bytes.
         uint size = (uint)((long)bits * samples * slices * heightBlocks * widthBlocks >> 3);
         return new Gx2LevelInfo(widthBlocks, heightBlocks, slices, size, 1, 1, 1, 1, 0, bits, samples,
-            (width + blocks - 1) / blocks, (height + blocks - 1) / blocks);
+            (width + blockSize - 1) / blockSize, (height + blockSize - 1) / blockSize);
     }
 }
