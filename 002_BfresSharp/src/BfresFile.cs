@@ -16,21 +16,21 @@ public static class BfresFile
     /// Reads a BFRES container, including when wrapped in a MeshCodec package.
     /// </summary>
     /// <param name="data">The complete container or previously decoded MeshCodec bytes.</param>
-    public static BfresSharp.Model.ResFile Read(System.ReadOnlyMemory<byte> data)
+    public static ResFile Read(ReadOnlyMemory<byte> data)
     {
         // The status is filled in by the decoder and picks the exception type when decoding
         // returns null.
-        McSharp.McStatus package = default;
+        McStatus status = default;
         if (IsPackage(data.Span))
         {
-            var decoded = McSharp.MeshCodec.DecompressMc(data.Span, ref package);
+            var decoded = MeshCodec.DecompressMc(data.Span, ref status);
             if (decoded is null)
             {
                 // An unsupported package version is reported apart from other decode failures so
                 // callers can tell a too-new file from a damaged one.
-                throw package == McSharp.McStatus.UnsupportedVersion
-                    ? new BfresUnsupportedException($"The MeshCodec package version is not supported: {package}")
-                    : new BfresFormatException($"The MeshCodec package could not be decoded: {package}");
+                throw status == McStatus.UnsupportedVersion
+                    ? new BfresUnsupportedException($"The MeshCodec package version is not supported: {status}")
+                    : new BfresFormatException($"The MeshCodec package could not be decoded: {status}");
             }
             // From here on the decoded bytes replace the package, so the header and platform
             // readers never see the MeshCodec wrapper.
@@ -46,9 +46,9 @@ public static class BfresFile
     }
 
     /// <summary>
-    /// Writes a BFRES container using the platform recorded in <see cref="BfresSharp.Model.ResFile.Platform"/>.
+    /// Writes a BFRES container using the platform recorded in <see cref="ResFile.Platform"/>.
     /// </summary>
-    public static byte[] Write(BfresSharp.Model.ResFile file) =>
+    public static byte[] Write(ResFile file) =>
         file.Platform != BfresPlatform.WiiU
             ? SwitchFileWriter.Write(file)
             : WiiUFileWriter.Write(file);
@@ -56,7 +56,7 @@ public static class BfresFile
     /// <summary>
     /// Writes a BFRES container to a stream.
     /// </summary>
-    public static void Write(BfresSharp.Model.ResFile file, Stream destination)
+    public static void Write(ResFile file, Stream destination)
     {
         // Matches the byte-array overload: only WiiU takes the WiiU writer, everything else is
         // written as Switch.
