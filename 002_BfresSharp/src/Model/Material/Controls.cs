@@ -1,7 +1,5 @@
 using BfresSharp.Gx2;
 
-using System.Numerics;
-
 namespace BfresSharp.Model.Material;
 
 internal static class Bits
@@ -30,11 +28,11 @@ internal static class Bits
 /// </summary>
 public struct AlphaControl
 {
-	private uint hf;
+	private uint _value;
 
-	public AlphaControl(uint value) => hf = value;
+	public AlphaControl(uint value) => _value = value;
 
-	public uint Value { readonly get => hf; set => hf = value; }
+	public uint Value { readonly get => _value; set => _value = value; }
 
 	/// <summary>Alpha test comparison function.</summary>
 	public GX2CompareFunction AlphaFunc { readonly get => (GX2CompareFunction)Bits.Get(Value, 0, 3); set => Value = Bits.Set(Value, 0, 3, (uint)value); }
@@ -50,11 +48,11 @@ public struct AlphaControl
 /// </summary>
 public struct PolygonControl
 {
-	private uint hf;
+	private uint _value;
 
-	public PolygonControl(uint value) => hf = value;
+	public PolygonControl(uint value) => _value = value;
 
-	public uint Value { readonly get => hf; set => hf = value; }
+	public uint Value { readonly get => _value; set => _value = value; }
 
 	/// <summary>Which winding faces the viewer.</summary>
 	public GX2FrontFaceMode FrontFace { readonly get => (GX2FrontFaceMode)Bits.Get(Value, 2, 1); set => Value = Bits.Set(Value, 2, 1, (uint)value); }
@@ -75,11 +73,11 @@ public struct PolygonControl
 /// </summary>
 public struct ColorControl
 {
-	private uint hf;
+	private uint _value;
 
-	public ColorControl(uint value) => hf = value;
+	public ColorControl(uint value) => _value = value;
 
-	public uint Value { readonly get => hf; set => hf = value; }
+	public uint Value { readonly get => _value; set => _value = value; }
 
 	/// <summary>The raster operation applied between source and destination colour.</summary>
 	public GX2LogicOp LogicOp { readonly get => (GX2LogicOp)Bits.Get(Value, 16, 8); set => Value = Bits.Set(Value, 16, 8, (uint)value); }
@@ -91,11 +89,11 @@ public struct ColorControl
 /// </summary>
 public struct BlendControl
 {
-	private uint hf;
+	private uint _value;
 
-	public BlendControl(uint value) => hf = value;
+	public BlendControl(uint value) => _value = value;
 
-	public uint Value { readonly get => hf; set => hf = value; }
+	public uint Value { readonly get => _value; set => _value = value; }
 
 	/// <summary>Factor applied to the source colour.</summary>
 	public GX2BlendFunction ColorSourceBlend { readonly get => (GX2BlendFunction)Bits.Get(Value, 0, 5); set => Value = Bits.Set(Value, 0, 5, (uint)value); }

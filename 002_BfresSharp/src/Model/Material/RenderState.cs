@@ -30,7 +30,7 @@ public sealed class RenderState
 	private const uint ModeMask = 3;
 
 	/// <summary>Constant blend colour.</summary>
-	public System.Numerics.Vector4 BlendColor { get; set; }
+	public Vector4 BlendColor { get; set; }
 
 	/// <summary>Blend mode stored in bits 4–5 of <see cref="Flags"/>.</summary>
 	public RenderStateBlendMode BlendMode
