@@ -18,19 +18,19 @@ public sealed class AnimCurve
     public uint AnimDataOffset { get; set; }
     public AnimCurveFrameType FrameType
     {
-        get => (AnimCurveFrameType)(ushort)(Flags & FrameTypeMask);
+        get => (AnimCurveFrameType)(Flags & FrameTypeMask);
         // The value is ORed in without shifting, so it must already sit inside the mask bits or it
         // will overwrite neighbouring fields.
         set => Flags = (ushort)((Flags & ~FrameTypeMask) | (ushort)value);
     }
     public AnimCurveKeyType KeyType
     {
-        get => (AnimCurveKeyType)(ushort)(Flags & KeyTypeMask);
+        get => (AnimCurveKeyType)(Flags & KeyTypeMask);
         set => Flags = (ushort)((Flags & ~KeyTypeMask) | (ushort)value);
     }
     public AnimCurveType CurveType
     {
-        get => (AnimCurveType)(ushort)(Flags & CurveTypeMask);
+        get => (AnimCurveType)(Flags & CurveTypeMask);
         set => Flags = (ushort)((Flags & ~CurveTypeMask) | (ushort)value);
     }
     public WrapMode PreWrap
@@ -78,16 +78,16 @@ public static class CurveData
     /// </summary>
     public static float[] ReadFrames(ByteView view, AnimCurveFrameType type, long at, int count)
     {
-        var a = new float[count];
+        var frames = new float[count];
         for (var i = 0; i < count; i++)
-            a[i] = type switch
+            frames[i] = type switch
             {
                 AnimCurveFrameType.Single => view.F32(at + (i * 4L)),
                 AnimCurveFrameType.Decimal10x5 => unchecked((short)view.U16(at + (i * 2L))) / 32f,
                 AnimCurveFrameType.Byte => view.U8(at + i),
                 _ => throw new BfresFormatException("Invalid frame type", at)
             };
-        return a;
+        return frames;
     }
     /// <summary>
     /// The branch order must match WriteKeys so that a read followed by a write reproduces the same
@@ -107,7 +107,7 @@ public static class CurveData
         {
             curve.BoolKeys = new bool[count];
             for (var i = 0; i < count; i++)
-                curve.BoolKeys[i] = ((view.U32(at + ((i / 32) * 4L))) >> (i % 32) & 1) !=
+                curve.BoolKeys[i] = (view.U32(at + ((i / 32) * 4L)) >> (i % 32) & 1) !=
                                     0;
         }
         else if (curve.CurveType == AnimCurveType.StepInt && single)
@@ -118,10 +118,9 @@ public static class CurveData
         }
         else
         {
-            var epk = curve.ElementsPerKey;
             // Keys are laid out flat, count times ElementsPerKey, and each element is KeyWidth
             // bytes wide.
-            curve.Keys = new float[count * epk];
+            curve.Keys = new float[count * curve.ElementsPerKey];
             var width = KeyWidth(curve.KeyType);
             for (var i = 0; i < curve.Keys.Length; i++)
                 curve.Keys[i] = ReadKey(view, curve.KeyType, at + (i * (long)width));
@@ -181,7 +180,7 @@ public static class CurveData
         return curve.CurveType switch
                {
                    AnimCurveType.Cubic => (hasBaseKeys ? 2 * 4 : 0) + (count * 2 * width),
-                   AnimCurveType.StepBool => ((count + 7) / 8),
+                   AnimCurveType.StepBool => (count + 7) / 8,
                    AnimCurveType.StepInt or AnimCurveType.StepFloat => count * width,
                    _ => count * width
                };
@@ -210,8 +209,8 @@ public static class CurveData
     public static object KeyBlock(AnimCurve curve)
     {
         if (UsesCompressedData(curve)) return curve.CompressedKeyData;
-        if (curve.CurveType == AnimCurveType.StepBool && curve.KeyType == 0) return curve.BoolKeys;
-        if (curve.CurveType == AnimCurveType.StepInt && curve.KeyType == 0) return curve.IntKeys;
+        if (curve.CurveType == AnimCurveType.StepBool && curve.KeyType == AnimCurveKeyType.Single) return curve.BoolKeys;
+        if (curve.CurveType == AnimCurveType.StepInt && curve.KeyType == AnimCurveKeyType.Single) return curve.IntKeys;
         return curve.Keys;
     }
     public static void WriteKeys(ByteBuilder output, AnimCurve curve)
