@@ -19,7 +19,7 @@ public sealed class SkeletalAnim
     /// <summary>
     /// Loop is bit 2. It is read-only here, as on <see cref="MaterialAnim"/>, so change it through Flags.
     /// </summary>
-    public bool Loop => (Flags & 4) != 0;
+    public bool Loop => (Flags & (uint)SkeletalAnimFlags.Looping) != 0;
 
     public int FrameCount { get; set; }
 

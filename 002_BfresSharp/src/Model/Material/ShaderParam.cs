@@ -96,7 +96,7 @@ public sealed class ShaderParam
 public static class ShaderParamValues
 {
 	/// <summary>True if the param encodes a floating-point type.</summary>
-	public static bool IsFloat(ShaderParamType type) => (byte)type is >= 12 and <= 31;
+	public static bool IsFloat(ShaderParamType type) => type is >= ShaderParamType.Float and <= ShaderParamType.TexSrtEx;
 
 	/// <summary>Decodes the value as Float32 data (valid only for floating-point types).</summary>
 	public static float[] ReadFloats(Material material, ShaderParam param, bool bigEndian)

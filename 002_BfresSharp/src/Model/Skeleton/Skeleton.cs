@@ -15,7 +15,7 @@ public sealed class Skeleton
     private const uint RotationMask = 0x7000;
 
     /// <summary>The raw flag word, whose fields <see cref="FlagsScaling"/> and <see cref="FlagsRotation"/> expose.</summary>
-    public uint RawFlags { get; set; } = 0x200;
+    public uint RawFlags { get; set; } = (uint)SkeletalAnimFlagsScale.Maya;
 
     /// <summary>The scaling mode of the bone transforms.</summary>
     public SkeletalAnimFlagsScale FlagsScaling
