@@ -53,7 +53,7 @@ public sealed class Sampler
 	public TexFilter Expand
 	{
 		// Default FilterFlags 0x2A = 0b10_10_10 reads 2 for Mip, Expand and Shrink alike.
-		get => (TexFilter)(byte)((FilterFlags & ExpandMask) >> 2);
+		get => (TexFilter)((FilterFlags & ExpandMask) >> 2);
 		// The incoming value is not masked, so only TexFilter values 0–3 stay inside bits 2–3. A
 		// larger value also sets bits of the neighbouring fields.
 		set => FilterFlags = (ushort)((FilterFlags & ~ExpandMask) | ((byte)value << 2));
@@ -62,7 +62,7 @@ public sealed class Sampler
 	/// <summary>Minification filter (downscaling a mip for a surface covering fewer screen pixels).</summary>
 	public TexFilter Shrink
 	{
-		get => (TexFilter)(byte)((FilterFlags & ShrinkMask) >> 4);
+		get => (TexFilter)((FilterFlags & ShrinkMask) >> 4);
 		// Same rule: only values 0–3 fit bits 4–5.
 		set => FilterFlags = (ushort)((FilterFlags & ~ShrinkMask) | ((byte)value << 4));
 	}
@@ -70,7 +70,7 @@ public sealed class Sampler
 	/// <summary>Mipmap-interpolation filter.</summary>
 	public TexFilter Mip
 	{
-		get => (TexFilter)(byte)(FilterFlags & MipMask);
+		get => (TexFilter)(FilterFlags & MipMask);
 		// Same rule for bits 0–1. Other bits of FilterFlags are kept.
 		set => FilterFlags = (ushort)((FilterFlags & ~MipMask) | (byte)value);
 	}
