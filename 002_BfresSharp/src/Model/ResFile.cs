@@ -1,6 +1,5 @@
 using BfresSharp.Container;
 using BfresSharp.Model.Animation;
-using BfresSharp.Model.Skeleton;
 using BfresSharp.Model.Texture;
 
 namespace BfresSharp.Model;

@@ -1,5 +1,4 @@
 using BfresSharp.Model.Geometry;
-using BfresSharp.Model.Material;
 using BfresSharp.Model.Skeleton;
 
 namespace BfresSharp.Model;

@@ -4,7 +4,7 @@ using System.Numerics;
 namespace BfresSharp.Model.Geometry;
 
 /// <summary>
-/// One draw unit of a <see cref="Model"/>: references to a material, bone and
+/// One draw unit of a <see cref="ResModel"/>: references to a material, bone and
 /// vertex buffer, one or more index-buffer primitives (<see cref="Mesh"/>),
 /// key shapes, sub-mesh bounds and an optional cluster blob.
 /// </summary>

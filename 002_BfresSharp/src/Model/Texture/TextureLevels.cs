@@ -20,7 +20,7 @@ public static class TextureLevels
         level);
 
     /// <returns>How many slices the level holds; at least one.</returns>
-    public static int SliceCount(Texture texture, int level) => (int)Math.Max(1u, TextureLevels.Info(texture, level).Depth);
+    public static int SliceCount(Texture texture, int level) => (int)Math.Max(1u, Info(texture, level).Depth);
 
     /// <returns>One mip's tiled (swizzled) surface bytes; an empty span when the texture does not hold it.</returns>
     public static ReadOnlySpan<byte> Surface(Texture texture, int level)
