@@ -44,17 +44,17 @@ internal static class AnimMapper
         };
 
         // The slice of the flat curve and constant tables each group starts at.
-        var start = 0;
+        var curveStart = 0;
         // This is the running start of each material in the flat constant table; it is the
-        // constant counterpart of start.
-        var end = 0;
+        // constant counterpart of curveStart.
+        var constantStart = 0;
         foreach (var item in anim.Items)
         {
             // The running starts are passed in so each material can derive its absolute indices.
             // Materials must be visited in file order, or every later offset shifts.
-            document.Materials.Add(ToDocument(item, textures, start, end, names));
-            start += item.Curves.Count;
-            end += item.Constants.Count;
+            document.Materials.Add(ToDocument(item, textures, curveStart, constantStart, names));
+            curveStart += item.Curves.Count;
+            constantStart += item.Constants.Count;
         }
         // Bits 1 and 4 of the flags are excluded from OtherFlags because Loop and Baked carry
         // them; FromDocument puts them back from those fields.
@@ -116,7 +116,7 @@ internal static class AnimMapper
         {
             // The float curves come first and the int curves follow them in one contiguous run
             // starting at BeginCurve. The split below depends on that order.
-            var counts = info.FloatCurveCount + info.IntCurveCount;
+            var curveCount = info.FloatCurveCount + info.IntCurveCount;
             var parameter = new ParamDocument
             {
                 Name = names.Show(info.Name, info.NameHash),
@@ -125,8 +125,8 @@ internal static class AnimMapper
                 BeginConstant = info.BeginConstant == constantCursor ? null : info.BeginConstant,
             };
             // Take is bounds-guarded, so a begin index past the table yields fewer curves than
-            // counts and never throws.
-            var curves = Take(item.Curves, claimedCurves, info.BeginCurve, counts)
+            // curveCount and never throws.
+            var curves = Take(item.Curves, claimedCurves, info.BeginCurve, curveCount)
                 .Select(curve => ToDocument(curve, null)).ToList();
             parameter.Curves = curves.Take(info.FloatCurveCount).ToList() is { Count: > 0 } floatCurves ? floatCurves : null;
             parameter.IntCurves = curves.Skip(info.FloatCurveCount).ToList() is { Count: > 0 } intCurves ? intCurves : null;
@@ -136,7 +136,7 @@ internal static class AnimMapper
             ParamShortForm.Compact(parameter);
             // The cursors advance by the declared counts even when Take found fewer entries. This
             // keeps them matched to FromDocument, which appends in declaration order.
-            curveCursor += counts;
+            curveCursor += curveCount;
             constantCursor += info.ConstantCount;
             parameters.Add(parameter);
         }
@@ -300,15 +300,15 @@ internal static class AnimMapper
         int curveStart, int visualConstantStart, int visualCurves, int visualConstants) =>
         new()
         {
-            ShaderParamCurve = parameters > 0 ? Cast(curveStart) : None,
-            TexturePatternCurve = patterns > 0 ? Cast(curveStart + patternStart) : None,
-            VisualConstant = visualConstants > 0 ? Cast(visualConstantStart) : None,
-            VisualCurve = visualCurves > 0 ? Cast(curveStart + patternEnd) : None,
+            ShaderParamCurve = parameters > 0 ? Saturate(curveStart) : None,
+            TexturePatternCurve = patterns > 0 ? Saturate(curveStart + patternStart) : None,
+            VisualConstant = visualConstants > 0 ? Saturate(visualConstantStart) : None,
+            VisualCurve = visualCurves > 0 ? Saturate(curveStart + patternEnd) : None,
             BeginVisualConstant = visualConstants > 0 ? (ushort)0 : None,
         };
 
     /// <summary>Saturates at the file's 16-bit cursor width.</summary>
-    private static ushort Cast(int value) => (ushort)Math.Clamp(value, 0, 65535);
+    private static ushort Saturate(int value) => (ushort)Math.Clamp(value, 0, 65535);
 
     /// <summary>
     /// All five indices must match for the indices to be omitted; a single difference writes them
@@ -537,11 +537,11 @@ internal static class AnimMapper
                 return keys;
             }
             var width = curve.ElementsPerKey;
-            var single = curve.CurveType is AnimCurveType.BakedFloat or AnimCurveType.StepInt
+            var travelsRaw = curve.CurveType is AnimCurveType.BakedFloat or AnimCurveType.StepInt
                 or AnimCurveType.BakedInt or AnimCurveType.StepBool or AnimCurveType.BakedBool;
             // The remaining step and baked types have no per-key float layout here, and they
             // travel raw. The float array must hold exactly width values per frame.
-            if (single || curve.Keys.Length != count * width) return null;
+            if (travelsRaw || curve.Keys.Length != count * width) return null;
             for (var key = 0; key < count; key++)
             {
                 var values = curve.Keys.AsSpan(key * width, width);
