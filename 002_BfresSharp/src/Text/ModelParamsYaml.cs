@@ -79,14 +79,14 @@ public static class ModelParamsYaml
             }
             // A material with no `params` changes nothing. A parameter left out of the file keeps
             // its stored value.
-            foreach (var text in entry.Params ?? [])
+            foreach (var written in entry.Params ?? [])
             {
-                var paramName = text.Name ?? throw new BfresFormatException($"A parameter of {materialName} needs a name");
+                var paramName = written.Name ?? throw new BfresFormatException($"A parameter of {materialName} needs a name");
                 if (!copies.TryGetValue(paramName, out var queue) || queue.Count == 0)
                     throw new BfresFormatException($"{materialName} has no parameter \"{paramName}\" (or it is listed more times than it exists)");
                 // Copies are used in stored order, so the n-th entry in the file with a given name
                 // goes to the n-th stored copy of that name.
-                Write(material, queue.Dequeue(), text, paramName, materialName, bigEndian);
+                Write(material, queue.Dequeue(), written, paramName, materialName, bigEndian);
             }
         }
     }
@@ -108,7 +108,7 @@ public static class ModelParamsYaml
         return document;
     }
 
-    private static void Write(Material material, ShaderParam param, ModelParamDocument text,
+    private static void Write(Material material, ShaderParam param, ModelParamDocument written,
         string name, string materialName, bool bigEndian)
     {
         // The component count comes from the stored size at 4 bytes each, so a 16-byte parameter
@@ -116,11 +116,11 @@ public static class ModelParamsYaml
         var components = param.DataSize / 4;
         if (ShaderParamValues.IsFloat(param.Type))
         {
-            if (text.Int != null || text.Ints != null)
+            if (written.Int != null || written.Ints != null)
                 throw new BfresFormatException($"{materialName}.{name} is a {param.Type}: write its numbers as value or values, not ints");
             // `values` wins over `value`, and `value` wins over `color`; a colour always gives
             // four components.
-            var values = text.Values ?? (text.Value is { } one ? [one] : text.Color != null ? ParseColor(text.Color) :
+            var values = written.Values ?? (written.Value is { } one ? [one] : written.Color != null ? ParseColor(written.Color) :
                 throw new BfresFormatException($"{materialName}.{name} needs value or values"));
             if (values.Length != components)
                 throw new BfresFormatException($"{materialName}.{name} is a {param.Type} and takes {components} number(s), but has {values.Length}");
@@ -131,9 +131,9 @@ public static class ModelParamsYaml
         }
         else
         {
-            if (text.Value != null || text.Values != null || text.Color != null)
+            if (written.Value != null || written.Values != null || written.Color != null)
                 throw new BfresFormatException($"{materialName}.{name} is a {param.Type}: write its numbers as int or ints, not values");
-            var values = text.Ints ?? (text.Int is { } one ? [one] : throw new BfresFormatException($"{materialName}.{name} needs int or ints"));
+            var values = written.Ints ?? (written.Int is { } one ? [one] : throw new BfresFormatException($"{materialName}.{name} needs int or ints"));
             if (values.Length != components)
                 throw new BfresFormatException($"{materialName}.{name} is a {param.Type} and takes {components} number(s), but has {values.Length}");
             if (!values.SequenceEqual(ShaderParamValues.ReadInts(material, param, bigEndian)))
@@ -155,9 +155,9 @@ public static class ModelParamsYaml
         // or lower case.
         if (digits.Length is not (6 or 8) || !digits.All(Uri.IsHexDigit))
             throw new BfresFormatException($"Color \"{text}\" is not #RRGGBB or #RRGGBBAA");
-        var bytes = Enumerable.Range(0, digits.Length / 2)
+        var channels = Enumerable.Range(0, digits.Length / 2)
             .Select(index => Convert.ToInt32(digits.Substring(index * 2, 2), 16) / 255f).ToArray();
-        return bytes.Length == 4 ? bytes : [.. bytes, 1f];
+        return channels.Length == 4 ? channels : [.. channels, 1f];
     }
 }
 
