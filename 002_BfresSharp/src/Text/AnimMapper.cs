@@ -68,7 +68,7 @@ internal static class AnimMapper
             Name = document.Name,
             Path = document.Path,
             FrameCount = document.Frames,
-            Flags = (ushort)((document.OtherFlags ?? 0) & ~5 | (document.Baked != false ? 1 : 0) | (document.Loop ? 4 : 0)),
+            Flags = (ushort)((document.OtherFlags ?? 0) & ~5 | (document.Baked ? 1 : 0) | (document.Loop ? 4 : 0)),
             Pad = document.Pad ?? 0,
             BakedSize = document.BakedSize ?? 0,
             BindIndices = document.BindIndices,
@@ -150,7 +150,7 @@ internal static class AnimMapper
             var pattern = new PatternDocument
             {
                 Name = names.Show(info.Name, info.NameHash),
-                SubBind = info.SubBindIndex == -1 ? null : (sbyte)info.SubBindIndex,
+                SubBind = info.SubBindIndex == -1 ? null : info.SubBindIndex,
             };
             // A non-negative curve index means a curve-driven pattern. Its BeginConstant is kept
             // only as a raw field, and no constant is claimed for it.

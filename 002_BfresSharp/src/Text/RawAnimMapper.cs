@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -195,7 +194,7 @@ internal static class RawAnimMapper
             PreWrap = curve.PreWrap.ToString(),
             PostWrap = curve.PostWrap.ToString(),
             Compressed = curve.IsCompressed,
-            ExtraFlags = (ushort)((curve.Flags & ~NamedMask) is var extra and not 0 ? extra : 0),
+            ExtraFlags = (ushort)(curve.Flags & ~NamedMask),
             AnimDataOffset = curve.AnimDataOffset,
             StartFrame = curve.StartFrame,
             EndFrame = curve.EndFrame,
@@ -256,7 +255,7 @@ internal static class RawAnimMapper
     {
         Name = name,
         Type = entry.Type.ToString(),
-        Values = [.. ((IEnumerable)entry.Value).Cast<object>().Select(value => Convert.ToString(value, CultureInfo.InvariantCulture) ?? "")],
+        Values = [.. entry.Value.Cast<object>().Select(value => Convert.ToString(value, CultureInfo.InvariantCulture) ?? "")],
         Reserved = entry.Reserved.All(b => b == 0) ? null : Convert.ToHexString(entry.Reserved),
     };
 
