@@ -73,13 +73,13 @@ public sealed class WiiUDictTreeBuilder : IDictTreeBuilder
         // subtree.
         if (Direction(name, differingBit) is 1)
         {
-            left[index] = (ushort)target;
+            left[index] = target;
             right[index] = index;
         }
         else
         {
             left[index] = index;
-            right[index] = (ushort)target;
+            right[index] = target;
         }
 
         if (Direction(name, reference[parent]) is 1)
