@@ -34,10 +34,9 @@ public static class BfresHeaderReader
     /// <exception cref="BfresFormatException">Thrown when the magic, byte order mark, or size is wrong.</exception>
     public static BfresHeader Read(ReadOnlyMemory<byte> data)
     {
-        string? error;
         // Every null result from Parse comes with a message, so the exception always carries a
         // reason.
-        BfresHeader? header = Parse(data, out error);
+        BfresHeader? header = Parse(data, out string? error);
         return header ?? throw new BfresFormatException(error);
     }
 
@@ -47,9 +46,8 @@ public static class BfresHeaderReader
     /// </summary>
     public static bool TryRead(ReadOnlyMemory<byte> data, [NotNullWhen(true)] out BfresHeader? header)
     {
-        string? error;
         // The reason is discarded here. Only whether a header was found is reported.
-        header = Parse(data, out error);
+        header = Parse(data, out _);
         return header is not null;
     }
 
