@@ -2,7 +2,6 @@ using System.Buffers.Binary;
 using System.Globalization;
 using BfresSharp.Errors;
 using BfresSharp.Model.Animation;
-using MaterialAnim = BfresSharp.Model.Animation.MaterialAnim;
 
 namespace BfresSharp.Text;
 

@@ -7,7 +7,6 @@ using YamlDotNet.Serialization.EventEmitters;
 using YamlDotNet.Serialization.NamingConventions;
 using BfresSharp.Errors;
 using BfresSharp.Model.Animation;
-using BfresSharp.Model.Material;
 
 namespace BfresSharp.Text;
 
@@ -35,7 +34,7 @@ public static class MaterialAnimYaml
         .WithNamingConvention(CamelCaseNamingConvention.Instance)
         .Build();
 
-    internal sealed class CompactEventEmitter(YamlDotNet.Serialization.IEventEmitter next) : ChainedEventEmitter(next)
+    internal sealed class CompactEventEmitter(IEventEmitter next) : ChainedEventEmitter(next)
     {
         // The small records go on a single line: `- { name: lodBias, type: Float, value: 1.0 }`.
         private static readonly HashSet<Type> OneLineRecords =

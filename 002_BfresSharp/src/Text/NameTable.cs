@@ -1,5 +1,4 @@
 using System.Globalization;
-using BfresSharp.Model.Animation;
 
 namespace BfresSharp.Text;
 
