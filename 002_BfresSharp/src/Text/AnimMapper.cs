@@ -307,7 +307,7 @@ internal static class AnimMapper
         };
 
     /// <summary>Saturates at the file's 16-bit cursor width.</summary>
-    private static ushort Saturate(int value) => (ushort)Math.Clamp(value, 0, 65535);
+    private static ushort Saturate(int value) => (ushort)Math.Clamp(value, 0, ushort.MaxValue);
 
     /// <summary>
     /// All five indices must match for the indices to be omitted; a single difference writes them
@@ -447,7 +447,7 @@ internal static class AnimMapper
         };
         // The compressed bit was cleared with NamedMask above and is restored only from
         // Compressed, so it has to be set after the other flags.
-        if (document.Compressed == true) curve.Flags |= 0x4000;
+        if (document.Compressed == true) curve.Flags |= AnimCurve.CompressedFlag;
 
         if (document.Keys is { } keys)
         {

@@ -29,7 +29,7 @@ internal static class RawAnimMapper
     /// Bit 14 is the compressed flag. Anything outside this mask round-trips through ExtraFlags, so
     /// a new named field must be added here or its bits are written twice.
     /// </summary>
-    private const ushort NamedMask = FrameTypeMask | KeyTypeMask | CurveTypeMask | WrapMask | (1 << 14);
+    private const ushort NamedMask = FrameTypeMask | KeyTypeMask | CurveTypeMask | WrapMask | AnimCurve.CompressedFlag;
 
     /// <summary>The document for an animation.</summary>
     public static RawAnimDocument ToDocument(MaterialAnim anim) => new()
@@ -238,7 +238,7 @@ internal static class RawAnimMapper
 
         // Bit 14 is taken from Compressed alone, replacing any copy that came in through
         // ExtraFlags.
-        curve.Flags = (ushort)((curve.Flags & ~(1 << 14)) | (document.Compressed ? 1 << 14 : 0));
+        curve.Flags = (ushort)((curve.Flags & ~AnimCurve.CompressedFlag) | (document.Compressed ? AnimCurve.CompressedFlag : 0));
 
         // Without hex, CompressedKeyData is left at the AnimCurve default, and the curve is built
         // from the key arrays.
