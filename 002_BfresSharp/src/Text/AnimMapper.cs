@@ -55,7 +55,7 @@ internal static class AnimMapper
             curveStart += item.Curves.Count;
             constantStart += item.Constants.Count;
         }
-        // Bits 1 and 4 of the flags are excluded from OtherFlags because Loop and Baked carry
+        // Bits 0 and 2 of the flags are excluded from OtherFlags because Loop and Baked carry
         // them; FromDocument puts them back from those fields.
         return document;
     }
