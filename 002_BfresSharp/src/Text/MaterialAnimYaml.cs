@@ -109,9 +109,8 @@ public static class MaterialAnimYaml
             var numbers = match.Groups["numbers"].Value.Split(',').Select(text =>
                 float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : float.NaN).ToArray();
             string swatch;
-            // Only three or four components get a swatch: `(uint)(Length - 3) <= 1` is true for 3
-            // and 4 and wraps to a large value for anything shorter.
-            if ((uint)(numbers.Length - 3) <= 1 && !numbers.Any(float.IsNaN))
+            // Only three or four components get a swatch.
+            if (numbers.Length is 3 or 4 && !numbers.Any(float.IsNaN))
             {
                 // Alpha is left out of the swatch. Each channel is clamped to 0 to 1 and scaled,
                 // so 0.5 gives 128, hex 80, and 1.2 gives FF.
