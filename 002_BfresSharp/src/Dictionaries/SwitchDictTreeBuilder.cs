@@ -5,7 +5,7 @@ using System.Text;
 
 namespace BfresSharp.Dictionaries;
 
-/// <summary>Builds and looks up radix trees as the Switch binary format stores them.</summary>
+/// <summary>Builds radix trees as the Switch binary format stores them.</summary>
 /// <remarks>
 /// Branching is on the first bit at which keys differ, counting from each key's last byte.
 /// A link that leads back up the tree marks a leaf.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace BfresSharp.Dictionaries;
 
-/// <summary>Builds and looks up radix trees as the Wii U binary format stores them.</summary>
+/// <summary>Builds radix trees as the Wii U binary format stores them.</summary>
 public sealed class WiiUDictTreeBuilder : IDictTreeBuilder
 {
     private const uint RootReference = 0xffffffff;
