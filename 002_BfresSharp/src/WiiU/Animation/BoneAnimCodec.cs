@@ -1,7 +1,5 @@
 using System.Numerics;
-using BfresSharp.Binary;
 using BfresSharp.Errors;
-using BfresSharp.Model;
 using BfresSharp.Model.Animation;
 using BfresSharp.WiiU.IO;
 

@@ -1,5 +1,4 @@
 using System.Text;
-using BfresSharp.Binary;
 using BfresSharp.Model;
 using BfresSharp.WiiU.IO;
 

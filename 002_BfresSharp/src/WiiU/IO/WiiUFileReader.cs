@@ -2,7 +2,6 @@ using BfresSharp.Binary;
 using BfresSharp.Container;
 using BfresSharp.Errors;
 using BfresSharp.Model;
-using BfresSharp.Model.Animation;
 using BfresSharp.Model.Texture;
 using BfresSharp.WiiU.Animation;
 using BfresSharp.WiiU.Common;

@@ -1,5 +1,4 @@
 using BfresSharp.Model;
-using BfresSharp.Model.Animation;
 using BfresSharp.WiiU.Animation;
 using BfresSharp.WiiU.Common;
 using BfresSharp.WiiU.Models;

@@ -1,6 +1,5 @@
 using System.Text;
 using BfresSharp.Binary;
-using BfresSharp.Dictionaries;
 using BfresSharp.Model;
 
 namespace BfresSharp.WiiU.IO;

@@ -1,4 +1,3 @@
-using System.Numerics;
 using BfresSharp.Binary;
 using BfresSharp.Model.Skeleton;
 using BfresSharp.WiiU.Common;

@@ -1,8 +1,6 @@
-using System.Runtime.CompilerServices;
 using BfresSharp.Binary;
 using BfresSharp.Model;
 using BfresSharp.Model.Material;
-using BfresSharp.Model.Texture;
 using BfresSharp.WiiU.Common;
 using BfresSharp.WiiU.IO;
 using BfresSharp.WiiU.Texture;

@@ -1,6 +1,4 @@
-using System.Numerics;
 using System.Runtime.CompilerServices;
-using BfresSharp.Binary;
 using BfresSharp.Model.Geometry;
 using BfresSharp.WiiU.IO;
 

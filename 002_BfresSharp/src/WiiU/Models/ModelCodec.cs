@@ -1,7 +1,6 @@
 using BfresSharp.Binary;
 using BfresSharp.Model;
 using BfresSharp.Model.Geometry;
-using BfresSharp.Model.Material;
 using BfresSharp.Model.Skeleton;
 using BfresSharp.WiiU.IO;
 using BfresSharp.WiiU.Common;

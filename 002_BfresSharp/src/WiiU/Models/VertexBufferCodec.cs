@@ -1,4 +1,3 @@
-using BfresSharp.Binary;
 using BfresSharp.Model.Geometry;
 using BfresSharp.WiiU.IO;
 
@@ -59,7 +58,7 @@ public static class VertexBufferCodec
     /// the attribute dictionary.
     /// </summary>
     public static void PlaceChildren(WiiUWriter writer, VertexBuffer buffer)
-        => writer.Place(buffer.Attributes.Values, buffer.Streams, (object)buffer.Attributes);
+        => writer.Place(buffer.Attributes.Values, buffer.Streams, buffer.Attributes);
 
     // ---- VertexAttrib ------------------------------------------------------
 

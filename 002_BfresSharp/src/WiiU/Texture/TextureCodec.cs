@@ -1,6 +1,4 @@
-using BfresSharp.Binary;
 using BfresSharp.Gx2;
-using BfresSharp.Model;
 using BfresSharp.Model.Texture;
 using BfresSharp.WiiU.Common;
 using BfresSharp.WiiU.IO;
