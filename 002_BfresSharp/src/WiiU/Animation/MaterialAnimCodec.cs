@@ -24,7 +24,7 @@ public static class MaterialAnimCodec
 
         var anim = ReadCommon(reader, at);
         // Param animations keep the item count at 0x14 and use 32-byte items.
-        anim.Items = reader.ReadList(at + 0x2C, view.U16(at + 0x14), 32, o =>
+        anim.Items = reader.ReadList(at + 0x2C, view.U16(at + 0x14), MaterialAnimItemCodec.ParamItemSize, o =>
             MaterialAnimItemCodec.ReadParam(reader, o));
         anim.UserData = UserDataCodec.ReadDict(reader, at + 0x30);
         return anim;
@@ -38,7 +38,7 @@ public static class MaterialAnimCodec
         var anim = ReadCommon(reader, at);
         // Pattern animations keep the item count at 0x16, after the texture count, and use 28-byte
         // items.
-        anim.Items = reader.ReadList(at + 0x2C, view.U16(at + 0x16), 28, o =>
+        anim.Items = reader.ReadList(at + 0x2C, view.U16(at + 0x16), MaterialAnimItemCodec.PatternItemSize, o =>
             MaterialAnimItemCodec.ReadPattern(reader, o));
         // Only the dict's values are kept, so texture names come back in dict order and the dict
         // keys are dropped.

@@ -34,7 +34,7 @@ public static class SkeletalAnimCodec
             Flags = view.U32(at + 0xC),
             FrameCount = view.I32(at + 0x10),
             BakedSize = view.U32(at + 0x1C),
-            BoneAnims = reader.ReadList(at + 0x20, boneCount, 0x18, o =>
+            BoneAnims = reader.ReadList(at + 0x20, boneCount, BoneAnimCodec.Size, o =>
                 BoneAnimCodec.Read(reader, o)),
             UserData = UserDataCodec.ReadDict(reader, at + 0x2C),
         };

@@ -37,7 +37,7 @@ public static class ShapeCodec
             VertexBufferIndex = view.U16(at + 18),
             VertexSkinCount = view.U8(at + 22),
             TargetAttribCount = view.U8(at + 25),
-            Meshes = reader.ReadList(at + 36, meshCount, 28, (offset) => MeshCodec.Read(reader, offset)),
+            Meshes = reader.ReadList(at + 36, meshCount, MeshCodec.Size, (offset) => MeshCodec.Read(reader, offset)),
             KeyShapes = reader.ReadDict(at + 44, (offset) => ReadKeyShape(view, offset)),
         };
         // The skin index list is optional; a zero offset leaves the default list, and its count

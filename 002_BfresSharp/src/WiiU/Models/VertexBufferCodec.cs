@@ -115,6 +115,6 @@ public static class VertexBufferCodec
             .U32(0);
         // Empty data is passed as null, and the stream data goes to the vertex data rank with
         // 64-byte alignment.
-        writer.Block(stream.Data.IsEmpty ? null : stream.Data, new Layout(DataAlignment, 1));
+        writer.Block(stream.Data.IsEmpty ? null : stream.Data, new Layout(DataAlignment, DataRank));
     }
 }
