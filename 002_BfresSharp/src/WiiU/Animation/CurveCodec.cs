@@ -42,9 +42,9 @@ public static class CurveCodec
         var keyCount = view.U16(at + 0x2);
         // The frame and key pointers follow the optional delta, so they sit four bytes later when
         // it is present.
-        var keyStep = hasDelta ? 0x1C : 0x18;
-        var frameOffset = reader.Offset(at + keyStep);
-        var keyOffset = reader.Offset(at + keyStep + 4);
+        var pointersOffset = hasDelta ? 0x1C : 0x18;
+        var frameOffset = reader.Offset(at + pointersOffset);
+        var keyOffset = reader.Offset(at + pointersOffset + 4);
 
         // A null frame pointer gives an empty frame array rather than a read of zero frames at
         // offset zero.

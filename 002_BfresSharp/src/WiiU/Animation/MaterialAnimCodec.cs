@@ -125,13 +125,13 @@ public static class MaterialAnimCodec
         var view = reader.View;
         // The word at 0xC is split into flags in the low half and padding in the high half;
         // WriteCommon joins them back the same way.
-        var magicBits = view.U32(at + 0xC);
+        var flagsWord = view.U32(at + 0xC);
         var anim = new MaterialAnim
         {
             Name = reader.String(at + 0x4) ?? "",
             Path = reader.String(at + 0x8) ?? "",
-            Flags = (ushort)magicBits,
-            Pad = (ushort)(magicBits >> 16),
+            Flags = (ushort)flagsWord,
+            Pad = (ushort)(flagsWord >> 16),
             FrameCount = view.I32(at + 0x10),
             BakedSize = view.U32(at + 0x20),
         };

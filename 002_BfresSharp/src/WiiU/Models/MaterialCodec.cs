@@ -87,10 +87,10 @@ public static class MaterialCodec
         writer.List(refs, (reference, _) => WriteTextureRef(writer, reference, textures), true); // 0x28
         // Samplers are written twice, as a list at 0x2C and a dictionary at 0x30, and the same key
         // index is passed to both.
-        writer.List(material.Samplers.Values, (sampler, at) =>
-            ShaderCodec.WriteSampler(writer, sampler, material.Samplers.Keys[at], at), true); // 0x2C
-        writer.Dict(material.Samplers, (sampler, at) =>
-            ShaderCodec.WriteSampler(writer, sampler, material.Samplers.Keys[at], at)); // 0x30
+        writer.List(material.Samplers.Values, (sampler, samplerIndex) =>
+            ShaderCodec.WriteSampler(writer, sampler, material.Samplers.Keys[samplerIndex], samplerIndex), true); // 0x2C
+        writer.Dict(material.Samplers, (sampler, samplerIndex) =>
+            ShaderCodec.WriteSampler(writer, sampler, material.Samplers.Keys[samplerIndex], samplerIndex)); // 0x30
         writer.List(material.ShaderParams.Values, (param, _) =>
             ShaderCodec.WriteParam(writer, param), false); // 0x34
         writer.Dict(material.ShaderParams, (param, _) =>
@@ -99,13 +99,13 @@ public static class MaterialCodec
         writer.Custom(material.ShaderParamData.Length == 0 ? null : material.ShaderParamData, () =>
             out_.Bytes(material.ShaderParamData)); // 0x3C
         UserDataCodec.WriteDict(writer, material.UserData); // 0x40
-        var volatileFlagBitCount = writer.Array(() => out_.Bytes(material.VolatileFlags)); // 0x44
+        var volatileFlags = writer.Array(() => out_.Bytes(material.VolatileFlags)); // 0x44
         out_.U32(0); // pad
         writer.PlaceValues(material.RenderInfos);
         // Placement order decides where child data lands after the record, so reordering these
         // calls moves offsets in the output.
         writer.Place(material.RenderState, refs, material.Samplers.Values, material.ShaderParams.Values,
-            material.ShaderParamData, volatileFlagBitCount, material.ShaderAssign);
+            material.ShaderParamData, volatileFlags, material.ShaderAssign);
         writer.Place(material.RenderInfos, material.Samplers, material.ShaderParams);
         writer.PlaceAll(material.UserData);
     }

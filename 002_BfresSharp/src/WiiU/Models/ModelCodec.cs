@@ -48,12 +48,12 @@ public static class ModelCodec
         writer.Name(model.Name);
         writer.Name(model.Path);
 
-        writer.Item(model.Skeleton, -1, (skeleton, at) => SkeletonCodec.Write(writer, skeleton, at));
-        writer.List(model.VertexBuffers, (buffer, at) => VertexBufferCodec.Write(writer, buffer, at));
+        writer.Item(model.Skeleton, -1, (skeleton, index) => SkeletonCodec.Write(writer, skeleton, index));
+        writer.List(model.VertexBuffers, (buffer, index) => VertexBufferCodec.Write(writer, buffer, index));
         // A shape whose vertex buffer index is out of range gets a null buffer reference rather
         // than an exception.
-        writer.Dict(model.Shapes, (shape, at) => ShapeCodec.Write(writer, shape, BufferOf(model, shape), at));
-        writer.Dict(model.Materials, (material, at) => MaterialCodec.Write(writer, material, textures, at));
+        writer.Dict(model.Shapes, (shape, index) => ShapeCodec.Write(writer, shape, BufferOf(model, shape), index));
+        writer.Dict(model.Materials, (material, index) => MaterialCodec.Write(writer, material, textures, index));
         UserDataCodec.WriteDict(writer, model.UserData);
 
         b.U16((ushort)model.VertexBuffers.Count)

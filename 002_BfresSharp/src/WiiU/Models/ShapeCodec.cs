@@ -83,8 +83,8 @@ public static class ShapeCodec
             b.F32(shape.Radii.Count > 0 ? shape.Radii[0] : 0);
         }
 
-        writer.Item(buffer, -1, (vertices, at) => VertexBufferCodec.Write(writer, vertices, at));
-        writer.List(shape.Meshes, (mesh, at) => MeshCodec.Write(writer, mesh, at), pointWhenEmpty: false);
+        writer.Item(buffer, -1, (vertices, bufferIndex) => VertexBufferCodec.Write(writer, vertices, bufferIndex));
+        writer.List(shape.Meshes, (mesh, meshIndex) => MeshCodec.Write(writer, mesh, meshIndex), pointWhenEmpty: false);
         object? indices = writer.Array(() => WriteShorts(b, shape.SkinBoneIndices));
         writer.Dict(shape.KeyShapes, (key, _) => WriteKeyShape(b, key));
         WriteBounds(writer, shape);

@@ -59,10 +59,10 @@ public static class SkeletonCodec
             .U16((ushort)skeleton.NumSmoothMatrices)
             .U16((ushort)skeleton.NumRigidMatrices)
             .U16(0);
-        writer.Dict(skeleton.Bones, (bone, at) => BoneCodec.Write(writer, bone, at));
+        writer.Dict(skeleton.Bones, (bone, boneIndex) => BoneCodec.Write(writer, bone, boneIndex));
         // Bones are written both as a dictionary and as a flat list, pointing at the same bone
         // records.
-        writer.List(skeleton.Bones.Values, (bone, at) => BoneCodec.Write(writer, bone, at), pointWhenEmpty: false);
+        writer.List(skeleton.Bones.Values, (bone, boneIndex) => BoneCodec.Write(writer, bone, boneIndex), pointWhenEmpty: false);
         object? indices = writer.Array(() =>
         {
             foreach (ushort value in skeleton.MatrixToBoneList)
