@@ -44,19 +44,19 @@ public static class BoneCodec
     /// </summary>
     public static void Write(WiiUWriter writer, Bone bone, int index)
     {
-        var out_ = writer.Out;
+        var output = writer.Out;
         // The name pointer comes first at 0x00; the record has no magic.
         writer.Name(bone.Name); // 0x00
         // The bone's own index is written from the argument at 0x04, and the reader ignores it;
         // negative indices wrap, so -1 is written as 0xFFFF.
-        out_.U16((ushort)index)
+        output.U16((ushort)index)
             .U16((ushort)bone.ParentIndex).U16((ushort)bone.SmoothMatrixIndex)
             .U16((ushort)bone.RigidMatrixIndex).U16((ushort)bone.BillboardIndex)
             .U16((ushort)bone.UserData.Count)
             .U32(bone.RawFlags);
-        out_.F32(bone.Scale.X).F32(bone.Scale.Y).F32(bone.Scale.Z);
-        out_.F32(bone.Rotation.X).F32(bone.Rotation.Y).F32(bone.Rotation.Z).F32(bone.Rotation.W);
-        out_.F32(bone.Position.X).F32(bone.Position.Y).F32(bone.Position.Z);
+        output.F32(bone.Scale.X).F32(bone.Scale.Y).F32(bone.Scale.Z);
+        output.F32(bone.Rotation.X).F32(bone.Rotation.Y).F32(bone.Rotation.Z).F32(bone.Rotation.W);
+        output.F32(bone.Position.X).F32(bone.Position.Y).F32(bone.Position.Z);
         // The user-data dictionary pointer closes the record at 0x3C, giving the 0x40 Size.
         UserDataCodec.WriteDict(writer, bone.UserData); // 0x3C
     }

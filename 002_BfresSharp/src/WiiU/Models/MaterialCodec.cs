@@ -62,12 +62,12 @@ public static class MaterialCodec
     /// <param name="textures">The model's texture dictionary; every material texture reference is looked up by name.</param>
     public static void Write(WiiUWriter writer, Material material, ResDict<Model.Texture.Texture> textures, int index)
     {
-        var out_ = writer.Out;
-        out_.Bytes("FMAT"u8);
+        var output = writer.Out;
+        output.Bytes("FMAT"u8);
         writer.Name(material.Name); // 0x04
         // Field order sets the offsets up to 0x1C; the zero U16s are kept so the counts land where
         // Read looks for them.
-        out_.U32(material.Flags)
+        output.U32(material.Flags)
             .U16((ushort)index)
             .U16((ushort)material.RenderInfos.Count)
             .U8((byte)material.Samplers.Count)
@@ -97,10 +97,10 @@ public static class MaterialCodec
             ShaderCodec.WriteParam(writer, param)); // 0x38
         // An empty parameter buffer is passed as null so no block is emitted for it.
         writer.Custom(material.ShaderParamData.Length == 0 ? null : material.ShaderParamData, () =>
-            out_.Bytes(material.ShaderParamData)); // 0x3C
+            output.Bytes(material.ShaderParamData)); // 0x3C
         UserDataCodec.WriteDict(writer, material.UserData); // 0x40
-        var volatileFlags = writer.Array(() => out_.Bytes(material.VolatileFlags)); // 0x44
-        out_.U32(0); // pad
+        var volatileFlags = writer.Array(() => output.Bytes(material.VolatileFlags)); // 0x44
+        output.U32(0); // pad
         writer.PlaceValues(material.RenderInfos);
         // Placement order decides where child data lands after the record, so reordering these
         // calls moves offsets in the output.

@@ -65,16 +65,16 @@ public static class MeshCodec
     /// </summary>
     public static void Write(WiiUWriter writer, Mesh mesh, int index)
     {
-        var out_ = writer.Out;
-        out_.U32((uint)mesh.PrimitiveType)
+        var output = writer.Out;
+        output.U32((uint)mesh.PrimitiveType)
             .U32((uint)mesh.Gx2IndexFormat)
             .U32((uint)mesh.IndexCount)
             .U16((ushort)mesh.SubMeshes.Count)
             .U16(0);
         // The sub-mesh array pointer goes at 0x10; each entry is an offset and a count, 8 bytes.
-        writer.Records(mesh.SubMeshes, (sub, _) => out_.U32(sub.Offset).U32(sub.Count), false); // 0x10
+        writer.Records(mesh.SubMeshes, (sub, _) => output.U32(sub.Offset).U32(sub.Count), false); // 0x10
         writer.Item(BufferKey(mesh), -1, (key, _) => WriteBuffer(writer, mesh, key)); // 0x14
-        out_.U32(mesh.FirstVertex);
+        output.U32(mesh.FirstVertex);
     }
 
     /// <summary>

@@ -21,13 +21,13 @@ public static class VertexBufferCodec
     /// </summary>
     public static VertexBuffer Read(WiiUReader reader, long at)
     {
-        var b = reader.View;
+        var view = reader.View;
         return new VertexBuffer
         {
-            VertexCount = b.U32(at + 0x08),
-            VertexSkinCount = b.U8(at + 0x0C),
-            Attributes = reader.ReadDict<VertexAttrib>(at + 0x14, o => ReadAttrib(reader, o)),
-            Streams = reader.ReadList(at + 0x18, b.U8(at + 0x05), StreamSize, o => ReadStream(reader, o)),
+            VertexCount = view.U32(at + 0x08),
+            VertexSkinCount = view.U8(at + 0x0C),
+            Attributes = reader.ReadDict<VertexAttrib>(at + 0x14, offset => ReadAttrib(reader, offset)),
+            Streams = reader.ReadList(at + 0x18, view.U8(at + 0x05), StreamSize, offset => ReadStream(reader, offset)),
         };
     }
 
@@ -64,13 +64,13 @@ public static class VertexBufferCodec
 
     private static VertexAttrib ReadAttrib(WiiUReader reader, long at)
     {
-        var b = reader.View;
+        var view = reader.View;
         return new VertexAttrib
         {
             Name = reader.String(at) ?? "",
-            BufferIndex = b.U8(at + 0x04),
-            Offset = b.U16(at + 0x06),
-            Format = (Gx2.GX2AttribFormat)b.U32(at + 0x08),
+            BufferIndex = view.U8(at + 0x04),
+            Offset = view.U16(at + 0x06),
+            Format = (Gx2.GX2AttribFormat)view.U32(at + 0x08),
         };
     }
 
@@ -86,18 +86,18 @@ public static class VertexBufferCodec
 
     private static VertexStream ReadStream(WiiUReader reader, long at)
     {
-        var b = reader.View;
-        var size = b.I32(at + 0x04);
+        var view = reader.View;
+        var size = view.I32(at + 0x04);
         // A buffer count of zero is treated as one, so a stream always covers at least one buffer
         // of size bytes.
-        var buffers = Math.Max((int)b.U16(at + 0x0E), 1);
+        var buffers = Math.Max((int)view.U16(at + 0x0E), 1);
         // A zero offset means the stream has no data, and it reads back as empty memory.
         var data = reader.Offset(at + 0x14);
 
         return new VertexStream
         {
-            Stride = b.U16(at + 0x0C),
-            BufferCount = b.U16(at + 0x0E),
+            Stride = view.U16(at + 0x0C),
+            BufferCount = view.U16(at + 0x0E),
             Data = data == 0 ? default : reader.Slice(data, (long)size * buffers),
         };
     }

@@ -68,8 +68,8 @@ public static class TextureCodec
     /// </summary>
     public static void Write(WiiUWriter writer, Model.Texture.Texture texture)
     {
-        var out_ = writer.Out;
-        out_.Bytes("FTEX"u8)
+        var output = writer.Out;
+        output.Bytes("FTEX"u8)
             .U32((uint)texture.Dim)
             .U32(texture.Width).U32(texture.Height).U32(texture.Depth).U32(texture.MipCount)
             .U32((uint)texture.Format)
@@ -81,15 +81,15 @@ public static class TextureCodec
             .U32(texture.Swizzle).U32(texture.Alignment).U32(texture.Pitch);
         // Written in array order right after Pitch at 0x40, so this loop must stay before the view
         // fields that start at 0x78.
-        foreach (var offset in texture.MipOffsets) out_.U32(offset);
-        out_.U32(texture.ViewMipFirst).U32(texture.ViewMipCount)
+        foreach (var offset in texture.MipOffsets) output.U32(offset);
+        output.U32(texture.ViewMipFirst).U32(texture.ViewMipCount)
             .U32(texture.ViewSliceFirst).U32(texture.ViewSliceCount)
             .U8((byte)texture.CompSelR).U8((byte)texture.CompSelG)
             .U8((byte)texture.CompSelB).U8((byte)texture.CompSelA);
-        foreach (var register in texture.Registers) out_.U32(register);
+        foreach (var register in texture.Registers) output.U32(register);
         // After the registers come the reserved word and ArrayLength at 0xA4, then three zero
         // bytes up to the name pointer at 0xA8.
-        out_.U32(0) // reserved
+        output.U32(0) // reserved
             .U8(texture.ArrayLength)
             .Zeros(3);
         writer.Name(texture.Name); // 0xA8
@@ -101,7 +101,7 @@ public static class TextureCodec
         UserDataCodec.WriteDict(writer, texture.UserData); // 0xB8
         // The count closes the 0xC0-byte record before the user-data entries are placed, so their
         // data follows this record in the output.
-        out_.U16((ushort)texture.UserData.Count).Zeros(2);
+        output.U16((ushort)texture.UserData.Count).Zeros(2);
         writer.PlaceAll(texture.UserData);
     }
 }
