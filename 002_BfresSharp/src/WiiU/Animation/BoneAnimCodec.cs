@@ -47,7 +47,7 @@ public static class BoneAnimCodec
         output.U8(bone.BeginRotate).U8(bone.BeginTranslate).U8((byte)bone.Curves.Count)
             .U8(bone.BeginBaseTranslate).U8((byte)bone.BeginCurve).U8((byte)(bone.BeginCurve >> 8))
             .U8((byte)(bone.BeginCurve >> 16)).U8((byte)(bone.BeginCurve >> 24));
-        // The last argument tells the curve writer whether base data follows.
+        // An empty curve list still gets a reference when the bone has base data.
         CurveCodec.WriteList(writer, bone.Curves, bone.BaseData is not null);
         writer.Item(bone.BaseData, -1, (data, _) => WriteBase(writer, data, bone.FlagsBase));
     }

@@ -113,7 +113,7 @@ public static class MaterialAnimCodec
     {
         if (!reader.AtLeast(MinVersion))
             throw new Errors.BfresUnsupportedException(
-                $"Material animations before version 3.4 are not supported yet", at);
+                "Material animations before version 3.4 are not supported yet", at);
 
         if (reader.Offset(at + 0x24) != 0)
             throw new Errors.BfresUnsupportedException(

@@ -27,7 +27,7 @@ public static class ShapeCodec
         ByteView view = reader.View;
         // The mesh count is one byte, so there can be at most 255 meshes.
         int meshCount = view.U8(at + 23);
-        int boundCount = view.U16(at + 26);
+        int nodeCount = view.U16(at + 26);
         var shape = new Shape
         {
             Name = reader.String(at + 4) ?? "",
@@ -51,7 +51,7 @@ public static class ShapeCodec
         // Radii reading depends on the mesh count, and the bounds fallback below depends on meshes
         // already being read.
         ReadRadii(reader, shape, at, meshCount);
-        ReadBounds(reader, shape, at, boundCount);
+        ReadBounds(reader, shape, at, nodeCount);
         return shape;
     }
 

@@ -54,7 +54,7 @@ public static class VertexBufferCodec
     }
 
     /// <summary>
-    /// Places the children in the same order Write reserved them, attributes, then streams, then
+    /// Places the children, not in the order Write reserved them: attributes, then streams, then
     /// the attribute dictionary.
     /// </summary>
     public static void PlaceChildren(WiiUWriter writer, VertexBuffer buffer)
