@@ -2,7 +2,6 @@ using System.Linq;
 using BfresSharp.Binary;
 using BfresSharp.Model.Animation;
 using BfresSharp.Switch.IO;
-using System.Runtime.CompilerServices;
 
 namespace BfresSharp.Switch.Animation;
 

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using BfresSharp.Binary;
 using BfresSharp.Errors;
 using BfresSharp.Model.Animation;

@@ -88,7 +88,7 @@ public static class SkeletalAnimCodec
                 writer.Out.U16(index);
         }
 
-        var boneSlots = new System.Collections.Generic.List<(int Curve, int Base)>();
+        var boneSlots = new List<(int Curve, int Base)>();
         if (anim.BoneAnims.Count > 0)
         {
             writer.Align(8).Resolve(slots.BoneAnims);

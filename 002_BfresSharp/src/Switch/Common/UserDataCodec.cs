@@ -159,7 +159,7 @@ public static class UserDataCodec
     private static string[] ReadStrings(SwitchReader reader, long values, int count) =>
         ReadAll(count, i => reader.String(values + (i * 8)) ?? "");
 
-    private static T[] ReadAll<T>(int count, System.Func<int, T> read)
+    private static T[] ReadAll<T>(int count, Func<int, T> read)
     {
         var result = new T[count];
         for (int i = 0; i < count; i++)

@@ -2,7 +2,6 @@ using BfresSharp.Binary;
 using BfresSharp.Container;
 using BfresSharp.Errors;
 using BfresSharp.Model;
-using BfresSharp.Model.Animation;
 using BfresSharp.Switch.Animation;
 using BfresSharp.Switch.Common;
 using BfresSharp.Switch.Models;

@@ -10,13 +10,13 @@ namespace BfresSharp.Switch.Relocation {
 		/// The byte length of the region this section covers.
 		/// </summary>
 		uint Size,
-		System.Collections.Generic.IReadOnlyList<RelocationEntry> Entries) {
+		IReadOnlyList<RelocationEntry> Entries) {
 
 		/// <summary>
 		/// Every pointer revealed by expanding the run-length entries,
 		/// in ascending order.
 		/// </summary>
-		public System.Collections.Generic.IEnumerable<long> Pointers()
+		public IEnumerable<long> Pointers()
 			=> Entries.SelectMany(entry => entry.Pointers());
 	}
 }
