@@ -17,14 +17,14 @@ public static class MaterialAnimCodec
     {
         var view = reader.View;
         bool modern = reader.Profile.Modern;
-        // Both layouts share the block of pointers at counts (name, path, model, bind indices,
+        // Both layouts share the block of pointers (name, path, model, bind indices,
         // items, ...). The numeric fields start 0x50 later.
-        long counts = at + (modern ? 8 : 16);
-        long data = counts + 0x50;
+        long pointers = at + (modern ? 8 : 16);
+        long data = pointers + 0x50;
         var anim = new MaterialAnim
         {
-            Name = reader.String(counts) ?? "",
-            Path = reader.String(counts + 8) ?? "",
+            Name = reader.String(pointers) ?? "",
+            Path = reader.String(pointers + 8) ?? "",
             Flags = view.U16(modern ? at + 4 : data),
             Pad = modern ? view.U16(at + 6) : (ushort)0,
             FrameCount = view.I32(modern ? data : data + 0x08),
@@ -32,25 +32,25 @@ public static class MaterialAnimCodec
         };
         // A non-zero bound-model pointer is rejected, because the writer always emits it as
         // unlisted.
-        if (reader.Pointer(counts + 16) != 0)
-            throw new BfresUnsupportedException("A bound model inside an animation is not supported yet", counts + 16);
+        if (reader.Pointer(pointers + 16) != 0)
+            throw new BfresUnsupportedException("A bound model inside an animation is not supported yet", pointers + 16);
 
         // Bind indices use the item count. There is one 16-bit index per item.
-        int items = view.U16(modern ? data + 0x0A : data + 0x04);
-        int textures = view.U16(modern ? data + 0x14 : data + 0x16);
-        long bindIndicesAt = reader.Pointer(counts + 24);
-        long textureNamesAt = reader.Pointer(counts + 48);
-        long textureBindsAt = reader.Pointer(counts + 72);
-        long itemsAt = reader.Pointer(counts + 32);
+        int itemCount = view.U16(modern ? data + 0x0A : data + 0x04);
+        int textureCount = view.U16(modern ? data + 0x14 : data + 0x16);
+        long bindIndicesAt = reader.Pointer(pointers + 24);
+        long textureNamesAt = reader.Pointer(pointers + 48);
+        long textureBindsAt = reader.Pointer(pointers + 72);
+        long itemsAt = reader.Pointer(pointers + 32);
 
-        anim.Items = reader.ReadArray(itemsAt, items, 64, offset => MaterialAnimItemCodec.Read(reader, offset)).ToList();
-        anim.UserData = UserDataCodec.ReadDict(reader, counts + 64, counts + 56);
+        anim.Items = reader.ReadArray(itemsAt, itemCount, MaterialAnimItemCodec.Size, offset => MaterialAnimItemCodec.Read(reader, offset)).ToList();
+        anim.UserData = UserDataCodec.ReadDict(reader, pointers + 64, pointers + 56);
         if (bindIndicesAt != 0)
-            anim.BindIndices = reader.ReadArray(bindIndicesAt, items, 2, offset => view.U16(offset));
+            anim.BindIndices = reader.ReadArray(bindIndicesAt, itemCount, 2, offset => view.U16(offset));
         if (textureNamesAt != 0)
-            anim.TextureNames = reader.ReadArray(textureNamesAt, textures, 8, offset => reader.String(offset) ?? "").ToList();
+            anim.TextureNames = reader.ReadArray(textureNamesAt, textureCount, 8, offset => reader.String(offset) ?? "").ToList();
         if (textureBindsAt != 0)
-            anim.TextureBinds = reader.ReadArray(textureBindsAt, textures, 8, offset => (long)view.U64(offset));
+            anim.TextureBinds = reader.ReadArray(textureBindsAt, textureCount, 8, offset => (long)view.U64(offset));
         return anim;
     }
 
@@ -68,12 +68,10 @@ public static class MaterialAnimCodec
         writer.Unlisted(); // no bound model
 
         bool hasTextures = anim.TextureNames.Count > 0;
-        // The slot names here differ from the fields that receive them. The return value maps
-        // them: items to BindIndices, names to Items, unknown to TextureUnknown.
+        int bindIndices = writer.Pointer();
         int items = writer.Pointer();
-        int names = writer.Pointer();
-        int unknown = writer.Pointer();
-        int textures = hasTextures ? writer.Pointer() : writer.Unlisted();
+        int textureUnknown = writer.Pointer();
+        int textureNames = hasTextures ? writer.Pointer() : writer.Unlisted();
         // The newer layout always reserves the user-data array pointer, even when there is no user
         // data.
         int userArray = anim.UserData.Count > 0 || modern ? writer.Pointer() : writer.Unlisted();
@@ -99,10 +97,10 @@ public static class MaterialAnimCodec
 
         return new Slots
         {
-            BindIndices = items,
-            Items = names,
-            TextureUnknown = unknown,
-            TextureNames = textures,
+            BindIndices = bindIndices,
+            Items = items,
+            TextureUnknown = textureUnknown,
+            TextureNames = textureNames,
             UserArray = userArray,
             UserDict = userDict,
             TextureBinds = textureBinds
