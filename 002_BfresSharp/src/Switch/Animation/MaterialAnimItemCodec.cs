@@ -31,22 +31,22 @@ public static class MaterialAnimItemCodec
         var view = reader.View;
         // The fixed fields start after the name and the four array pointers, 5 × 8 = 40. Counts
         // come after the five indices, so the curve count sits at 40 + 16 = 56.
-        var b = at + 40;
-        int paramCount = view.U16(b + 10);
+        var fields = at + 40;
+        int paramCount = view.U16(fields + 10);
         // Counts are read before the arrays because each array read needs its own count.
-        int patternCount = view.U16(b + 12);
-        int constantCount = view.U16(b + 14);
-        int curveCount = view.U16(b + 16);
+        int patternCount = view.U16(fields + 12);
+        int constantCount = view.U16(fields + 14);
+        int curveCount = view.U16(fields + 16);
         var (name, hash) = reader.NameOrHash(at);
         return new MaterialAnimItem
         {
             Name = name,
             NameHash = hash,
-            ShaderParamCurveIndex = view.U16(b),
-            TexturePatternCurveIndex = view.U16(b + 2),
-            VisualConstantIndex = view.U16(b + 4),
-            VisualCurveIndex = view.U16(b + 6),
-            BeginVisualConstantIndex = view.U16(b + 8),
+            ShaderParamCurveIndex = view.U16(fields),
+            TexturePatternCurveIndex = view.U16(fields + 2),
+            VisualConstantIndex = view.U16(fields + 4),
+            VisualCurveIndex = view.U16(fields + 6),
+            BeginVisualConstantIndex = view.U16(fields + 8),
             ParamAnimInfos = reader
                 .ReadArray(reader.Pointer(at + 8), paramCount, ParamSize, offset => ReadParam(reader, offset))
                 .ToList(),

@@ -46,7 +46,7 @@ public static class ShapeAnimCodec
         if (bindIndices != 0)
             shape.BindIndices = reader.ReadArray(bindIndices, count, 2, offset => view.U16(offset));
         shape.VertexShapeAnims = reader
-            .ReadArray(entries, count, 48, offset => VertexShapeAnimCodec.Read(reader, offset))
+            .ReadArray(entries, count, VertexShapeAnimCodec.Size, offset => VertexShapeAnimCodec.Read(reader, offset))
             .ToList();
         return shape;
     }
@@ -79,19 +79,19 @@ public static class ShapeAnimCodec
             writer.Out.U16((ushort)anim.Flags);
         // These totals are derived from the entries, not stored, so edited entries keep the header
         // consistent. Totals above 65535 wrap when cast.
-        ushort vertexCurveCount = (ushort)anim.VertexShapeAnims.Sum(shape => shape.KeyShapeAnimInfos.Count);
+        ushort keyShapeAnimCount = (ushort)anim.VertexShapeAnims.Sum(shape => shape.KeyShapeAnimInfos.Count);
         ushort curveCount = (ushort)anim.VertexShapeAnims.Sum(shape => shape.Curves.Count);
         if (modern)
         {
             writer.Out
                 .U32((uint)anim.FrameCount).U32(anim.BakedSize)
                 .U16((ushort)anim.UserData.Count).U16((ushort)anim.VertexShapeAnims.Count)
-                .U16(vertexCurveCount).U16(curveCount);
+                .U16(keyShapeAnimCount).U16(curveCount);
         }
         else
         {
             writer.Out
-                .U16((ushort)anim.UserData.Count).U16((ushort)anim.VertexShapeAnims.Count).U16(vertexCurveCount)
+                .U16((ushort)anim.UserData.Count).U16((ushort)anim.VertexShapeAnims.Count).U16(keyShapeAnimCount)
                 .U32((uint)anim.FrameCount).U32(anim.BakedSize).U16(curveCount);
         }
         writer.Align(8);
@@ -117,13 +117,13 @@ public static class ShapeAnimCodec
         }
 
         // The user data array goes after the entry headers and before their data, so the value
-        // offsets must be kept for the dictionary write at the end.
-        int[] valueOffsets = UserDataCodec.WriteArray(writer, anim.UserData, slots.UserArray);
+        // slots must be kept for the dictionary write at the end.
+        int[] valueSlots = UserDataCodec.WriteArray(writer, anim.UserData, slots.UserArray);
         // Entry data comes after all entry headers, because each header's slots point forward into
         // this data.
         for (int i = 0; i < animSlots.Count; i++)
             VertexShapeAnimCodec.WriteData(writer, anim.VertexShapeAnims[i], animSlots[i]);
-        UserDataCodec.WriteDictAndValues(writer, anim.UserData, slots.UserDict, valueOffsets);
+        UserDataCodec.WriteDictAndValues(writer, anim.UserData, slots.UserDict, valueSlots);
     }
 
     /// <summary>The pointer slots between <see cref="WriteHeader"/> and <see cref="WriteBody"/>.</summary>

@@ -97,13 +97,13 @@ public static class SkeletalAnimCodec
         }
 
         // As with shapes, the user array sits between the bone headers and their data. Its value
-        // offsets go to the dictionary write at the end.
-        int[] valueOffsets = UserDataCodec.WriteArray(writer, anim.UserData, slots.UserArray);
+        // slots go to the dictionary write at the end.
+        int[] valueSlots = UserDataCodec.WriteArray(writer, anim.UserData, slots.UserArray);
         // This indexes boneSlots in step with BoneAnims. That holds because headers were added for
         // every bone whenever any bone exists.
         for (int i = 0; i < anim.BoneAnims.Count; i++)
             WriteBoneData(writer, anim.BoneAnims[i], boneSlots[i]);
-        UserDataCodec.WriteDictAndValues(writer, anim.UserData, slots.UserDict, valueOffsets);
+        UserDataCodec.WriteDictAndValues(writer, anim.UserData, slots.UserDict, valueSlots);
     }
 
     /// <summary>A bone's base data, then its curves.</summary>

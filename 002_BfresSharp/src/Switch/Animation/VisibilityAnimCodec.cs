@@ -22,13 +22,13 @@ public static class VisibilityAnimCodec
         bool modern = reader.Profile.Modern;
         // Modern layouts keep flags and pad in the first 8 bytes; older layouts put flags in the
         // trailing block instead.
-        long at2 = at + (modern ? 8 : 16);
-        long block = at2 + 72;
+        long body = at + (modern ? 8 : 16);
+        long block = body + 72;
 
         var anim = new VisibilityAnim
         {
-            Name = reader.String(at2) ?? "",
-            Path = reader.String(at2 + 8) ?? "",
+            Name = reader.String(body) ?? "",
+            Path = reader.String(body + 8) ?? "",
             Flags = v.U16(modern ? at + 4 : block),
             Pad = modern ? v.U16(at + 6) : (ushort)0,
             Spare = modern ? v.U16(block) : (ushort)0,
@@ -37,12 +37,12 @@ public static class VisibilityAnimCodec
         };
         int count = v.U16(block + 8);
         int curveCount = v.U16(block + 10);
-        long bindPtr = reader.Pointer(at2 + 24);
-        long curvePtr = reader.Pointer(at2 + 32);
-        long basePtr = reader.Pointer(at2 + 40);
-        long namesPtr = reader.Pointer(at2 + 48);
+        long bindPtr = reader.Pointer(body + 24);
+        long curvePtr = reader.Pointer(body + 32);
+        long basePtr = reader.Pointer(body + 40);
+        long namesPtr = reader.Pointer(body + 48);
         // User data array and dictionary pointers sit at 56 and 64, after the four data pointers.
-        anim.UserData = UserDataCodec.ReadDict(reader, at2 + 64, at2 + 56);
+        anim.UserData = UserDataCodec.ReadDict(reader, body + 64, body + 56);
         if (bindPtr != 0)
         {
             anim.BindIndices = reader.ReadArray(bindPtr, count, 2, (offset) => v.U16(offset));
@@ -132,7 +132,7 @@ public static class VisibilityAnimCodec
         }
         // Curve headers are written before base data and user data, but their key data only after,
         // so curve pointers can be resolved in that later pass.
-        List<(int Pointer, int DataOffset)> curves = CurveCodec.WriteHeaders(
+        List<(int FramesSlot, int KeysSlot)> curves = CurveCodec.WriteHeaders(
             writer,
             anim.Curves,
             slots.Curves
@@ -143,9 +143,9 @@ public static class VisibilityAnimCodec
             WriteBits(writer, anim.BaseData);
             writer.Align(8);
         }
-        int[] values = UserDataCodec.WriteArray(writer, anim.UserData, slots.UserArray);
+        int[] valueSlots = UserDataCodec.WriteArray(writer, anim.UserData, slots.UserArray);
         CurveCodec.WriteData(writer, anim.Curves, curves);
-        UserDataCodec.WriteDictAndValues(writer, anim.UserData, slots.UserDict, values);
+        UserDataCodec.WriteDictAndValues(writer, anim.UserData, slots.UserDict, valueSlots);
     }
 
     private static bool[] ReadBits(SwitchReader reader, long at, int count)
