@@ -37,7 +37,7 @@ public static class SwitchFileReader
             Alignment = view.U8(0x0E),
             TargetAddressSize = view.U8(0x0F),
             Flag = view.U16(0x14),
-            Name = reader.String(0x20) ?? "",
+            Name = reader.String(SwitchRootLayout.Name) ?? "",
         };
 
         // The string table holds every name, packed in order.
@@ -52,7 +52,7 @@ public static class SwitchFileReader
         // The reserved bytes and the saved flags are only read from a modern format.
         if (profile.Modern)
         {
-            file.Reserved = view.Slice(layout.Reserved, 0x20).Span.ToArray();
+            file.Reserved = view.Slice(layout.Reserved, SwitchRootLayout.ReservedLength).Span.ToArray();
             file.ExternalFlags = view.U8(layout.Flags);
             file.SavedFlags = view.U8(layout.Flags + 1);
         }
@@ -67,16 +67,15 @@ public static class SwitchFileReader
             file.BufferInfoKind = view.U32(bufferInfo);
         }
 
-        file.Models = reader.ReadDict(0x30, 0x28, ModelCodec.Size(profile), at => ModelCodec.Read(reader, at));
+        file.Models = reader.ReadDict(SwitchRootLayout.ModelDict, SwitchRootLayout.Models, ModelCodec.Size(profile), at => ModelCodec.Read(reader, at));
 
-        int counts = layout.AnimCounts;
         file.SkeletalAnims = reader.ReadDict(layout.SkeletalAnims + 8, layout.SkeletalAnims, SkeletalAnimCodec.Size(profile), at => SkeletalAnimCodec.Read(reader, at));
         file.MaterialAnims = reader.ReadDict(layout.MaterialAnims + 8, layout.MaterialAnims, MaterialAnimCodec.Size(profile), at => MaterialAnimCodec.Read(reader, at));
         file.VisibilityAnims = reader.ReadDict(layout.BoneVisibilityAnims + 8, layout.BoneVisibilityAnims, VisibilityAnimCodec.Size(profile), at => VisibilityAnimCodec.Read(reader, at));
         file.ShapeAnims = reader.ReadDict(layout.ShapeAnims + 8, layout.ShapeAnims, ShapeAnimCodec.Size(profile), at => ShapeAnimCodec.Read(reader, at));
 
         // The scene animations are not read yet, so they have to be empty.
-        RequireEmpty(reader, layout.SceneAnims, view.U16(counts + 8), "scene animations");
+        RequireEmpty(reader, layout.SceneAnims, view.U16(layout.AnimCounts + 8), "scene animations");
 
         // Flag 4 selects hash entries of 8 bytes in place of external file records of 0x10 bytes;
         // on a legacy format the flags are never read, so records are always used.
@@ -86,7 +85,7 @@ public static class SwitchFileReader
         }
         else
         {
-            file.ExternalFiles = reader.ReadDict(layout.ExternalFiles + 8, layout.ExternalFiles, 0x10, at => ExternalFileCodec.Read(reader, at));
+            file.ExternalFiles = reader.ReadDict(layout.ExternalFiles + 8, layout.ExternalFiles, ExternalFileCodec.Size, at => ExternalFileCodec.Read(reader, at));
         }
 
         return file;

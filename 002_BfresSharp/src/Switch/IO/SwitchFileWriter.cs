@@ -111,14 +111,14 @@ public static class SwitchFileWriter
 
     private static RootSlots WriteHeader(SwitchWriter writer, ResFile file, SwitchBufferLayout layout)
     {
-        ByteBuilder o = writer.Out;
-        o.Bytes("FRES    "u8).U32(file.Version.Raw).U16(0xFEFF).U8(file.Alignment).U8(file.TargetAddressSize);
+        ByteBuilder output = writer.Out;
+        output.Bytes("FRES    "u8).U32(file.Version.Raw).U16(0xFEFF).U8(file.Alignment).U8(file.TargetAddressSize);
         int nameOffsetAt = writer.Position;
-        o.U32(0).U16(file.Flag).U16(0);
+        output.U32(0).U16(file.Flag).U16(0);
         int tableOffsetAt = writer.Position;
-        o.U32(0);
+        output.U32(0);
         int fileSizeAt = writer.Position;
-        o.U32(0);
+        output.U32(0);
         writer.StringPointer(file.Name);
         // A section's list pointer stays zero unless its count is nonzero. The matching Resolve
         // calls below depend on the same count test.
@@ -126,10 +126,10 @@ public static class SwitchFileWriter
         int modelDict = writer.Pointer();
         if (writer.Profile.Modern)
         {
-            for (int q = 0; q < 4; q++)
+            for (int i = 0; i < 4; i++)
             {
                 // Reserved must hold at least 32 bytes, or BitConverter throws.
-                writer.Unlisted(BitConverter.ToUInt64(file.Reserved, q * 8));
+                writer.Unlisted(BitConverter.ToUInt64(file.Reserved, i * 8));
             }
         }
         int skeletalAnims = SectionArray(writer, file.SkeletalAnims.Count > 0);
@@ -162,16 +162,16 @@ public static class SwitchFileWriter
         int externalFileDict = writer.Pointer();
         writer.Unlisted(0);
         int stringTable = writer.Pointer();
-        int countsAt = writer.Position;
-        // This U32 is the pool-size slot recorded as countsAt. WriteStringPool patches it once the
+        int poolSizeAt = writer.Position;
+        // This U32 is the pool-size slot recorded as poolSizeAt. WriteStringPool patches it once the
         // pool is written.
-        o.U32(0)
+        output.U32(0)
             .U16((ushort)file.Models.Count);
         if (writer.Profile.Modern)
         {
-            o.U16(0).U16(0);
+            output.U16(0).U16(0);
         }
-        o.U16((ushort)file.SkeletalAnims.Count)
+        output.U16((ushort)file.SkeletalAnims.Count)
             .U16((ushort)file.MaterialAnims.Count)
             .U16((ushort)file.VisibilityAnims.Count)
             .U16((ushort)file.ShapeAnims.Count)
@@ -179,18 +179,18 @@ public static class SwitchFileWriter
             .U16((ushort)file.ExternalFiles.Count);
         if (writer.Profile.Modern)
         {
-            o.U8(file.ExternalFlags).U8(file.SavedFlags);
+            output.U8(file.ExternalFlags).U8(file.SavedFlags);
         }
         else
         {
-            o.Zeros(6);
+            output.Zeros(6);
         }
         return new RootSlots(
             nameOffsetAt, tableOffsetAt, fileSizeAt,
             models, modelDict, skeletalAnims, skeletalAnimDict,
             materialAnims, materialAnimDict, visibilityAnims, visibilityAnimDict,
             shapeAnims, shapeAnimDict, bufferInfo, externalFiles, externalFileDict,
-            stringTable, countsAt);
+            stringTable, poolSizeAt);
     }
 
     /// <summary>Sections without a list pointer carry a zero the way the tool leaves theirs.</summary>
@@ -275,27 +275,26 @@ public static class SwitchFileWriter
         {
             // GPU buffer data starts on a 4096-byte boundary. Its base and the pool that follows
             // are recorded for the relocation sections.
-            writer.Align(4096);
+            writer.Align(SwitchBufferLayout.PageSize);
             bufferBase = writer.Position;
             // The cast assumes the buffer total fits in an int.
             layout.BuildInto(writer.Out.Claim((int)layout.TotalSize));
             poolAt = writer.Position;
             // This 288-byte zero region is the pool that every pool pointer slot resolves to.
-            writer.Out.Zeros(288);
+            writer.Out.Zeros(SwitchSectionBuilder.MemoryPoolSize);
             ResolveBuffers(writer, bufferData, bufferBase, poolAt);
         }
         long externalAt = file.ExternalFiles.Count == 0 ? 0 :
-            ExternalFileCodec.WriteData(writer, file.ExternalFiles, externalSlots, 4096);
+            ExternalFileCodec.WriteData(writer, file.ExternalFiles, externalSlots, SwitchBufferLayout.PageSize);
         // This pads the tail before the relocation table to the alignment the external files
         // require, with 4096 as the fallback.
-        writer.Align(ExternalFileCodec.TailAlignment(file.ExternalFiles, 4096));
+        writer.Align(ExternalFileCodec.TailAlignment(file.ExternalFiles, SwitchBufferLayout.PageSize));
 
         int tableAt = writer.Position;
-        long absoluteTableAt = tableAt;
         // Section bounds split the file at the data start, buffer base, pool, external data and
         // table. The table must be built after everything it describes is placed.
         List<RelocationSection> sections = SwitchSectionBuilder.Build(writer, file, layout, new SectionBounds(
-            dataAt, bufferBase, poolAt, externalAt, absoluteTableAt));
+            dataAt, bufferBase, poolAt, externalAt, tableAt));
         writer.Out.Bytes(new RelocationTable(sections).ToBytes((uint)tableAt));
         PatchBlocks(writer, tableAt);
         // Table offset and file size are patched last, because the table is the final bytes

@@ -14,7 +14,7 @@ public sealed class SwitchRootLayout
     {
         // Modern files insert ReservedLength bytes at 0x38, so every later offset moves by that
         // amount.
-        _shift = profile.Modern ? SwitchRootLayout.ReservedLength : 0;
+        _shift = profile.Modern ? ReservedLength : 0;
     }
 
     public const int Name = 0x20;
