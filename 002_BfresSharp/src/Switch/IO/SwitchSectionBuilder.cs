@@ -34,19 +34,18 @@ public static class SwitchSectionBuilder
         foreach (long position in writer.Pointers.OrderBy(p => p))
         {
             int at = (int)position;
-            var buffer = writer.Out.Written;
             // Reads back the target already written into the slot, so every slot must be resolved
             // before this runs.
-            long target = (long)BitConverter.ToUInt64(buffer.Slice(at, (int)position + 8 - at));
+            long target = (long)BitConverter.ToUInt64(writer.Out.Written.Slice(at, 8));
             groups[SectionOf(target, layout, bounds)].Add(position);
         }
 
         // The first section covers everything from the start of the file up to the end of the
         // string pool.
-        uint graphicsSize = (uint)bounds.StringEnd;
+        uint headerSectionSize = (uint)bounds.StringEnd;
         var sections = new List<RelocationSection>
         {
-            new(0, graphicsSize, RelocationEncoder.Encode(groups[0]).ToArray())
+            new(0, headerSectionSize, RelocationEncoder.Encode(groups[0]).ToArray())
         };
 
         bool external = bounds.ExternalAt != 0;
@@ -58,7 +57,7 @@ public static class SwitchSectionBuilder
             int tailSections = file.Platform == BfresPlatform.Switch2 ? 5 : 4;
             for (int i = 0; i < tailSections - (external ? 1 : 0); i++)
             {
-                sections.Add(new RelocationSection(graphicsSize, 0, Array.Empty<RelocationEntry>()));
+                sections.Add(new RelocationSection(headerSectionSize, 0, Array.Empty<RelocationEntry>()));
             }
 
             if (external)
@@ -72,8 +71,8 @@ public static class SwitchSectionBuilder
 
         if (layout.HasClusters)
         {
-            sections.Add(new RelocationSection(graphicsSize, 0, Array.Empty<RelocationEntry>()));
-            sections.Add(new RelocationSection(graphicsSize, 0, Array.Empty<RelocationEntry>()));
+            sections.Add(new RelocationSection(headerSectionSize, 0, Array.Empty<RelocationEntry>()));
+            sections.Add(new RelocationSection(headerSectionSize, 0, Array.Empty<RelocationEntry>()));
             // Clustered buffers use one data section that joins both page groups, sorted again,
             // after two empty sections.
             var data = new List<long>(groups[1].Concat(groups[2]).Order());
@@ -88,11 +87,11 @@ public static class SwitchSectionBuilder
             return sections;
         }
 
-        long second = bounds.BufferBase + layout.SplitAt;
-        long poolAt = bounds.PoolAt + MemoryPoolSize;
+        long secondPageAt = bounds.BufferBase + layout.SplitAt;
+        long poolEnd = bounds.PoolAt + MemoryPoolSize;
         sections.Add(new RelocationSection((uint)bounds.BufferBase, (uint)layout.SplitAt,
             RelocationEncoder.Encode(groups[1]).ToArray()));
-        sections.Add(new RelocationSection((uint)second,
+        sections.Add(new RelocationSection((uint)secondPageAt,
             (uint)(layout.TotalSize - layout.SplitAt),
             RelocationEncoder.Encode(groups[2]).ToArray()));
         if (file.Platform == BfresPlatform.Switch2)
@@ -103,7 +102,7 @@ public static class SwitchSectionBuilder
 
         sections.Add(new RelocationSection((uint)bounds.PoolAt, MemoryPoolSize,
             RelocationEncoder.Encode(groups[3]).ToArray()));
-        uint externalAt = external ? (uint)bounds.ExternalAt : (uint)poolAt;
+        uint externalAt = external ? (uint)bounds.ExternalAt : (uint)poolEnd;
         sections.Add(new RelocationSection(externalAt, externalSize,
             RelocationEncoder.Encode(groups[4]).ToArray()));
         return sections;
