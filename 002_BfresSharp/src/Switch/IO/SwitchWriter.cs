@@ -53,7 +53,7 @@ public sealed class SwitchWriter
     /// </summary>
     public List<int> BlockPositions { get; }
 
-    /// <summary>Shared sampler/texture-ref dictionaries by their node signature.</summary>
+    /// <summary>Positions of the dictionaries written so far, by their joined keys, for sharing.</summary>
     public Dictionary<string, int> SharedDicts { get; }
 
     public void Block()
