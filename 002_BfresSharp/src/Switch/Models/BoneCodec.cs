@@ -2,7 +2,6 @@ using System.Numerics;
 using BfresSharp.Binary;
 using BfresSharp.Model;
 using BfresSharp.Model.Skeleton;
-using BfresSharp.Switch;
 using BfresSharp.Switch.IO;
 using BfresSharp.Switch.Common;
 

@@ -1,6 +1,4 @@
-using BfresSharp.Binary;
 using BfresSharp.Model.Geometry;
-using BfresSharp.Switch;
 using BfresSharp.Switch.IO;
 
 namespace BfresSharp.Switch.Models {

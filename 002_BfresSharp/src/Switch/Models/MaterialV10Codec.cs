@@ -1,5 +1,4 @@
 using System.Linq;
-using BfresSharp.Binary;
 using BfresSharp.Model.Material;
 using BfresSharp.Switch.Common;
 using BfresSharp.Switch.IO;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 
-using BfresSharp.Model.Geometry;
 using BfresSharp.Model.Material;
 using BfresSharp.Switch.Common;
 using BfresSharp.Switch.IO;

@@ -1,11 +1,9 @@
 using System.Collections.Generic;
 using BfresSharp.Binary;
 using BfresSharp.Model;
-using BfresSharp.Model.Geometry;
 using BfresSharp.Model.Material;
 using BfresSharp.Switch.Common;
 using BfresSharp.Switch.IO;
-using MaterialClass = BfresSharp.Model.Material.Material;
 
 namespace BfresSharp.Switch.Models;
 
@@ -55,7 +53,7 @@ public static class ModelCodec
 
 	private static int MaterialSize(SwitchProfile profile) => profile.Version.Major >= 10 ? 0xB0 : MaterialCodec.Size(profile);
 
-	private static MaterialClass ReadMaterial(SwitchReader reader, long at) =>
+	private static Material ReadMaterial(SwitchReader reader, long at) =>
 		reader.Profile.Version.Major >= 10 ? MaterialV10Codec.Read(reader, at) : MaterialCodec.Read(reader, at);
 
 	/// <summary>Writes the model header and returns all fixed header slots.</summary>
@@ -157,7 +155,7 @@ public static class ModelCodec
 		// Shape headers need each buffer's header position, so the vertex buffer headers must be
 		// written first. A shape whose VertexBufferIndex is out of range throws here.
 		List<ShapeCodec.Slots> shapeSlots = [.. model.Shapes.Values.Select((shape, index) => ShapeCodec.WriteHeader(
-			writer, shape, bufferPositions[(int)shape.VertexBufferIndex], index))];
+			writer, shape, bufferPositions[shape.VertexBufferIndex], index))];
 		int[] userValueSlots = hasTable || model.UserData.Count > 0
 			? UserDataCodec.WriteArray(writer, model.UserData, slots.UserArray)
 			: [];

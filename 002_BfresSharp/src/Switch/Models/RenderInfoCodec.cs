@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using BfresSharp.Binary;
 using BfresSharp.Model.Material;
 using BfresSharp.Switch.IO;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using BfresSharp.Binary;
 using BfresSharp.Dictionaries;
 using BfresSharp.Model;
 using BfresSharp.Model.Material;

@@ -1,4 +1,3 @@
-using BfresSharp.Binary;
 using BfresSharp.Model.Material;
 using BfresSharp.Switch.IO;
 

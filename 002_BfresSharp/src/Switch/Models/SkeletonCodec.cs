@@ -24,9 +24,9 @@ public static class SkeletonCodec
         long counts = header + CountsOffset(profile);
 
         // The counts are three u16s in a row: bone count, then smooth and rigid matrix counts.
-        int boneCount = (int)view.U16(counts);
-        int smoothResults = (int)view.U16(counts + 2);
-        int rigidResults = (int)view.U16(counts + 4);
+        int boneCount = view.U16(counts);
+        int smoothResults = view.U16(counts + 2);
+        int rigidResults = view.U16(counts + 4);
 
         // Modern files keep the flags right after the magic; older ones keep them in the u32 just
         // before the counts.
