@@ -43,11 +43,11 @@ public static class MaterialCodec
         var fields = at + (profile.Modern ? 8 : 16);
         // Legacy files put a 4-byte flags word before the counts, which moves the count block 4
         // bytes further along.
-        var layout = fields + 144 + (profile.Modern ? 0 : 4);
+        var counts = fields + 144 + (profile.Modern ? 0 : 4);
 
-        var textureCount = view.U8(layout + 4);
-        var samplerCount = view.U8(layout + 5);
-        var shaderParamSize = view.U16(layout + 6);
+        var textureCount = view.U8(counts + 4);
+        var samplerCount = view.U8(counts + 5);
+        var shaderParamCount = view.U16(counts + 6);
 
         var material = new Material
         {
@@ -72,17 +72,16 @@ public static class MaterialCodec
         var paramData = reader.Pointer(fields + 88);
         if (paramData != 0)
         {
-            // The byte length comes from the header's param-data size at layout + 10, not from the
+            // The byte length comes from the header's param-data size at counts + 10, not from the
             // param count.
-            material.ShaderParamData = view.Slice(paramData, view.U16(layout + 10)).Span.ToArray();
+            material.ShaderParamData = view.Slice(paramData, view.U16(counts + 10)).Span.ToArray();
         }
         var volatilePointer = reader.Pointer(fields + 112);
         if (volatilePointer != 0)
         {
             // Volatile flags hold one bit per param, rounded up to whole bytes: for example, 9
             // params need (9 + 7) / 8 = 2 bytes.
-            var paramCount = shaderParamSize;
-            material.VolatileFlags = view.Slice(volatilePointer, (paramCount + 7) / 8).Span.ToArray();
+            material.VolatileFlags = view.Slice(volatilePointer, (shaderParamCount + 7) / 8).Span.ToArray();
         }
         var samplerSlots = reader.Pointer(fields + 128);
         if (samplerSlots != 0)

@@ -23,15 +23,15 @@ public static class MaterialV10Codec
         var fields = at + 8;
         // The count block sits 0x98 bytes into the fields. Texture and sampler counts are at +2
         // and +3, and the render-info size is at +8.
-        var pointers = fields + 0x98;
-        int textureCount = view.U8(pointers + 2);
-        int samplerCount = view.U8(pointers + 3);
+        var counts = fields + 0x98;
+        int textureCount = view.U8(counts + 2);
+        int samplerCount = view.U8(counts + 3);
 
         var material = new Material
         {
             Name = reader.String(fields) ?? "",
             Flags = view.U32(at + 4),
-            RenderInfoSize = view.U16(pointers + 8),
+            RenderInfoSize = view.U16(counts + 8),
             Samplers = reader.ReadDict(fields + 0x30, fields + 0x28, 0x20, o => SamplerCodec.Read(reader, o)),
             UserData = UserDataCodec.ReadDict(reader, fields + 0x70, fields + 0x68),
         };
@@ -68,7 +68,7 @@ public static class MaterialV10Codec
     {
         var view = reader.View;
         var values = reader.Pointer(fields + 0x38);
-        var data = reader.Pointer(fields + 0x40);
+        var counts = reader.Pointer(fields + 0x40);
         var offsets = reader.Pointer(fields + 0x48);
         for (var i = 0; i < tables.RenderInfoCount; i++)
         {
@@ -83,7 +83,7 @@ public static class MaterialV10Codec
                 NameHash = hash ?? 0,
                 DataOffset = dataOffset,
             };
-            int count = view.U16(data + i * 2);
+            int count = view.U16(counts + i * 2);
             var valueOffset = values + dataOffset;
             var type = (RenderInfoType)view.U8(entry + 8);
             RenderInfoCodec.ReadValues(reader, info, type, valueOffset, count);
