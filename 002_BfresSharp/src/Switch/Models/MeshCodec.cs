@@ -28,7 +28,7 @@ public static class MeshCodec
     {
         ByteView view = reader.View;
         long subAt = reader.Pointer(at);
-        long buffer = reader.Pointer(at + 24);
+        long sizeRecord = reader.Pointer(at + 24);
         // An index outside the table falls back to Triangles, so Read never throws on an unknown
         // primitive value.
         uint primitiveIndex = view.U32(at + 36);
@@ -45,10 +45,10 @@ public static class MeshCodec
             mesh.SubMeshes = reader.ReadArray(subAt, subMeshCount, 8,
                 offset => new SubMesh(view.U32(offset), view.U32(offset + 4))).ToList();
         }
-        if (buffer != 0)
+        if (sizeRecord != 0)
         {
-            mesh.BufferFlags = view.U32(buffer + 4);
-            int size = (int)view.U32(buffer);
+            mesh.BufferFlags = view.U32(sizeRecord + 4);
+            int size = (int)view.U32(sizeRecord);
             // The index data is a view into the source buffer, located at BufferBase plus the
             // offset at +32. Its length comes from the size record's first word.
             mesh.IndexData = view.Slice(reader.BufferBase + view.U32(at + 32), size).Memory;

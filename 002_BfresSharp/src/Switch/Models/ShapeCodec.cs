@@ -22,28 +22,27 @@ public static class ShapeCodec {
         var profile = reader.Profile;
         // Legacy records carry 16 bytes before the name instead of 8, so every field is taken
         // relative to the name.
-        long version = at + (profile.Modern ? 8 : 16);
+        long header = at + (profile.Modern ? 8 : 16);
         // Legacy layouts put the flags first in this block, shifting the rest by four bytes.
-        long fields = version + 0x48 + (profile.Modern ? 0 : 4);
-        int bufferIndex = view.U16(fields + 0x8), lodCount = view.U8(fields + 0xB);
+        long fields = header + 0x48 + (profile.Modern ? 0 : 4);
+        int skinBoneCount = view.U16(fields + 0x8), lodCount = view.U8(fields + 0xB);
         var shape = new Shape() {
-            Name = reader.String(version) ?? "",
-            Flags = view.U32(profile.Modern ? at + 4 : version + 0x48),
+            Name = reader.String(header) ?? "",
+            Flags = view.U32(profile.Modern ? at + 4 : header + 0x48),
             MaterialIndex = view.U16(fields + 0x2), BoneIndex = view.U16(fields + 0x4),
             VertexBufferIndex = view.U16(fields + 0x6), VertexSkinCount = view.U8(fields + 0xA), TargetAttribCount = view.U8(fields + 0xD),
             Reserved = profile.Modern ? view.U16(fields + 0xE) : (ushort) 0
         };
-        long lod = reader.Pointer(version + 0x10), skinBones = reader.Pointer(version + 0x18);
-        shape.KeyShapes = reader.ReadDict(version + 0x28, version + 0x20, 24, offset => ReadKeyShape(view, offset));
+        long lod = reader.Pointer(header + 0x10), skinBones = reader.Pointer(header + 0x18);
+        shape.KeyShapes = reader.ReadDict(header + 0x28, header + 0x20, 24, offset => ReadKeyShape(view, offset));
         // A geometry pointer with no LOD count means a cluster instead of submeshes.
         if (lod != 0 && lodCount == 0) shape.Cluster = ClusterMeshCodec.Read(reader, lod);
         else if (lod != 0) shape.Meshes = reader.ReadArray(lod, lodCount, 56, offset => MeshCodec.Read(reader, offset)).ToList();
-        // The skin bone count is the field named buffer index here.
-        if (skinBones != 0) shape.SkinBoneIndices = reader.ReadArray(skinBones, bufferIndex, 2, offset => view.U16(offset)).ToList();
-        ReadBoundings(reader, shape, version);
+        if (skinBones != 0) shape.SkinBoneIndices = reader.ReadArray(skinBones, skinBoneCount, 2, offset => view.U16(offset)).ToList();
+        ReadBoundings(reader, shape, header);
         // Radii are read only with geometry; the skin bone count decides how many bounding
         // spheres.
-        ReadRadii(reader, shape, reader.Pointer(version + 0x38), lodCount > 0 || shape.Cluster != null, bufferIndex);
+        ReadRadii(reader, shape, reader.Pointer(header + 0x38), lodCount > 0 || shape.Cluster != null, skinBoneCount);
         return shape;
     }
 
@@ -136,8 +135,8 @@ public static class ShapeCodec {
             .F32(box.Extent.X).F32(box.Extent.Y).F32(box.Extent.Z);
     }
 
-    private static void ReadBoundings(SwitchReader reader, Shape shape, long fields) {
-        long at = reader.Pointer(fields + 0x30);
+    private static void ReadBoundings(SwitchReader reader, Shape shape, long header) {
+        long at = reader.Pointer(header + 0x30);
         // One bound per indexed piece: the cluster when there is one, otherwise each submesh and its mesh.
         int count = shape.Cluster != null ? 1 : shape.Meshes.Sum(mesh => mesh.SubMeshes.Count + 1);
         if (at == 0 || count == 0) return;
