@@ -29,7 +29,7 @@ public static class ShaderAssignV10Codec
     /// file and resolve later, on access.</summary>
     public static Tables Read(SwitchReader reader, long at, ShaderAssign assign)
     {
-        var data = reader.View;
+        var view = reader.View;
         assign.ShaderArchiveName = reader.String(at) ?? "";
         assign.ShadingModelName = reader.String(at + 8) ?? "";
 
@@ -38,7 +38,7 @@ public static class ShaderAssignV10Codec
         // and the three counts at 72, 74 and 76.
         return new Tables(
             reader.Pointer(at + 16), reader.Pointer(at + 32),
-            data.U16(at + 72), data.U16(at + 74), data.U16(at + 76),
+            view.U16(at + 72), view.U16(at + 74), view.U16(at + 76),
             Nodes(reader, at + 24), Nodes(reader, at + 40),
             Nodes(reader, at + 48), Nodes(reader, at + 56), Nodes(reader, at + 64));
     }

@@ -50,7 +50,7 @@ public static class ShaderInfoCodec {
         var samplers = Choices.Of(store.SamplerAssigns.Values, store.SamplerLayout);
         var options = OptionChoices.Of(store.ShaderOptions.Values, store.OptionLayout);
         writer.Pointer(assignAt);
-        int attribSlot = writer.Pointer();
+        int attribNames = writer.Pointer();
         int attribIndices = Slot(attribs.NeedsIndices);
         // Option tables are reserved when there are options to write, and also when the material
         // has neither samplers nor options; the sampler name slot follows the same rule.
@@ -58,13 +58,13 @@ public static class ShaderInfoCodec {
                          || store.SamplerAssigns.Count + store.ShaderOptions.Count == 0;
         int samplerNames = Slot(samplers.Names.Count > 0 | optionTables);
         int samplerIndices = Slot(samplers.NeedsIndices);
-        int optionSwitches = Slot(optionTables), optionChoices = Slot(optionTables);
+        int optionSwitches = Slot(optionTables), optionValues = Slot(optionTables);
         int optionIndices = Slot(options.NeedsIndices);
         // The choice count covers both switches and value names, so a reader takes the value-name
         // count as choices minus switches.
         writer.Out.U32(0).U8((byte) attribs.Names.Count).U8((byte) samplers.Names.Count)
             .U16((ushort) options.Switches.Count).U16((ushort) (options.Switches.Count + options.Values.Count)).U16(0).U32(0);
-        WriteNames(writer, attribSlot, attribs.Names);
+        WriteNames(writer, attribNames, attribs.Names);
         WriteIndices(writer, attribIndices, attribs);
         WriteNames(writer, samplerNames, samplers.Names);
         WriteIndices(writer, samplerIndices, samplers);
@@ -74,7 +74,7 @@ public static class ShaderInfoCodec {
             // two words, the second all zero.
             for (int word = 0; word <= options.Switches.Count / 64; word++) writer.Out.U64(options.Word(word));
         }
-        WriteNames(writer, optionChoices, options.Values);
+        WriteNames(writer, optionValues, options.Values);
         if (options.NeedsIndices) {
             writer.Align(8).Resolve(optionIndices);
             // Option keys and slots are 16-bit here, unlike the 8-bit attribute and sampler
@@ -121,13 +121,13 @@ public static class ShaderInfoCodec {
 
     private static (ResDict<string>, ChoiceLayout) Options(SwitchReader reader, IReadOnlyList<DictNode> nodes, long at, int switches, int choices) {
         var view = reader.View;
-        long values = reader.Pointer(at + 0x28), indices = reader.Pointer(at + 0x38);
-        var presets = new List<string>();
+        long switchBits = reader.Pointer(at + 0x28), indices = reader.Pointer(at + 0x38);
+        var names = new List<string>();
         for (int i = 0; i < switches; i++)
-            presets.Add(((view.U64(values + (i / 64) * 8) >> (i % 64)) & 1) == 0 ? "False" : "True");
+            names.Add(((view.U64(switchBits + (i / 64) * 8) >> (i % 64)) & 1) == 0 ? "False" : "True");
         // Value names follow the switches, so a slot below the switch count names a switch and the
         // rest index names.
-        presets.AddRange(Strings(reader, reader.Pointer(at + 0x30), choices - switches));
+        names.AddRange(Strings(reader, reader.Pointer(at + 0x30), choices - switches));
         var dict = new ResDict<string>(0);
         var slots = new List<int>();
         for (int i = 1; i < nodes.Count; i++) {
@@ -135,10 +135,10 @@ public static class ShaderInfoCodec {
             // the choice count.
             int slot = indices == 0 ? i - 1 : (short) view.U16(indices + (choices + i - 1) * 2L);
             slots.Add(slot);
-            dict.Add(SwitchReader.KeyOf(nodes[i]), slot < 0 ? "<Default Value>" : presets[slot], nodes[i].Hash);
+            dict.Add(SwitchReader.KeyOf(nodes[i]), slot < 0 ? "<Default Value>" : names[slot], nodes[i].Hash);
         }
         if (dict.HasHashedKeys) dict.Layout = nodes;
-        return (dict, new ChoiceLayout(presets, slots, switches));
+        return (dict, new ChoiceLayout(names, slots, switches));
     }
 
     /// <summary>
