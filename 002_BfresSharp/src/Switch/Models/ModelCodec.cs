@@ -23,7 +23,7 @@ public static class ModelCodec
 		long origin = at + layout.Fields;
 		// The vertex buffer count is read up front because the buffer array is read after the
 		// initializer, and only when its pointer is set.
-		int buffers = raw.U16(origin + layout.Counts);
+		int bufferCount = raw.U16(origin + layout.Counts);
 		// From v10 on, materials are read with the fixed 0xB0 stride rather than the legacy
 		// material size.
 		int materialSize = MaterialSize(reader.Profile);
@@ -45,7 +45,7 @@ public static class ModelCodec
 		long buffersAt = reader.Pointer(origin + 24);
 		if (buffersAt != 0)
 		{
-			model.VertexBuffers = reader.ReadArray(buffersAt, buffers,
+			model.VertexBuffers = reader.ReadArray(buffersAt, bufferCount,
 				VertexBufferCodec.Size(reader.Profile), offset => VertexBufferCodec.Read(reader, offset)).ToList();
 		}
 		return model;

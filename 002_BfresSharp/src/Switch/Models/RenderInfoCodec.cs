@@ -46,9 +46,9 @@ public static class RenderInfoCodec
 	{
 		writer.StringPointer(info.Name);
 		// An empty info gets no pointer slot, so WriteValues skips it and never resolves it.
-		int value = info.Count == 0 ? writer.Unlisted() : writer.Pointer();
+		int valueSlot = info.Count == 0 ? writer.Unlisted() : writer.Pointer();
 		writer.Out.U16((ushort)info.Count).U8((byte)info.Type).Zeros(5);
-		return value;
+		return valueSlot;
 	}
 
 	/// <summary>Writes values in Bfres's type-ordered layout.</summary>

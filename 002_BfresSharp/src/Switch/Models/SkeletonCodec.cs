@@ -25,8 +25,8 @@ public static class SkeletonCodec
 
         // The counts are three u16s in a row: bone count, then smooth and rigid matrix counts.
         int boneCount = view.U16(counts);
-        int smoothResults = view.U16(counts + 2);
-        int rigidResults = view.U16(counts + 4);
+        int smoothMatrixCount = view.U16(counts + 2);
+        int rigidMatrixCount = view.U16(counts + 4);
 
         // Modern files keep the flags right after the magic; older ones keep them in the u32 just
         // before the counts.
@@ -42,11 +42,11 @@ public static class SkeletonCodec
         // A zero pointer means the list is absent, and the skeleton keeps its default list.
         if (matrixToBoneOffset != 0)
             skeleton.MatrixToBoneList =
-                [..reader.ReadArray(matrixToBoneOffset, smoothResults + rigidResults, 2, offset => view.U16(offset))];
+                [..reader.ReadArray(matrixToBoneOffset, smoothMatrixCount + rigidMatrixCount, 2, offset => view.U16(offset))];
 
         if (inverseMatricesOffset != 0)
             skeleton.InverseModelMatrices =
-                [..reader.ReadArray(inverseMatricesOffset, smoothResults, 48, offset => ReadMatrix(view, offset))];
+                [..reader.ReadArray(inverseMatricesOffset, smoothMatrixCount, 48, offset => ReadMatrix(view, offset))];
 
         // Mirror indices exist only in modern files and hold one u16 per bone.
         long mirrored = profile.Modern ? reader.Pointer(header + 40) : 0;
@@ -205,9 +205,9 @@ public static class SkeletonCodec
     private static Matrix3x4 ReadMatrix(ByteView view, long at)
     {
         float[] values = new float[12];
-        for (int column = 0; column < values.Length; column++)
+        for (int index = 0; index < values.Length; index++)
         {
-            values[column] = view.F32(at + column * 4);
+            values[index] = view.F32(at + index * 4);
         }
 
         return Matrix3x4.FromArray(values);

@@ -29,18 +29,18 @@ public sealed class SwitchBufferLayout
     {
         long cursor = 0;
         // Index data aligns to 256 bytes on Switch2 and to 8 bytes otherwise.
-        int parted = file.Platform == BfresPlatform.Switch2 ? Switch2FaceAlignment : 8;
+        int faceAlignment = file.Platform == BfresPlatform.Switch2 ? Switch2FaceAlignment : 8;
 
         // Meshes are laid out in model, shape, mesh order; writers must walk the same order.
         foreach (Mesh mesh in file.Models.Values.SelectMany(model => model.Shapes.Values).SelectMany(shape => shape.Meshes))
         {
-            cursor = Align(cursor, parted);
+            cursor = Align(cursor, faceAlignment);
             _faces[mesh] = (uint)cursor;
             cursor += mesh.IndexData.Length;
         }
 
         // Clusters start after this end, which is rounded up again to 256 below.
-        IndexSize = Align(cursor, parted);
+        IndexSize = Align(cursor, faceAlignment);
 
         foreach (ClusterMesh cluster in file.Models.Values
             .SelectMany(model => model.Shapes.Values)
@@ -58,7 +58,7 @@ public sealed class SwitchBufferLayout
         {
             // With clusters, the index region grows to cover them, so vertex streams start after
             // the clusters.
-            IndexSize = Align(cursor, parted);
+            IndexSize = Align(cursor, faceAlignment);
         }
 
         cursor = IndexSize;
