@@ -53,9 +53,9 @@ public static class MaterialCodec
         {
             Name = reader.String(fields) ?? "",
             Flags = view.U32(profile.Modern ? at + 4 : fields + 144),
-            RenderInfos = reader.ReadDict<RenderInfo>(fields + 16, fields + 8, 0x18, o => RenderInfoCodec.Read(reader, o)),
-            Samplers = reader.ReadDict<Sampler>(fields + 64, fields + 56, 0x20, o => SamplerCodec.Read(reader, o)),
-            ShaderParams = reader.ReadDict<ShaderParam>(fields + 80, fields + 72, 0x20, o => ShaderParamCodec.Read(reader, o)),
+            RenderInfos = reader.ReadDict<RenderInfo>(fields + 16, fields + 8, RenderInfoCodec.Size, o => RenderInfoCodec.Read(reader, o)),
+            Samplers = reader.ReadDict<Sampler>(fields + 64, fields + 56, SamplerCodec.Size, o => SamplerCodec.Read(reader, o)),
+            ShaderParams = reader.ReadDict<ShaderParam>(fields + 80, fields + 72, ShaderParamCodec.Size, o => ShaderParamCodec.Read(reader, o)),
             UserData = Common.UserDataCodec.ReadDict(reader, fields + 104, fields + 96),
         };
         var assignPointer = reader.Pointer(fields + 24);

@@ -32,7 +32,7 @@ public static class MaterialV10Codec
             Name = reader.String(fields) ?? "",
             Flags = view.U32(at + 4),
             RenderInfoSize = view.U16(counts + 8),
-            Samplers = reader.ReadDict(fields + 0x30, fields + 0x28, 0x20, o => SamplerCodec.Read(reader, o)),
+            Samplers = reader.ReadDict(fields + 0x30, fields + 0x28, SamplerCodec.Size, o => SamplerCodec.Read(reader, o)),
             UserData = UserDataCodec.ReadDict(reader, fields + 0x70, fields + 0x68),
         };
         var infoPointer = reader.Pointer(fields + 0x8);

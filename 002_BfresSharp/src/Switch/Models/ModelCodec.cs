@@ -33,16 +33,16 @@ public static class ModelCodec
 			Path = reader.String(origin + 8) ?? "",
 			Flags = reader.Profile.Modern ? raw.U32(at + 4) : 0,
 			TotalVertexCount = reader.Profile.Modern ? 0u : raw.U32(origin + layout.Counts + 8),
-			Skeleton = SkeletonCodec.Read(reader, reader.Pointer(origin + 16)),
-			Shapes = reader.ReadDict(origin + 40, origin + 32, ShapeCodec.Size(reader.Profile),
+			Skeleton = SkeletonCodec.Read(reader, reader.Pointer(origin + ModelLayout.Skeleton)),
+			Shapes = reader.ReadDict(origin + ModelLayout.ShapeDict, origin + ModelLayout.Shapes, ShapeCodec.Size(reader.Profile),
 				offset => ShapeCodec.Read(reader, offset)),
-			Materials = reader.ReadDict(origin + layout.MaterialDict, origin + 48, materialSize,
+			Materials = reader.ReadDict(origin + layout.MaterialDict, origin + ModelLayout.Materials, materialSize,
 				offset => ReadMaterial(reader, offset)),
 			UserData = UserDataCodec.ReadDict(reader, origin + layout.UserDict, origin + layout.UserArray),
 		};
 		// A null buffer pointer leaves VertexBuffers untouched instead of reading a zero-length
 		// array at offset 0.
-		long buffersAt = reader.Pointer(origin + 24);
+		long buffersAt = reader.Pointer(origin + ModelLayout.VertexBuffers);
 		if (buffersAt != 0)
 		{
 			model.VertexBuffers = reader.ReadArray(buffersAt, bufferCount,
@@ -51,7 +51,7 @@ public static class ModelCodec
 		return model;
 	}
 
-	private static int MaterialSize(SwitchProfile profile) => profile.Version.Major >= 10 ? 0xB0 : MaterialCodec.Size(profile);
+	private static int MaterialSize(SwitchProfile profile) => profile.Version.Major >= 10 ? MaterialV10Codec.Size : MaterialCodec.Size(profile);
 
 	private static Material ReadMaterial(SwitchReader reader, long at) =>
 		reader.Profile.Version.Major >= 10 ? MaterialV10Codec.Read(reader, at) : MaterialCodec.Read(reader, at);
@@ -114,7 +114,7 @@ public static class ModelCodec
 		int extensionAt = writer.Position;
 		if (layout.HasExtension)
 		{
-			writer.Out.Zeros(32);
+			writer.Out.Zeros(ModelLayout.ExtensionSize);
 		}
 		return slots with { ExtensionAt = extensionAt };
 	}

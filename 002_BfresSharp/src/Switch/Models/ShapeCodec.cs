@@ -37,7 +37,7 @@ public static class ShapeCodec {
         shape.KeyShapes = reader.ReadDict(header + 0x28, header + 0x20, 24, offset => ReadKeyShape(view, offset));
         // A geometry pointer with no LOD count means a cluster instead of submeshes.
         if (lod != 0 && lodCount == 0) shape.Cluster = ClusterMeshCodec.Read(reader, lod);
-        else if (lod != 0) shape.Meshes = reader.ReadArray(lod, lodCount, 56, offset => MeshCodec.Read(reader, offset)).ToList();
+        else if (lod != 0) shape.Meshes = reader.ReadArray(lod, lodCount, MeshCodec.Size, offset => MeshCodec.Read(reader, offset)).ToList();
         if (skinBones != 0) shape.SkinBoneIndices = reader.ReadArray(skinBones, skinBoneCount, 2, offset => view.U16(offset)).ToList();
         ReadBoundings(reader, shape, header);
         // Radii are read only with geometry; the skin bone count decides how many bounding

@@ -149,7 +149,7 @@ public static class VertexBufferCodec
 
         writer.Align(8).Resolve(slots.Unknown);
         // Each stream gets a zeroed 0x48 byte block.
-        writer.Out.Zeros(0x48 * buffer.Streams.Count);
+        writer.Out.Zeros(BufferInfoWords * 8 * buffer.Streams.Count);
 
         writer.Align(8).Resolve(slots.Sizes);
         foreach (VertexStream stream in buffer.Streams)
