@@ -54,9 +54,9 @@ public sealed class ModelLayout
 	/// <summary>User-data count in legacy profiles.</summary>
 	public int UserCount => _modern ? Counts + 8 : Counts + 6;
 	/// <summary>Fixed header bytes before the builder-owned tail.</summary>
-	public int Fields => _modern ? 8 : Skeleton;
+	public int Fields => _modern ? 8 : 16;
 	/// <summary>Header bytes following the fixed fields, excluding the extension.</summary>
-	public int Extension => Counts + Skeleton;
+	public int Extension => Counts + 16;
 	/// <summary>True when this build emits v1.0's 32 reserved tail bytes.</summary>
 	public bool HasExtension => _v10 && (_profile.Version.Minor >= 4 || _profile.Version.Major > 10);
 
