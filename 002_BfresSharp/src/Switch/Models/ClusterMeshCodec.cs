@@ -10,7 +10,7 @@ namespace BfresSharp.Switch.Models {
 
         const int BufferInfoWords = 9;
         /// <summary>
-        /// The 0x20-byte header block starts after the five leading pointers at 0x10 to 0x28.
+        /// The 0x20-byte header block starts after the five leading pointers at 0x08 to 0x28.
         /// </summary>
         const int HeaderAt = 0x30;
 
@@ -50,7 +50,7 @@ namespace BfresSharp.Switch.Models {
         /// returning every slot the body needs.
         /// </summary>
         public static Slots WriteHeader(SwitchWriter writer, ClusterMesh cluster) {
-            // Pointer order here must match the offsets Read uses: 0x08 pool, then 0x10 to 0x30.
+            // Pointer order here must match the offsets Read uses: 0x00 pool, then 0x08 to 0x28.
             writer.PoolPointer();
             var slots = new Slots(writer.Pointer(), writer.Pointer(), writer.Pointer(), writer.Pointer(), writer.Pointer());
             // Only the first 0x18 header bytes are copied; the last eight are replaced by the list
