@@ -156,7 +156,7 @@ public static class CurveData
             }
     }
     /// <summary>
-    /// All five conditions must hold. Setting 0x0080 forces plain keys even when the compressed
+    /// All three conditions must hold. Setting 0x0080 forces plain keys even when the compressed
     /// flag is on.
     /// </summary>
     public static bool UsesCompressedData(AnimCurve curve) => curve.IsCompressed &&
