@@ -97,7 +97,7 @@ public class BfresSharpTests
     public void WiiUFileRoundTrips()
     {
         var file = Sample(BfresPlatform.WiiU);
-        var texture = new Texture { Name = "skin_alb", Dim = GX2SurfaceDim.Dim2D, Width = 4, Height = 4, Depth = 1, MipCount = 1, Format = GX2SurfaceFormat.TCS_R8_G8_B8_A8_UNorm, TileMode = GX2TileMode.LinearAligned, Alignment = 256, DataSize = 64, Data = new byte[64] };
+        var texture = new Texture { Name = "skin_alb", Dim = GX2SurfaceDim.Dim2D, Width = 4, Height = 4, Depth = 1, MipCount = 1, Format = GX2SurfaceFormat.TCS_R8_G8_B8_A8_UNorm, TileMode = GX2TileMode.LinearAligned, Alignment = 256, DataSize = 64, Data = Enumerable.Range(0, 64).Select(i => (byte)i).ToArray() };
         var user = new UserData { Name = "author" };
         user.SetStrings(["me"]);
         texture.UserData.Add("author", user);
@@ -120,6 +120,15 @@ public class BfresSharpTests
         // The source factor sits in bits 0-4 and the separate-alpha flag in bit 29 of the GX2 word.
         Assert.Equal(0x2000_0001u, blend.Value);
         Assert.Equal(GX2BlendFunction.One, blend.ColorSourceBlend);
+        // A second model grows the headers past where the texture's data was read from, so that
+        // data and the blocks after it are appended instead of written over the new headers.
+        var copy = Sample(BfresPlatform.WiiU).Models["body"];
+        copy.Name = "copy";
+        read.Models.Add("copy", copy);
+        var grown = BfresFile.Read(BfresFile.Write(read));
+        Assert.Equal(["body", "copy"], grown.Models.Keys);
+        Assert.Equal(texture.Data.Value.ToArray(), grown.Textures["skin_alb"].Data.Value.ToArray());
+        Assert.Equal("hello"u8.ToArray(), grown.ExternalFiles["notes.txt"].Data.ToArray());
     }
 
     [Fact]

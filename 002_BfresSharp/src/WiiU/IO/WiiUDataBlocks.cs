@@ -46,15 +46,16 @@ internal sealed class WiiUDataBlocks
         foreach (var block in _blocks.OrderBy(block => block.Layout.Rank))
         {
             var position = block.Layout.Position;
-            if (position < 0)
+            if (position < o.Length)
             {
                 if (block.Layout.Alignment != 0)
                 {
                     o.Align(block.Layout.Alignment);
                 }
 
-                // A block without a fixed position is appended after aligning; a fixed position is
-                // written over bytes already there.
+                // A block without a fixed position, or whose fixed position lies inside the bytes
+                // already written, is appended after aligning; a fixed position at or past the end
+                // is kept, so an unchanged file writes back as it was read.
                 position = o.Length;
             }
 
