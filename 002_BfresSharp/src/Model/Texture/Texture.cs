@@ -106,7 +106,8 @@ public sealed class Texture
 
     /// <summary>
     /// Where <see cref="Data"/> sat in the file read, so the writer can put it back there. -1 means
-    /// none and appends it; 0 would place the data over the file header.
+    /// none and appends it, as the writer also does when the bytes before the data already reach
+    /// past that place.
     /// </summary>
     public int DataPosition { get; set; } = -1;
 

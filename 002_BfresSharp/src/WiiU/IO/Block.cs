@@ -2,7 +2,7 @@ namespace BfresSharp.WiiU.IO;
 
 /// <param name="Alignment">Byte alignment before the array.</param>
 /// <param name="Rank">Blocks are written in ascending rank.</param>
-/// <param name="Position">A fixed offset to write the array at, or -1 to append it.</param>
+/// <param name="Position">A fixed offset to write the array at, or -1 to append it; an offset the bytes before it already cover is appended too.</param>
 /// <param name="PadTo">Byte alignment after the array.</param>
 public readonly record struct Layout(int Alignment, int Rank, int Position = -1, int PadTo = 0);
 
